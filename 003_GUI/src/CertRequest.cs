@@ -52,13 +52,14 @@ namespace GUI
         public enum AltSubjectType
         {
             EMAIL = 0,
-            IP    = 1
+            IP    = 1,
+            DNS   = 2
         };
 
         /// <summary>
         /// Indexed by the AltSubjectType value, so its order must follow the enum values.
         /// </summary>
-        public static String[] AltSubjectTypeStr = {"EMAIL", "IP"};
+        public static String[] AltSubjectTypeStr = {"EMAIL", "IP", "DNS"};
 
         public static LabelKeyword KU_FLAG_DIGITAL_SIGNATURE = new LabelKeyword(
             "Digital Signature", "DigitalSignature");
@@ -337,7 +338,7 @@ namespace GUI
             file.WriteLine("  }");
             file.WriteLine("  Extensions ::= {");
             file.WriteLine("    SubjectAltNames ::= {");
-            // The enum value indexes AltSubjectTypeStr directly; a value outside 0 or 1 throws.
+            // The enum value indexes AltSubjectTypeStr directly; a value outside 0 to 2 throws.
             file.WriteLine("      " +
                            AltSubjectTypeStr[(int)Attributes.AltSubjectType] +
                            " ::= " + Attributes.AltSubjectValue);

@@ -164,9 +164,9 @@ namespace GUI {
       mGrpStates = container;
 
       mImgNone = MainResources.none;
-      mImgOk = GUI.General.Utils.GetImageFromIcon(MainResources.check_mark, 16, autoScaleFactor);
-      mImgFail = GUI.General.Utils.GetImageFromIcon(MainResources.failed, 16, autoScaleFactor);
-      mImgRunning = GUI.General.Utils.GetImageFromIcon(MainResources.continue_rule_base_action, 16, autoScaleFactor);
+      mImgOk = General.Utils.GetImageFromIcon(MainResources.check_mark, 16, autoScaleFactor);
+      mImgFail = General.Utils.GetImageFromIcon(MainResources.failed, 16, autoScaleFactor);
+      mImgRunning = General.Utils.GetImageFromIcon(MainResources.continue_rule_base_action, 16, autoScaleFactor);
       mImgOkGray = General.Utils.ConvertToGrayScale((Bitmap)mImgOk);
       mImgFailGray = General.Utils.ConvertToGrayScale((Bitmap)mImgFail);
 

@@ -1425,7 +1425,7 @@ namespace GUI
 					}
 					else
 					{
-						Collection<EndPoint> endPoints = ConfigFileParser.EndPoints();
+						Collection<EndPoint> endPoints = new Collection<EndPoint>(new List<EndPoint>(ConfigFileParser.EndPoints()));
 						mConfProperties[config].XAuthAvailable = ConfigFileParser.XAuthAvailable();
 						mConfProperties[config].TcpEncapsAvailable = ConfigFileParser.TcpEncapsulationAvailable();
 						mConfProperties[config].EndPoints = endPoints;

@@ -216,6 +216,15 @@ namespace GUI
         }
 
         /// <summary>
+        /// Makes the GUI log usable without the RPC interface, for a second GUI that only
+        /// forwards its command to the running one.
+        /// </summary>
+        public static void OpenLogFile()
+        {
+            System.IO.Directory.CreateDirectory(GuiDefs.LOG_PATH);
+        }
+
+        /// <summary>
         /// Enables RPC interface from Policy Manager to GUI.
         /// </summary>
         public static void Init(bool netControlMode)

@@ -195,10 +195,14 @@ namespace GUI
 
             string xmlData;
 
-            // Read and parse the XML string.
+            // Read and parse the XML string. The file's own encoding declaration is honoured and
+            // no external DTD or entity is fetched.
             try
             {
-                xmlData = File.ReadAllText(mValueConfigFile);
+                XmlDocument fileXml = new XmlDocument();
+                fileXml.XmlResolver = null;
+                fileXml.Load(mValueConfigFile);
+                xmlData = fileXml.OuterXml;
             }
             catch (Exception exp)
             {
@@ -371,6 +375,7 @@ namespace GUI
             try
             {
                 XmlDocument xml = new XmlDocument();
+                xml.XmlResolver = null;
                 xml.LoadXml(xmlData);
                 XmlElement root = xml.DocumentElement;
 
