@@ -6,7 +6,7 @@ namespace GUI
     /// <summary>
     /// The client's properties window. It is created hidden at start and kept for later.
     /// </summary>
-    public class PropertiesDialog : System.Windows.Forms.Form
+    public partial class PropertiesDialog : System.Windows.Forms.Form
     {
         public enum SslVpnStatus
         {
