@@ -562,13 +562,14 @@ namespace GUI
                 foreach (string policy in dirs)
                 {
                     // Each subdirectory of the configuration path gets its own folder under
-                    // config, with the same name.
-                    path = GuiDefs.DIAGNOSTICS_PATH + "config\\" + policy.Substring(policy.LastIndexOf('\\'));
+                    // config, with the same name. Names are cut at the last '\\' or '/', as
+                    // Mono's GetDirectories/GetFiles return backslash paths with '/' appended.
+                    path = GuiDefs.DIAGNOSTICS_PATH + "config\\" + policy.Substring(policy.LastIndexOfAny(new char[] { '\\', '/' }));
                     System.IO.Directory.CreateDirectory(path);
                     string[] configFiles = System.IO.Directory.GetFiles(policy);
                     foreach (string file in configFiles)
                     {
-                        System.IO.File.Copy(file, path + file.Substring(file.LastIndexOf('\\')), true);
+                        System.IO.File.Copy(file, path + file.Substring(file.LastIndexOfAny(new char[] { '\\', '/' })), true);
                         if (mAborted) return;
                     }
                 }

@@ -687,13 +687,14 @@ namespace GUI
                     uint duration = 0;
                     if (uint.TryParse(timeInfo[0], out duration))
                     {
+                        // Negated as a double: "0 - duration" in uint would wrap to about 4e9.
                         if (timeInfo[1].Contains("min"))
                         {
-                            boundaryTime = boundaryTime.AddMinutes(0 - duration);
+                            boundaryTime = boundaryTime.AddMinutes(-(double)duration);
                         }
                         else if (timeInfo[1].Contains("hour"))
                         {
-                            boundaryTime = boundaryTime.AddHours(0 - duration);
+                            boundaryTime = boundaryTime.AddHours(-(double)duration);
                         }
                         else
                         {
@@ -811,6 +812,12 @@ namespace GUI
                 }
                 else if (items[INDEX_FILE_START_TAG] == MESSAGE_START_FATAL) // Fatal errors may be ignored due to time
                 {
+                    // The pending entry, with its extra data, is added first; the Fatal row follows it.
+                    if (string.IsNullOrEmpty(viewMsg) == false && (mShowDetailedLogs || fatalError))
+                    {
+                        addLogEntry(viewTime, viewMsg, sbData.ToString());
+                        sbData.Length = 0;
+                    }
                     string msg = line;
                     if (items.Length > INDEX_FILE_MESSAGE)
                     {

@@ -382,13 +382,15 @@ namespace GUI
                 Directory.CreateDirectory(GuiDefs.DIAGNOSTICS_PATH + "config");
                 foreach (string dir in Directory.GetDirectories(GuiDefs.CONFIGURATION_PATH))
                 {
-                    // The folder name keeps its leading backslash, and the file names copied below
-                    // also start with one, which supplies the separator after target.
-                    target = GuiDefs.DIAGNOSTICS_PATH + "config\\" + dir.Substring(dir.LastIndexOf('\\'));
+                    // The folder name keeps its leading separator, and the file names copied below
+                    // also start with one, which supplies the separator after target. Names are cut
+                    // at the last '\\' or '/', as Mono's GetDirectories/GetFiles return backslash
+                    // paths with '/' appended.
+                    target = GuiDefs.DIAGNOSTICS_PATH + "config\\" + dir.Substring(dir.LastIndexOfAny(new char[] { '\\', '/' }));
                     Directory.CreateDirectory(target);
                     foreach (string file in Directory.GetFiles(dir))
                     {
-                        File.Copy(file, target + file.Substring(file.LastIndexOf('\\')), true);
+                        File.Copy(file, target + file.Substring(file.LastIndexOfAny(new char[] { '\\', '/' })), true);
                     }
                 }
                 if (Directory.Exists(GuiDefs.STARTUP_PATH))
