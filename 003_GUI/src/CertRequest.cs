@@ -417,7 +417,7 @@ namespace GUI
             mCertmake.StartInfo.RedirectStandardError = true;
             mCertmake.StartInfo.UseShellExecute = false;
             mCertmake.StartInfo.CreateNoWindow = true;
-            mCertmake.StartInfo.WorkingDirectory = GuiDefs.CERT_REQUEST_PATH;
+            mCertmake.StartInfo.WorkingDirectory = GuiDefs.CERT_REQUEST_PATH.Replace('\\', Path.DirectorySeparatorChar);
             // Needed for the Exited event to be raised; the handler does the result collection.
             mCertmake.EnableRaisingEvents = true;
             mCertmake.Exited += new EventHandler(certmakeExited);

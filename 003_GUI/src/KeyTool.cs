@@ -260,7 +260,7 @@ namespace GUI
             mKeytool.StartInfo.CreateNoWindow = true;
             // Running in the temp folder keeps any files the tool writes beside itself out of the
             // install folder.
-            mKeytool.StartInfo.WorkingDirectory = GuiDefs.TEMP_PATH;
+            mKeytool.StartInfo.WorkingDirectory = GuiDefs.TEMP_PATH.Replace('\\', Path.DirectorySeparatorChar);
             // Without EnableRaisingEvents the Exited handler never fires and Finished() would
             // never report completion.
             mKeytool.EnableRaisingEvents = true;

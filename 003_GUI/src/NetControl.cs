@@ -1272,10 +1272,10 @@ namespace GUI
 				return;
 			}
 			WriteToClient("Changing passphrase for " + certFile + "...");
-			mKeytool = new KeyTool(true);
-			mKeytool.Change(keyFile, oldPass, newPass);
 			if(mProgressTimer == null)
 			{
+				mKeytool = new KeyTool(true);
+				mKeytool.Change(keyFile, oldPass, newPass);
 				mProgressTimer = new System.Timers.Timer();
 				mProgressTimer.AutoReset = false;
 				mProgressTimer.Elapsed += new ElapsedEventHandler(checkKeytool);
@@ -1334,7 +1334,7 @@ namespace GUI
 					// folder name is the configuration id.
 					if(File.Exists(folder + "\\config.xml"))
 					{
-						string[] tmp = folder.Split('\\');
+						string[] tmp = folder.Split('\\', '/');
 						string config = tmp[tmp.Length-1];
 						if(! mConfigurations.Contains(config))
 						{
