@@ -30,20 +30,11 @@ namespace GUI.Tests
         }
 
         /// <summary>
-        /// Kept out of the constructor, so GuiDefs is first touched after TestEnvironment.Init. The
-        /// tests run without MONO_IOMAP, so the log folder is given with '/'. xunit runs a shadow
-        /// copy of GUI.exe, beside which Mono looks for libipc.so.
+        /// Kept out of the constructor, so GuiDefs is first touched after TestEnvironment.Init.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static string prepare()
         {
-            Assembly gui = typeof(GuiDefs).Assembly;
-            string ipc = Path.Combine(Path.GetDirectoryName(gui.Location), "libipc.so");
-            if (!File.Exists(ipc))
-            {
-                File.Copy(Path.Combine(Path.GetDirectoryName(new Uri(gui.CodeBase).LocalPath), "libipc.so"), ipc, true);
-            }
-            GuiDefs.LOG_PATH = GuiDefs.LOG_PATH.Replace('\\', '/');
             return GuiDefs.LOG_PATH + "policy_manager_current.log";
         }
 
