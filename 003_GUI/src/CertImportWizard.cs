@@ -135,6 +135,11 @@ namespace GUI
             {
                 mProgressTimer.Dispose();
             }
+            // removes the files extracted from a PKCS #12 file (an unencrypted key among them)
+            if (mPkcs12 != null)
+            {
+                mPkcs12.Dispose();
+            }
             
             mInstance = null;
         }
@@ -678,6 +683,10 @@ namespace GUI
                             }
                             else
                             {
+                                if (mPkcs12 != null)
+                                {
+                                    mPkcs12.Dispose();
+                                }
                                 mPkcs12 = new Pkcs12(mTextSingleFile.Text);
 
                                 // pkcs12.exe extracts the files
@@ -909,7 +918,8 @@ namespace GUI
             mButtonNext.BackColor = System.Drawing.SystemColors.Control;
             mButtonNext.Location = new System.Drawing.Point(163, 351);
             mButtonNext.Name = "mButtonNext";
-            mButtonNext.Size = new System.Drawing.Size(65, 21);
+            // The three buttons are 23 high (the usual height): at 21 Mono draws no text on them.
+            mButtonNext.Size = new System.Drawing.Size(65, 23);
             mButtonNext.TabIndex = 1;
             mButtonNext.Text = "&Next >";
             mButtonNext.UseVisualStyleBackColor = true;
@@ -923,7 +933,7 @@ namespace GUI
             mButtonBack.Enabled = false;
             mButtonBack.Location = new System.Drawing.Point(98, 351);
             mButtonBack.Name = "mButtonBack";
-            mButtonBack.Size = new System.Drawing.Size(65, 21);
+            mButtonBack.Size = new System.Drawing.Size(65, 23);
             mButtonBack.TabIndex = 2;
             mButtonBack.Text = "< &Back";
             mButtonBack.UseVisualStyleBackColor = true;
@@ -936,7 +946,7 @@ namespace GUI
             mButtonCancel.DialogResult = DialogResult.Cancel;
             mButtonCancel.Location = new System.Drawing.Point(252, 351);
             mButtonCancel.Name = "mButtonCancel";
-            mButtonCancel.Size = new System.Drawing.Size(65, 21);
+            mButtonCancel.Size = new System.Drawing.Size(65, 23);
             mButtonCancel.TabIndex = 3;
             mButtonCancel.Text = "&Cancel";
             mButtonCancel.UseVisualStyleBackColor = true;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Text;
@@ -187,8 +188,8 @@ private bool executeCertview(ref string output, string password)
     mCertview.StartInfo.UseShellExecute = false;
     // don't create window
     mCertview.StartInfo.CreateNoWindow = true;
-    // set working directory
-    mCertview.StartInfo.WorkingDirectory = mWorkingDirectory;
+    // set working directory (Mono: a backslash in it makes the child fail, so use the host's separator)
+    mCertview.StartInfo.WorkingDirectory = mWorkingDirectory.Replace('\\', System.IO.Path.DirectorySeparatorChar);
     // request exit event
     mCertview.EnableRaisingEvents = true;
     // exit handler
@@ -234,6 +235,26 @@ private void certviewExited(object sender, EventArgs e)
     mCertviewExited = true;
     if (mOutputFinished)
         parseOutput();
+}
+
+// ParseFields - splits certview output ("Name=value;" per field, lines joined) into its fields;
+//             - values are percent-decoded (certview writes % ; CR LF as %25 %3B %0D %0A);
+//             - the first of repeated names is kept; null or empty output gives no fields
+public static Dictionary<string, string> ParseFields(string output)
+{
+    Dictionary<string, string> fields = new Dictionary<string, string>();
+    if (String.IsNullOrEmpty(output))
+        return fields;
+    foreach (string piece in output.Split(';'))
+    {
+        int separator = piece.IndexOf('=');
+        if (separator <= 0)
+            continue;
+        string name = piece.Substring(0, separator).Trim();
+        if (!fields.ContainsKey(name))
+            fields.Add(name, Uri.UnescapeDataString(piece.Substring(separator + 1)));
+    }
+    return fields;
 }
 
 // parseOutput - notifies receiver with certview result parsing

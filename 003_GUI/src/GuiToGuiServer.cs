@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Net.Sockets;
 using System.ServiceModel;
+using System.ServiceModel.Channels;
 
 namespace GUI
 {
@@ -8,19 +10,30 @@ namespace GUI
 public class GuiToGuiServer : IGuiToGuiService
 {
     private ServiceHost mServiceHost;
-    private NetNamedPipeBinding mPipeBinding;
 
     private GuiToGuiServer()
     {
-        mPipeBinding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None);
     }
     
     public GuiToGuiServer(string serviceAddress)
         : this()
     {
         mServiceHost = new ServiceHost(typeof(GuiToGuiServer));
-        mServiceHost.AddServiceEndpoint(typeof(IGuiToGuiService), mPipeBinding, serviceAddress);
+        mServiceHost.AddServiceEndpoint(typeof(IGuiToGuiService), CreateBinding(serviceAddress), serviceAddress);
         mServiceHost.Open();
+    }
+
+    /// <summary>
+    /// net.tcp:// addresses (used under Mono, whose WCF cannot open a named-pipe client) get a
+    /// NetTcpBinding, anything else the named pipe; both without security.
+    /// </summary>
+    public static Binding CreateBinding(string serviceAddress)
+    {
+        if (serviceAddress.StartsWith("net.tcp:", StringComparison.OrdinalIgnoreCase))
+        {
+            return new NetTcpBinding(SecurityMode.None);
+        }
+        return new NetNamedPipeBinding(NetNamedPipeSecurityMode.None);
     }
     
     #region IGuiToGuiService members
@@ -86,13 +99,43 @@ public class GuiToGuiServer : IGuiToGuiService
 
 public class GuiToGuiClient
 {
-    private NetNamedPipeBinding mPipeBinding;
     private IGuiToGuiService mChannel;
 
     public GuiToGuiClient(string serviceAddress)
     {
-        mPipeBinding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None);
-        mChannel = ChannelFactory<IGuiToGuiService>.CreateChannel(mPipeBinding, new EndpointAddress(serviceAddress));
+        mChannel = ChannelFactory<IGuiToGuiService>.CreateChannel(GuiToGuiServer.CreateBinding(serviceAddress),
+            new EndpointAddress(serviceAddress));
+    }
+
+    /// <summary>
+    /// Whether a GUI already serves a net.tcp:// address (its port accepts a connection). Under
+    /// Mono a named mutex is not seen by another process, so this decides instead. Always false
+    /// for other addresses.
+    /// </summary>
+    public static bool ServiceRuns(string serviceAddress)
+    {
+        Uri uri = new Uri(serviceAddress);
+        if (uri.Scheme != "net.tcp")
+        {
+            return false;
+        }
+        try
+        {
+            using (TcpClient client = new TcpClient())
+            {
+                IAsyncResult result = client.BeginConnect(uri.Host, uri.Port, null, null);
+                if (!result.AsyncWaitHandle.WaitOne(2000))
+                {
+                    return false;
+                }
+                client.EndConnect(result);
+                return true;
+            }
+        }
+        catch (SocketException)
+        {
+            return false;
+        }
     }
     
     public bool Connect(PortalConfig portalConfig)

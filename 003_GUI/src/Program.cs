@@ -9,7 +9,9 @@ namespace GUI {
     static class Program
     {
         private const int HWND_BROADCAST = 0xffff;
-        private const string SERVICE_ADDRESS = "net.pipe://localhost/torvonix/GuiToGui";
+        // Mono's WCF cannot open a named-pipe client, so there the service is on a localhost TCP port.
+        private static readonly string SERVICE_ADDRESS = Type.GetType("Mono.Runtime") != null
+            ? "net.tcp://localhost:13003/torvonix/GuiToGui" : "net.pipe://localhost/torvonix/GuiToGui";
 
         static PropertiesDialog propDialog = null;
 
@@ -91,7 +93,14 @@ namespace GUI {
 				return;
 			}
 			
-			// A second instance forwards its request over the named pipe and exits. Started with
+			// Under Mono the named mutex is not seen by another process: a GUI serving the
+			// GUI-to-GUI address is the running one.
+			if (fGuiCreated && GuiToGuiClient.ServiceRuns(SERVICE_ADDRESS))
+			{
+				fGuiCreated = false;
+			}
+
+			// A second instance forwards its request to the running GUI's service and exits. Started with
 			// --logon and nothing else, it exits silently.
 			if (!fGuiCreated)
 			{
