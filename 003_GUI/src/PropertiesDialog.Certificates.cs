@@ -82,6 +82,7 @@ namespace GUI
                 File.Copy(certFile, certificateFile(commonName, GuiDefs.CERTIFICATE_SUFFIX), true);
                 File.Delete(requestFile);
                 File.Delete(requestKeyFile);
+                refreshCertificates();
             }
             catch (Exception e)
             {
@@ -99,6 +100,7 @@ namespace GUI
                 Directory.CreateDirectory(GuiDefs.CERTIFICATE_PATH);
                 File.Copy(keyFile, certificateFile(commonName, GuiDefs.PRIVATE_KEY_SUFFIX), true);
                 File.Copy(certFile, certificateFile(commonName, GuiDefs.CERTIFICATE_SUFFIX), true);
+                refreshCertificates();
             }
             catch (Exception e)
             {

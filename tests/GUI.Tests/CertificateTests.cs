@@ -27,8 +27,8 @@ namespace GUI.Tests
             }
         }
 
-        // Not in the constructor: Mono may set GuiDefs up when compiling a method using it. No
-        // MONO_IOMAP here: '/' makes the GUI and the helpers (which turn '\' into '/') agree.
+        // Not in the constructor: Mono may set GuiDefs up when compiling a method using it. With
+        // '/' the GUI and the helpers (which turn '\' into '/') agree, with or without MONO_IOMAP.
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static void setPaths()
         {
