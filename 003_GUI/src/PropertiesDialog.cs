@@ -50,7 +50,6 @@ namespace GUI
         private int mGatewayIndex = 0;
         private int mGatewayCount = 0;
         private bool mNewSitePending = false;
-        private bool mConfLoadPending = false;
         private List<string> mConfigurations = new List<string>();
         private Dictionary<string, NetControl.ConfProperties> mConfProperties =
             new Dictionary<string, NetControl.ConfProperties>();
@@ -155,7 +154,6 @@ namespace GUI
                 // Not queued like PolicyManager.ChangeConfig: the GUI-to-GUI service's Connect
                 // queues a connect right after, which must reach the service after the change.
                 PolicyManager.sg_change_config(config, connect ? 1 : 0, logoff ? 1 : 0);
-                mConfLoadPending = true;
                 mGatewayIndex = 0;
                 NetControl.ConfProperties cp;
                 mGatewayCount = mConfProperties.TryGetValue(config, out cp) ? cp.EndPoints.Count : 0;
@@ -349,7 +347,6 @@ namespace GUI
                         mNewSitePending = false;
                         unknownConfig = !mConfProperties.ContainsKey(currentConfig);
                     }
-                    mConfLoadPending = false;
                 }
                 mConfiguration = currentConfig;
                 mVpnStatus = (GuiDefs.VpnConnectionStatus)status;
@@ -429,12 +426,6 @@ namespace GUI
                         {
                             newConfigAdded(config);
                             updateGatewayIndex();
-                        }
-                        break;
-                    case GuiDefs.NotificationAction.SG_NOTIF_A_CONFIG_LOAD_FAIL:
-                        lock (mLock)
-                        {
-                            mConfLoadPending = false;
                         }
                         break;
                 }
