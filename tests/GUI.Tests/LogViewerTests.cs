@@ -62,6 +62,8 @@ namespace GUI.Tests
         {
             LogViewerDialog.ShowLogViewerDialog();
             LogViewerDialog viewer = field<LogViewerDialog>(null, "mInstance");
+            // The first (Real-Time) load ends before the mode changes, as when a user picks one.
+            pump(1500);
             field<ComboBox>(viewer, "mCbTime").SelectedIndex = mode;
             pump(1500);
             return viewer;
