@@ -235,13 +235,12 @@ namespace GUI
          */
         private void startZipping()
         {
-            // mCreatingZip and mFinished are set after Start. createZip spends time writing
-            // collection.txt and the zip before it sets mFinished true, so the tick only sees that
-            // true value once the zip is done.
-            mThread = new System.Threading.Thread(new ThreadStart(createZip));
-            mThread.Start();
+            // mCreatingZip and mFinished are set before Start, so a quick createZip's mFinished
+            // true is not overwritten.
             mCreatingZip = true;
             mFinished = false;
+            mThread = new System.Threading.Thread(new ThreadStart(createZip));
+            mThread.Start();
         }
         
         /// <summary>

@@ -271,7 +271,7 @@ namespace GUI
                 // value is empty, which is rejected below.
                 int index = split[i].LastIndexOf(',');
                 pairs[i, 0] = split[i].Substring(index + 1).Trim();
-                pairs[i - 1, 1] = split[i].Substring(0, index).Trim();
+                pairs[i - 1, 1] = split[i].Substring(0, Math.Max(index, 0)).Trim();
             }
             string result = "";
             for (int j = 0; j < attribCount; j++)

@@ -133,10 +133,10 @@ namespace GUI
         /// </summary>
         private void startZipping()
         {
-            mThread = new Thread(createZip);
-            mThread.Start();
             mCreatingZip = true;
             mFinished = false;
+            mThread = new Thread(createZip);
+            mThread.Start();
         }
 
         /// <summary>

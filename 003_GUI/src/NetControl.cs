@@ -1703,6 +1703,7 @@ namespace GUI
 					text += String.Format("{0,-4} ", (GuiDefs.CertificateIDType)(GuiCommon.GetSelectedCertIDType(certFile)));
 					string xauth = cp.XAuthAvailable ? " X" : "  ";
 					text += xauth;
+					text += cp.TcpEncapsAvailable ? " T" : "  ";
 
 				}
 				else

@@ -411,7 +411,7 @@ namespace GUI
                     }
 
                     XmlNodeList sslPeerNodes = gatewayNode.SelectNodes("data/ssl-peer");
-                    if (sslPeerNodes != null)
+                    if (sslPeerNodes.Count > 0)
                     {
                         string host = "";
                         string port = "";

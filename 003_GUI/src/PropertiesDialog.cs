@@ -269,6 +269,15 @@ namespace GUI
                 GuiCommon.LogMessage("Policy manager closes the GUI");
                 mTimer.Stop();
                 mExiting = true;
+                // Under Mono, Exit inside a box's loop ends only that loop: the loop that goes on
+                // is ended once it idles with every form closed.
+                Application.Idle += delegate
+                {
+                    if (Application.OpenForms.Count == 0)
+                    {
+                        Application.Exit();
+                    }
+                };
                 Application.Exit();
                 return;
             }

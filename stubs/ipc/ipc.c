@@ -4,7 +4,7 @@
  * this tree. This plain stand-in, loaded as libipc.so by Mono, keeps the state that the calls imply so the
  * GUI's code runs: active configuration, connection and its steps, authentication prompts, gateway
  * fingerprints, notifications, statistics that move with time, and the files and registry values the
- * service writes (see /work/shared/IPC.md). No packet is ever sent; "gateways" are only names.
+ * service writes. No packet is ever sent; "gateways" are only names.
  *
  * Files, with ROOT = $ProgramData/Melteto/VPN Client/:
  *   ROOT/config/<id>/config.xml (+ gw-ca.pem)  written on ADD, deleted on REMOVE; ids are 1, 2, 3, ...

@@ -129,6 +129,7 @@ namespace GUI.Tests
         [InlineData("<gateway><data><ssl-peer port='443'>127.0.0.1</ssl-peer></data></gateway><ot-session-id>a</ot-session-id>", false)]
         [InlineData("<gateway name='gw1'><data><ssl-peer>127.0.0.1</ssl-peer></data></gateway><ot-session-id>a</ot-session-id>", false)]
         [InlineData("<gateway name='gw1'>", false)]
+        [InlineData("<gateway name='gw1'><data></data></gateway><ot-session-id>a</ot-session-id>", false)]
         public void ParseFile(string contents, bool ok)
         {
             string file = Path.Combine(TestEnvironment.Root, "launcher.xml");
@@ -213,19 +214,36 @@ namespace GUI.Tests
         // ---- jobs 12-14: the properties window and the screens it opens ----
 
         [Fact]
-        public void DeadPeerOpensTheConnectivityDialogAndNextEndPointConnectsThere()
+        public void PropertiesWindowShowsTheActiveConfigurationAndTheStatus()
+        {
+            connect("127.0.0.2:443");
+            Label status = (Label)mProperties.Controls["mLabelStatus"];
+            Assert.True(pollUntil(() => status.Text == "Status: Connected to Office at " + new EndPoint("127.0.0.2", 443)));
+            ListBox list = (ListBox)mProperties.Controls["mListConfigurations"];
+            Assert.Contains(list.Items.Cast<string>(), row => row.StartsWith("1  \"Office\"  ") && row.EndsWith("  [active]"));
+            Assert.Equal("No VPN", list.Items[list.Items.Count - 1]);
+        }
+
+        [Fact]
+        public void DeadPeerIsAnsweredThroughTheConnectivityDialog()
         {
             connect("127.0.0.1:443");
             Assert.True(pollUntil(() => mProperties.getVpnStatus() == PropertiesDialog.SslVpnStatus.STATUS_CONNECTED
                 && mProperties.getEndPoint().Equals(new EndPoint("127.0.0.1", 443))));
             string trigger = Path.Combine(TestEnvironment.VpnRoot, "pm_stub", "dead_peer");
+            string log = Path.Combine(TestEnvironment.VpnRoot, "log", "policy_manager_current.log");
+            Func<int> attempts = () => File.ReadAllText(log).Split('\n').Count(l => l.Contains("Connecting to gateway 127.0.0.1 "));
             Directory.CreateDirectory(Path.GetDirectoryName(trigger));
-            File.WriteAllText(trigger, "127.0.0.1");
             try
             {
-                Assert.True(pollUntil(() => openForm("ConnectivityDialog") != null));
-                mProperties.ConnectToNextEndPoint();
-                openForm("ConnectivityDialog").Close();
+                // Reconnect: a new attempt at the same end-point, which answers again.
+                int before = attempts();
+                answerConnectivity(trigger, "mRadioCurrent");
+                File.Delete(trigger);
+                Assert.True(pollUntil(() => attempts() == before + 1
+                    && mProperties.getVpnStatus() == PropertiesDialog.SslVpnStatus.STATUS_CONNECTED));
+                // Next end-point (the default with two end-points).
+                answerConnectivity(trigger, "mRadioNext");
                 Assert.True(pollUntil(() => mProperties.getVpnStatus() == PropertiesDialog.SslVpnStatus.STATUS_CONNECTED
                     && mProperties.getEndPoint().Equals(new EndPoint("127.0.0.2", 443))));
             }
@@ -233,6 +251,16 @@ namespace GUI.Tests
             {
                 File.Delete(trigger);
             }
+        }
+
+        private void answerConnectivity(string trigger, string radio)
+        {
+            File.WriteAllText(trigger, "127.0.0.1");
+            Assert.True(pollUntil(() => openForm("ConnectivityDialog") != null));
+            Form dialog = openForm("ConnectivityDialog");
+            ((RadioButton)dialog.Controls[radio]).Checked = true;
+            ((Button)dialog.Controls["mButtonOK"]).PerformClick();
+            Assert.Null(openForm("ConnectivityDialog"));
         }
 
         [Fact]

@@ -138,7 +138,7 @@ namespace GUI.Tests
             expect(mConsole, mConsoleText, "is ready to use.");
 
             string list = command("LIST", "Current gateway address: 192.0.2.10");
-            Assert.Matches("1  \"192.0.2.10\" +192.0.2.10 \\(IPsec\\) +NONE  X A C", list);
+            Assert.Matches("1  \"192.0.2.10\" +192.0.2.10 \\(IPsec\\) +NONE  X T A C", list);
             Assert.Contains("Connected to 192.0.2.10.", command("STATUS", "Current status"));
             Assert.Contains("IKEv2 SA 192.0.2.10", command("STATS", "Path MTU"));
             using (TcpClient statistics = new TcpClient("127.0.0.1", 13001))
@@ -239,6 +239,7 @@ namespace GUI.Tests
             openssl("pkey -noout -passin pass:new1 -in \"" + key + "\"");
 
             Assert.Contains("Invalid subject name.", failingRequest("CN=x, ZZ=bad", "EMAIL", "x@y"));
+            Assert.Contains("Invalid subject name.", failingRequest("CN=bad=value", "EMAIL", "x@y"));
             Assert.Contains("Invalid alternative subject value.", failingRequest("CN=y", "EMAIL", "nope"));
 
             string diagnostics = Path.Combine(mRoot, "diagnostics");
