@@ -163,11 +163,14 @@ public class DialogTests
 	{
 		IfFpDialog vFp = new FpDialogHandler();
 		IfBackupGwDialog vBackup = new BackupGwDialogHandler();
+		// One dialog at a time: under Mono a click on one of two modal dialogs shown together is
+		// sometimes lost.
 		vFp.showFingerprintDialog(60000, "msg", "CN=a", "AA", "BB", 0);
-		vBackup.showBackupGwDialog(60000, "gw", "b1");
 		Click(Open<FingerprintDialog>(), "mButtonCancel");
+		Assert.True(WaitFor(() => vFp.isDialogClosed() == 1));
+		vBackup.showBackupGwDialog(60000, "gw", "b1");
 		Click(Open<BackupGwDialog>(), "mButtonCancel");
-		Assert.True(WaitFor(() => vFp.isDialogClosed() + vBackup.isDialogClosed() == 2));
+		Assert.True(WaitFor(() => vBackup.isDialogClosed() == 1));
 		Assert.Equal(new[] { CANCEL, CANCEL }, new[] { vFp.getResult(), vBackup.getResult() });
 
 		vFp.showFingerprintDialog(60000, "msg", "CN=a", "AA", "BB", 0);
