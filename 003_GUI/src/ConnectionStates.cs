@@ -475,9 +475,9 @@ namespace GUI {
         ActivateState(CONN_STATE_INIT, true);
         return;
       } else if (result == GuiDefs.VpnConnectionStateResult.SG_CONN_RESULT_OK) {
-        // An OK result clears every row before it is drawn again below. This also lifts a block
-        // left by an earlier failure.
-        EnableConnectionStates(true, true);
+        // An OK result lifts a block left by an earlier failure, and then clears every row before
+        // it is drawn again below; otherwise earlier rows keep their results.
+        EnableConnectionStates(true, mIgnoreStateUpdates);
         GuiCommon.LogMessage("Connection state updates are accepted");
         mIgnoreStateUpdates = false;
       } else if (state.Equals(CONN_STATE_INIT) && result == GuiDefs.VpnConnectionStateResult.SG_CONN_RESULT_STARTED) {

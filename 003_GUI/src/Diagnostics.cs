@@ -144,8 +144,9 @@ namespace GUI
 
         public static void ShowDiagnosticsDialog()
         {
-            // Only one dialog exists at a time. Calling this again on an open dialog brings it
-            // forward and calls startCollecting again on the same instance.
+            // Only one dialog exists at a time. Calling this again on an open dialog only brings
+            // it forward; its collection, running or done, is left as it is.
+            bool collect = (mInstance == null);
             if (mInstance == null)
             {
                 mInstance = new Diagnostics();
@@ -156,7 +157,10 @@ namespace GUI
             mInstance.Refresh();
             mInstance.Show();
             mInstance.Activate();
-            mInstance.startCollecting();
+            if (collect)
+            {
+                mInstance.startCollecting();
+            }
         }
 
         /**
@@ -787,6 +791,10 @@ namespace GUI
                 case 3:
                     // Clearing the process state makes processFinished use the thread check for
                     // this step; a leftover exit flag from step 2 would otherwise end it at once.
+                    if (mProcess != null)
+                    {
+                        mProcess.Dispose();
+                    }
                     mProcess = null;
                     mProcessExited = false;
                     mProcessOutputFile = null;
@@ -936,7 +944,11 @@ namespace GUI
             string outputFile, string outputDir)
         {
             // Only one process runs at a time; these fields hold the state for it and are read by
-            // the timer tick.
+            // the timer tick. The previous step's process has ended and is released here.
+            if (mProcess != null)
+            {
+                mProcess.Dispose();
+            }
             mProcess = new System.Diagnostics.Process();
             mProcessOutput = null;
             mProcessOutputFile = outputFile;
@@ -1048,7 +1060,9 @@ namespace GUI
          */
         private void processExited(object sender, EventArgs e)
         {
-            // Runs on a thread-pool thread; the timer tick checks this flag.
+            // Runs on a thread-pool thread; the timer tick checks this flag. WaitForExit first
+            // waits until the asynchronous output has reached its end, so no line is left out.
+            mProcess.WaitForExit();
             mProcessExited = true;
         }
 

@@ -18,7 +18,7 @@ namespace GUI
 
             foreach (EndPoint ep in this)
             {
-                if (!retStr.Contains(ep.getAddress()))
+                if (!retStr.Split(new string[] { ", " }, StringSplitOptions.None).Contains(ep.getAddress()))
                 {
                     if ( retStr.Length > 0 )
                         retStr += ", ";

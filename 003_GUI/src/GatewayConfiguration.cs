@@ -36,6 +36,9 @@ namespace GUI
 				components.Dispose();
             }
 			base.Dispose( disposing );
+			if( disposing && mRegularFont != null ) {
+				mRegularFont.Dispose();
+			}
 		}
 
 		/// <summary>

@@ -176,12 +176,13 @@ namespace GUI
                     }
                     try
                     {
-                        // Any group that parses as hexadecimal is accepted; its size is not
-                        // checked.
+                        // Any group that parses as a hexadecimal Int32 is accepted; its size is
+                        // not checked further. An empty group or one too large for Int32 throws
+                        // other exceptions than FormatException, which are handled the same way.
                         int xx = Convert.ToInt32(s, 16);
                         continue;
                     }
-                    catch (FormatException ex)
+                    catch (SystemException ex)
                     {
                         ex.ToString();
                         // Only one empty group may appear, which covers a single "::". A second
@@ -654,6 +655,7 @@ namespace GUI
                         if (fileName.EndsWith(".xml"))
                         {
                             string resolverFileName = null;
+                            XmlReader reader = null;
                             try
                             {
                                 // The DTD is written to a temp file so the resolver can hand it to
@@ -670,7 +672,7 @@ namespace GUI
                                 XmlReaderSettings settings = new XmlReaderSettings();
                                 settings.DtdProcessing = DtdProcessing.Parse;
                                 settings.XmlResolver = resolver;
-                                XmlReader reader = XmlReader.Create(fileName, settings);
+                                reader = XmlReader.Create(fileName, settings);
                                 GatewayInfo info = new GatewayInfo();
                                 while (reader.Read())
                                 {
@@ -749,6 +751,10 @@ namespace GUI
                             catch (Exception e)
                             {
                                 LogMessage(e);
+                            }
+                            if (reader != null)
+                            {
+                                reader.Close();
                             }
                             if (resolverFileName != null)
                             {

@@ -25,15 +25,15 @@ public class GuiToGuiServer : IGuiToGuiService
 
     /// <summary>
     /// net.tcp:// addresses (used under Mono, whose WCF cannot open a named-pipe client) get a
-    /// NetTcpBinding, anything else the named pipe; both without security.
+    /// NetTcpBinding, anything else the named pipe; both with transport security.
     /// </summary>
     public static Binding CreateBinding(string serviceAddress)
     {
         if (serviceAddress.StartsWith("net.tcp:", StringComparison.OrdinalIgnoreCase))
         {
-            return new NetTcpBinding(SecurityMode.None);
+            return new NetTcpBinding(SecurityMode.Transport);
         }
-        return new NetNamedPipeBinding(NetNamedPipeSecurityMode.None);
+        return new NetNamedPipeBinding(NetNamedPipeSecurityMode.Transport);
     }
     
     #region IGuiToGuiService members

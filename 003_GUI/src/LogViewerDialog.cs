@@ -16,6 +16,7 @@ namespace GUI
         private static LogViewerDialog mInstance;
 
         private ContextMenu mContextMenu;
+        private Font mLinkFont;
 
         private MenuItem mMenuItemRefresh;
         private MenuItem mMenuItemSeparator;
@@ -174,7 +175,7 @@ namespace GUI
                 if (mGridLog.Rows[e.RowIndex].Cells[2].Value != null) // Extra data available 
                 {
                     e.CellStyle.ForeColor = Color.Blue;
-                    e.CellStyle.Font = new Font(this.Font, FontStyle.Underline);
+                    e.CellStyle.Font = mLinkFont ?? (mLinkFont = new Font(this.Font, FontStyle.Underline));
                 }
                 else if (mGridLog.Rows[e.RowIndex].Cells[0].Value != null && string.IsNullOrEmpty(mGridLog.Rows[e.RowIndex].Cells[0].Value.ToString())) // Fatal error row,
                 {

@@ -370,6 +370,7 @@ namespace GUI
             // Stored before parsing and not cleared by Reset(), so getXmlData() also returns
             // rejected text.
             mValueXmlData = xmlData;
+            mValueEndPoints.Clear();
 
             // Parse the XML string.
             try

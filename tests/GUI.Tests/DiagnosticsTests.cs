@@ -46,6 +46,9 @@ namespace GUI.Tests
             Diagnostics.ShowDiagnosticsDialog();
             Diagnostics screen = field<Diagnostics>(null, "mInstance");
             pumpUntil(() => field<Button>(screen, "mButtonSave").Enabled);
+            // Opening the screen again only brings it forward; the collected data stays.
+            Diagnostics.ShowDiagnosticsDialog();
+            Assert.Equal("Data collection completed.", field<ToolStripStatusLabel>(screen, "mStatusLabel").Text);
             SaveFileDialog save = field<SaveFileDialog>(screen, "mDlgSave");
             save.FileName = Path.Combine(TestEnvironment.Root, "saved.zip");
             typeof(Diagnostics).GetMethod("mDlgSave_FileOk", BindingFlags.NonPublic | BindingFlags.Instance)

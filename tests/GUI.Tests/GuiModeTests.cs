@@ -112,6 +112,8 @@ namespace GUI.Tests
             PortalConfig pc = PortalConfig.Instance;
             pc.Reset();
             Assert.Equal(ok, pc.ParseUrl(url));
+            // A second parse replaces the end-points of the first.
+            Assert.Equal(ok, pc.ParseUrl(url));
             Assert.Equal(endPoints, pc.getEndPoints().Count);
             if (ok)
             {

@@ -25,10 +25,13 @@ namespace General
 		public static int GetNormalSizedFontHeight(Form form)
 		{
 			// Scales the size by 96/DPI before measuring, e.g. by 0.8 at 120 DPI.
-			return new Font(
+			using (Font font = new Font(
 					form.Font.FontFamily,
 					(float)(form.Font.Size * (96.0 / form.CurrentAutoScaleDimensions.Height))
-				).Height;
+				))
+			{
+				return font.Height;
+			}
 		}
 
 		/// <summary>
@@ -135,7 +138,10 @@ namespace General
 		/// <returns>The resulting image based on the specified icon and size.</returns>
 		public static Image GetImageFromIcon(Icon icon, int size, SizeF scaleFactor)
 		{
-			return GetIconFromIcon(icon, size, scaleFactor).ToBitmap();
+			using (Icon sizedIcon = GetIconFromIcon(icon, size, scaleFactor))
+			{
+				return sizedIcon.ToBitmap();
+			}
 		}
 
 		/// <summary>

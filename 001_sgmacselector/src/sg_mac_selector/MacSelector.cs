@@ -141,8 +141,8 @@ namespace sg_mac_selector
 			{
 				RegistryKey rootKey = Registry.LocalMachine.OpenSubKey(REGISTRY_SUBKEY, false);
 				mac = (String) rootKey.GetValue(registryValue);
-				mac = mac.ToUpper();
 				rootKey.Close();
+				mac = mac.ToUpper();
 			}
 			catch
 			{
