@@ -266,7 +266,8 @@ namespace GUI
                 mInstance.mLblTitle4.Text = "Failed to Import the Certificate";
                 mInstance.mLblFinish2.Text = "Click Back to select another certificate file or click Cancel to exit this wizard.";
                 
-                // enable back and cancel
+                // enable the fields (disabled during a PKCS #12 import), back and cancel
+                mInstance.enableDialog(true);
                 mInstance.mButtonBack.Enabled = true;
                 // Next is disabled on failure, so Finish is never the default action. Back returns
                 // to the file page to retry.
@@ -456,9 +457,8 @@ namespace GUI
 
         private void pkcs12Finished()
         {
-            // The controls are enabled again before the next step. Certview or keytool may still
-            // be running, so Next can be clicked again during that time.
-            enableDialog(true);
+            // The controls stay disabled (but Cancel) while keytool or certview runs next; the
+            // failure result of CertificateParseResult enables them again.
 
             // success to start the commandline tool
             if (mPkcs12.Successful())

@@ -130,6 +130,8 @@ namespace GUI
         private bool mCertmakeExited = false;
         private bool mCertmakeSuccessful = false;
         private String mCertmakeOutput = null;
+        private System.Threading.Tasks.Task<String> mCertmakeStdout = null;
+        private System.Threading.Tasks.Task<String> mCertmakeStderr = null;
         private bool mImportContainerInPM = false;
         private bool mContainerImportPending = false;
         private bool mContainerImportSuccessful = false;
@@ -418,9 +420,6 @@ namespace GUI
             mCertmake.StartInfo.UseShellExecute = false;
             mCertmake.StartInfo.CreateNoWindow = true;
             mCertmake.StartInfo.WorkingDirectory = GuiDefs.CERT_REQUEST_PATH.Replace('\\', Path.DirectorySeparatorChar);
-            // Needed for the Exited event to be raised; the handler does the result collection.
-            mCertmake.EnableRaisingEvents = true;
-            mCertmake.Exited += new EventHandler(certmakeExited);
             try {
                 mCertmake.Start();
             }
@@ -429,20 +428,29 @@ namespace GUI
                 mCertmakeExited = true;
                 return false;
             }
+            // Both outputs are read while the tool runs, so a full pipe cannot block it.
+            mCertmakeStdout = mCertmake.StandardOutput.ReadToEndAsync();
+            mCertmakeStderr = mCertmake.StandardError.ReadToEndAsync();
+            // Needed for the Exited event to be raised; the handler does the result collection.
+            // Set after the reads start, so the handler finds them (it is still raised for a tool
+            // that has already exited).
+            mCertmake.Exited += new EventHandler(certmakeExited);
+            mCertmake.EnableRaisingEvents = true;
             return true;
         }
 
         /// <summary>
-        /// Runs on a worker thread after exit; output is read only here, after the process has
-        /// ended.
+        /// Runs on a worker thread after exit; the output read since the start is collected here,
+        /// after the process has ended.
         /// </summary>
         private void certmakeExited(object sender, EventArgs e)
         {
-            mCertmakeOutput += mCertmake.StandardOutput.ReadToEnd();
-            mCertmakeOutput += mCertmake.StandardError.ReadToEnd();
+            mCertmakeOutput += mCertmakeStdout.Result;
+            mCertmakeOutput += mCertmakeStderr.Result;
             // Exit code zero is the only success signal.
             mCertmakeSuccessful = mCertmake.ExitCode == 0;
-            // Cleared so StopProcess does not act on an exited process.
+            // Released and cleared so StopProcess does not act on an exited process.
+            mCertmake.Dispose();
             mCertmake = null;
             if (mCertmakeSuccessful) {
                 // The description file is deleted only on success; on failure it is kept while

@@ -104,8 +104,10 @@ public static bool ExecuteWinCertViewer(string path, string certName)
     }
     catch 
     {
+        p.Dispose();
         return false;
     }
+    p.Dispose();
     return true;
 }
 
@@ -206,8 +208,9 @@ private bool executeCertview(ref string output, string password)
         return false;
     }
 
-    // start output asynchronous read
+    // start output asynchronous read; error output is read too (and dropped) so its pipe never fills
     mCertview.BeginOutputReadLine();
+    mCertview.BeginErrorReadLine();
     
     return true;
 }
@@ -215,11 +218,16 @@ private bool executeCertview(ref string output, string password)
 // outputHandler - accepts new output lines from certview
 private void outputHandler(Object sender, DataReceivedEventArgs output)
 {
-    if (String.IsNullOrEmpty(output.Data))
+    if (output.Data == null)
     {
-        // empty data object indicates end of output
-        mOutputFinished = true;
-        if (mCertviewExited)
+        // null data object indicates end of output (an empty line is only a blank line)
+        bool exited;
+        lock (this)
+        {
+            mOutputFinished = true;
+            exited = mCertviewExited;
+        }
+        if (exited)
             parseOutput();
     }
     else
@@ -232,8 +240,13 @@ private void outputHandler(Object sender, DataReceivedEventArgs output)
 private void certviewExited(object sender, EventArgs e)
 {
     mSuccessful = (mCertview.ExitCode == 0);
-    mCertviewExited = true;
-    if (mOutputFinished)
+    bool outputFinished;
+    lock (this)
+    {
+        mCertviewExited = true;
+        outputFinished = mOutputFinished;
+    }
+    if (outputFinished)
         parseOutput();
 }
 

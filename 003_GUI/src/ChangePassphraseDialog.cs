@@ -66,15 +66,19 @@ namespace GUI
         public static void ShowChangePassphraseDialog(string keyFileName)
         {
             // A call while the dialog is already open reuses it, switching the key file and
-            // clearing all fields.
+            // clearing all fields, unless a change is still running (its timer is set): then the
+            // dialog is only brought to the front.
             if (mInstance == null)
             {
                 mInstance = new ChangePassphraseDialog();
             }
-            mInstance.mKeyFileName = keyFileName;
+            if (mInstance.mProgressTimer == null)
+            {
+                mInstance.mKeyFileName = keyFileName;
 
-            mInstance.enableDialog(true);
-            mInstance.initializeFields();
+                mInstance.enableDialog(true);
+                mInstance.initializeFields();
+            }
 
             // Restores the window if minimized and brings an existing dialog to the front.
             mInstance.WindowState = FormWindowState.Normal;

@@ -360,6 +360,7 @@ namespace GUI
             mKeytoolOutput += mKeytool.StandardError.ReadToEnd();
             // A zero exit code is the only success signal taken from the tool.
             mKeytoolSuccessful = mKeytool.ExitCode == 0;
+            mKeytool.Dispose();
             mKeytool = null;
 
             // if successful, cause PM to refresh its cached private key

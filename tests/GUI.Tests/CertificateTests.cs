@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
@@ -84,7 +86,12 @@ namespace GUI.Tests
             Assert.Equal("The given password for the PKCS #12 file is incorrect.", next(wizard, "mTextSingleFile", material("carol.p12"),
                 "mTextSinglePwd", "wrong", "mTextSinglePhrase", "new pass", "mTextSingleConfirmPhrase", "new pass"));
             click(wizard, "mButtonBack");
-            Assert.Equal(mImported, next(wizard, "mTextSinglePwd", "p12pw"));
+            field<TextBox>(wizard, "mTextSinglePwd").Text = "p12pw";
+            click(wizard, "mButtonNext");
+            // while keytool re-encrypts the extracted key, Next must not start a second extraction
+            pump(() => field<object>(wizard, "mKeyTool") != null);
+            Assert.False(field<Button>(wizard, "mButtonNext").Enabled);
+            Assert.Equal(mImported, finishText(wizard));
             click(wizard, "mButtonNext");
 
             string key = GuiDefs.CERTIFICATE_PATH + "carol.prv";
@@ -149,9 +156,59 @@ namespace GUI.Tests
             Assert.Empty(CertView.ParseFields(null));
         }
 
+        [Fact]
+        public void CertViewOutputEndsAtEndOfStreamNotAtBlankLine()
+        {
+            Receiver receiver = new Receiver();
+            CertView view = new CertView(receiver, CertView.Type.CERTIFICATE, GuiDefs.TEMP_PATH, new Collection<string>());
+            // certview has exited; its output follows, with a blank line inside it
+            typeof(CertView).GetField("mCertviewExited", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(view, true);
+            MethodInfo handler = typeof(CertView).GetMethod("outputHandler", BindingFlags.NonPublic | BindingFlags.Instance);
+            foreach (string line in new[] { "View=certificate;", "", "CommonName=a;", null })
+            {
+                handler.Invoke(view, new object[] { null, Activator.CreateInstance(typeof(DataReceivedEventArgs),
+                    BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { line }, null) });
+            }
+            Assert.Equal(new[] { "View=certificate;CommonName=a;" }, receiver.Outputs);
+        }
+
+        [Fact]
+        public void CertRequestFinishesWhenCertmakeWritesMuch()
+        {
+            // certmake behind a wrapper that first writes more error text than a pipe holds
+            string tools = GuiDefs.APP_PATH;
+            File.WriteAllText(material("certmake.exe"), "#!/bin/bash\nhead -c 300000 /dev/zero | tr '\\0' x >&2\nexec \"" + tools + "certmake.exe\" \"$@\"\n");
+            Process.Start("chmod", "+x \"" + material("certmake.exe") + "\"").WaitForExit();
+            GuiDefs.APP_PATH = mMaterial + "/";
+            CertRequest request = new CertRequest();
+            try
+            {
+                request.Create();
+                pump(request.Finished);
+            }
+            finally
+            {
+                GuiDefs.APP_PATH = tools;
+            }
+            Assert.True(request.Successful(), request.GetOutput());
+            Assert.Contains("Created request", request.GetOutput());
+            File.Delete(request.GetRequestFileNameFull());
+            File.Delete(request.GetPrivateKeyFileName());
+        }
+
         public void Dispose()
         {
             mParent?.Dispose();
+        }
+
+        private class Receiver : ICertViewReceiver
+        {
+            public readonly List<string> Outputs = new List<string>();
+
+            public void ParseCertViewOutput(CertView.Type type, bool successful, string output)
+            {
+                Outputs.Add(output);
+            }
         }
 
         // helpers
