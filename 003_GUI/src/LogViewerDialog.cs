@@ -127,7 +127,6 @@ namespace GUI
             this.FormClosing += new FormClosingEventHandler(LogViewerDialog_FormClosing);
             mGridLog.CellClick += new DataGridViewCellEventHandler(mGridLog_CellClick);
             mGridLog.CellFormatting += new DataGridViewCellFormattingEventHandler(mGridLog_CellFormatting);
-            mGridLog.MouseUp += new MouseEventHandler(mGridLog_MouseUp);
             this.KeyDown += new KeyEventHandler(LogViewerDialog_KeyDown);
             this.ResizeEnd += new EventHandler(LogViewerDialog_ResizeEnd);
             this.SizeChanged += new EventHandler(LogViewerDialog_SizeChanged);
@@ -156,14 +155,6 @@ namespace GUI
             mContextMenu = new ContextMenu(new MenuItem[] { mMenuItemRefresh, mMenuItemSeparator, mMenuItemCopy, mMenuItemSelectAll });
             mContextMenu.Popup += new EventHandler(mContextMenu_Popup);
             mGridLog.ContextMenu = mContextMenu;
-        }
-
-        private void mGridLog_MouseUp(object sender, MouseEventArgs e)
-        {
-            if (e.Button == MouseButtons.Right)
-            {
-                mContextMenu.Show(mGridLog, e.Location);
-            }
         }
 
         private void mGridLog_CellFormatting(object sender, System.Windows.Forms.DataGridViewCellFormattingEventArgs e)
