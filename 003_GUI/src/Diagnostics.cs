@@ -966,8 +966,8 @@ namespace GUI
             {
                 mProcess.StartInfo.WorkingDirectory = GuiDefs.DIAGNOSTICS_PATH;
             }
-            // Only standard output is read. Standard error is redirected but never read, so it is
-            // thrown away.
+            // Only standard output is kept. Standard error is redirected and read as well, so a
+            // tool that writes much of it cannot block, but it is thrown away.
             mProcess.OutputDataReceived += new DataReceivedEventHandler(outputHandler);
             mProcess.StartInfo.UseShellExecute = false;
             mProcess.StartInfo.CreateNoWindow = true;
@@ -988,6 +988,7 @@ namespace GUI
             }
 
             mProcess.BeginOutputReadLine();
+            mProcess.BeginErrorReadLine();
             return true;
         }
 
