@@ -25,6 +25,7 @@ namespace GUI
         private const int mProgressInterval = 250;
         private bool mFinished;
         private bool mCreatingZip;
+        private bool mZipFailed;
         private NetControl mParent;
         private static NcDiagnostics mInstance;
         private EventLog mEventLogApp = new EventLog("Application");
@@ -113,6 +114,7 @@ namespace GUI
             {
                 output("Diagnostics collection aborted.", true);
                 mFinished = true;
+                Dispose();
                 return;
             }
             // The timer is one-shot (AutoReset false) and updateProgressBar restarts it at its
@@ -199,11 +201,15 @@ namespace GUI
             {
                 if (mFinished)
                 {
-                    output("Diagnostics file created successfully.");
+                    output(mZipFailed ? "Diagnostics collection aborted." : "Diagnostics file created successfully.", mZipFailed);
                     mProgressTimer.Stop();
                     mProgressTimer.Dispose();
                     mProgressTimer = null;
-                    finalizeCollection();
+                    if (!mZipFailed)
+                    {
+                        finalizeCollection();
+                    }
+                    Dispose();
                 }
             }
             else if (processFinished())
@@ -599,6 +605,7 @@ namespace GUI
                 case 3:
                     // Clearing these makes processFinished fall through to the mThread.IsAlive
                     // check, so the next step waits for collectRest to finish.
+                    mProcess?.Dispose();
                     mProcess = null;
                     mProcessExited = false;
                     mProcessOutputFile = null;
@@ -608,7 +615,8 @@ namespace GUI
                 case 4:
                     output("   - registry values...");
                     // If the registry folder cannot be created, reg.exe is not started for this
-                    // step and success stays true, so no start failure is reported.
+                    // step and success stays true, so no start failure is reported; the step is
+                    // marked exited so the timer moves on.
                     try
                     {
                         Directory.CreateDirectory(GuiDefs.REGISTRY_PATH);
@@ -620,6 +628,7 @@ namespace GUI
                     }
                     catch (Exception e)
                     {
+                        mProcessExited = true;
                         output("Warning: " + e.Message);
                     }
                     break;
@@ -692,7 +701,14 @@ namespace GUI
                     break;
                 case 16:
                     output("   - installer logs...");
-                    Directory.CreateDirectory(GuiDefs.INSTALLER_PATH);
+                    try
+                    {
+                        Directory.CreateDirectory(GuiDefs.INSTALLER_PATH);
+                    }
+                    catch (Exception e)
+                    {
+                        output("Warning: " + e.Message);
+                    }
                     // The copy runs in DIAGNOSTICS_PATH as working directory, but both paths are
                     // absolute. The wildcard picks up every matching installer log, and /y
                     // overwrites without asking.
@@ -745,6 +761,7 @@ namespace GUI
             catch (Exception e)
             {
                 output("Exception: " + e.Message, true);
+                mZipFailed = true;
             }
             mFinished = true;
         }
@@ -756,6 +773,7 @@ namespace GUI
         /// </summary>
         private bool executeProcess(string path, string program, string parameters, string outputFile, string outputDir)
         {
+            mProcess?.Dispose();
             mProcess = new Process();
             mProcessOutput = null;
             mProcessOutputFile = outputFile;
@@ -810,6 +828,9 @@ namespace GUI
 
         private void processExited(object sender, EventArgs e)
         {
+            // Waits until the asynchronous reader has delivered all of stdout, so the captured
+            // output is complete before the tick writes it.
+            ((Process)sender).WaitForExit();
             mProcessExited = true;
         }
 

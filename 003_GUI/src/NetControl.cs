@@ -298,10 +298,11 @@ namespace GUI
 							}
 						}
 
-						// A new notification connection replaces the reference to any earlier one
-						// without closing it.
+						// A new notification connection replaces any earlier one, which is closed
+						// first.
 						if(notifications.Pending())
 						{
+							closeNotifSocket();
 							mNotif = notifications.AcceptTcpClient();
 							writeLocal("New notification connection from "
 								+ IPAddress.Parse(((IPEndPoint)mNotif.Client.RemoteEndPoint)
@@ -344,19 +345,29 @@ namespace GUI
 						if(statistics.Pending())
 						{
 							TcpClient statsClient = statistics.AcceptTcpClient();
-							writeLocal("New statistics connection from "
-								+ IPAddress.Parse(((IPEndPoint)statsClient.Client.RemoteEndPoint)
-								.Address.ToString()) + ":"
-								+ ((IPEndPoint)statsClient.Client.RemoteEndPoint).Port + ".");
+							try
+							{
+								writeLocal("New statistics connection from "
+									+ IPAddress.Parse(((IPEndPoint)statsClient.Client.RemoteEndPoint)
+									.Address.ToString()) + ":"
+									+ ((IPEndPoint)statsClient.Client.RemoteEndPoint).Port + ".");
 
-							NcVpnStatistics.DisplayStatistics(statsClient.GetStream());
-							statsClient.Client.Shutdown(SocketShutdown.Both);
-							statsClient.Close();
+								NcVpnStatistics.DisplayStatistics(statsClient.GetStream());
+								statsClient.Client.Shutdown(SocketShutdown.Both);
+							}
+							finally
+							{
+								statsClient.Close();
+							}
 						}
 					}
 					catch
 					{
-						closeClientSocket();
+						// With no console client there is no session to close.
+						if(mClient != null)
+						{
+							closeClientSocket();
+						}
 					}
 
 					Thread.Sleep(POLL_PM_STATUS_TIMEOUT);
@@ -389,9 +400,9 @@ namespace GUI
 			}
 			finally
 			{
-				// Only the console listener is stopped here; the statistics and notification
-				// listeners are left as they are.
 				listener.Stop();
+				statistics.Stop();
+				notifications.Stop();
 			}
 		}
 

@@ -203,15 +203,32 @@ namespace GUI.Tests
             waitForLog("Tunnel to gateway 192.0.2.10 closed");
         }
 
-        private void waitForLog(string wanted)
+        private void waitForLog(string wanted, string file = "policy_manager_current.log")
         {
             string log = "";
             for (int i = 0; i < 100 && !log.Contains(wanted); i++)
             {
                 Thread.Sleep(100);
-                log = File.ReadAllText(Path.Combine(vpnRoot, "log", "policy_manager_current.log"));
+                log = File.ReadAllText(Path.Combine(vpnRoot, "log", file));
             }
             Assert.True(log.Contains(wanted), log);
+        }
+
+        [Fact]
+        public void AStatisticsConnectionResetWithNoConsoleLeavesTheServiceRunning()
+        {
+            start();
+            mConsole.Close();
+            waitForLog("Console connection closed by remote host.", "vpn_gui_current.log");
+            using (TcpClient reset = new TcpClient("127.0.0.1", 13001))
+            {
+                reset.LingerState = new LingerOption(true, 0);
+            }
+            // Accepted after the reset one, so its report shows the service went on.
+            using (TcpClient statistics = new TcpClient("127.0.0.1", 13001))
+            {
+                Assert.Contains("VPN Statistics:", new StreamReader(statistics.GetStream()).ReadToEnd());
+            }
         }
 
         [Fact]
