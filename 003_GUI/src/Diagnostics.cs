@@ -28,6 +28,7 @@ namespace GUI
         private bool mFinished;
         private bool mAborted;
         private bool mCreatingZip;
+        private bool mZipFailed;
         private bool mDontCloseWindow;
         private bool mZipFileCreated;
         private bool mWaitingForClose;
@@ -324,7 +325,7 @@ namespace GUI
             {
                 if (mFinished)
                 {
-                    output("Diagnostics file created successfully.");
+                    output(mZipFailed ? "Diagnostics collection aborted." : "Diagnostics file created successfully.");
                     mZipFileCreated = true;
                     if (mAborted)
                     {
@@ -812,6 +813,8 @@ namespace GUI
                     }
                     catch (Exception ex)
                     {
+                        // No process runs for this step, so it is marked exited for the timer.
+                        mProcessExited = true;
                         output("Warning: " + ex.Message);
                     }
                     break;
@@ -866,7 +869,14 @@ namespace GUI
                     break;
                 case 17:
                     output("   - installer logs...");
-                    Directory.CreateDirectory(GuiDefs.INSTALLER_PATH);
+                    try
+                    {
+                        Directory.CreateDirectory(GuiDefs.INSTALLER_PATH);
+                    }
+                    catch (Exception ex)
+                    {
+                        output("Warning: " + ex.Message);
+                    }
                     isStarted = executeProcess(GuiCommon.GetSystemDir(), "cmd.exe", "/c copy /y \"" + GuiDefs.INSTALLER_LOG_PATH + "\\Melteto_VPN_Client*.log\" \"" + GuiDefs.INSTALLER_PATH + "\"", null, null);
                     break;
                 case 18:
@@ -930,6 +940,7 @@ namespace GUI
             catch (Exception ex)
             {
                 output("Exception: " + ex.Message);
+                mZipFailed = true;
             }
             // Set even when zipping failed, so the dialog never waits forever; the error appears
             // in the text box.

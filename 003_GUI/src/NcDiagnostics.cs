@@ -809,6 +809,9 @@ namespace GUI
                 return false;
             }
             mProcess.BeginOutputReadLine();
+            // Standard error is read as well, so a tool that writes much of it cannot block; it
+            // is thrown away.
+            mProcess.BeginErrorReadLine();
             return true;
         }
 
