@@ -9,9 +9,10 @@ namespace GUI {
     static class Program
     {
         private const int HWND_BROADCAST = 0xffff;
-        // Mono's WCF cannot open a named-pipe client, so there the service is on a localhost TCP port.
+        // Mono's WCF cannot open a named-pipe client, so there the service is on a loopback TCP port
+        // (Mono binds a "localhost" address to every interface, 127.0.0.1 to loopback only).
         private static readonly string SERVICE_ADDRESS = Type.GetType("Mono.Runtime") != null
-            ? "net.tcp://localhost:13003/torvonix/GuiToGui" : "net.pipe://localhost/torvonix/GuiToGui";
+            ? "net.tcp://127.0.0.1:13003/torvonix/GuiToGui" : "net.pipe://localhost/torvonix/GuiToGui";
 
         static PropertiesDialog propDialog = null;
 
