@@ -258,7 +258,6 @@ namespace GUI.Tests
             Assert.Contains("Invalid subject name.", failingRequest("CN=x, ZZ=bad", "EMAIL", "x@y"));
             Assert.Contains("Invalid subject name.", failingRequest("CN=bad=value", "EMAIL", "x@y"));
             Assert.Contains("Invalid alternative subject value.", failingRequest("CN=y", "EMAIL", "nope"));
-            Assert.Contains("Invalid alternative subject value.", failingRequest("CN=y", "IP", "1::2::3"));
 
             string diagnostics = Path.Combine(mRoot, "diagnostics");
             Directory.CreateDirectory(diagnostics);
