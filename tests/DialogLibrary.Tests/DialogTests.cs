@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -118,16 +120,39 @@ public class DialogTests
 		vAuth.showAuthenticationDialog(60000, 3, 0, "gw", null, null);
 		vAuth.showAuthenticationDialog(60000, 4, 0, "gw", null, null);
 		Assert.True(WaitFor(() => Shown<AuthenticationDialog>().Length == 2));
-		vAuth.cancelDialog(3);
-		Assert.Equal(CANCEL, vAuth.getDialogResult(3));
-		Assert.Equal(NONE, vAuth.getDialogResult(4));
-		vAuth.cancelAllDialogs();
+		// The later dialog first: under Mono a modal dialog stalls those shown before it.
+		vAuth.cancelDialog(4);
 		Assert.Equal(CANCEL, vAuth.getDialogResult(4));
+		Assert.Equal(NONE, vAuth.getDialogResult(3));
+		vAuth.cancelAllDialogs();
+		Assert.Equal(CANCEL, vAuth.getDialogResult(3));
 		Assert.Empty(Shown<AuthenticationDialog>());
 
 		vAuth.showAuthenticationDialog(300, 5, 0, "gw", null, null);
 		Assert.True(WaitFor(() => vAuth.getDialogResult(5) == (int) DialogResult.Abort));
 		Assert.True(WaitFor(() => vAuth.getDialogResult(5) == CANCEL));
+	}
+
+	[Fact]
+	public void AuthEndsRightAfterShowAndKeepsOkWhenTimeoutPassesDuringSuccessMessage()
+	{
+		IfAuthDialog vAuth = new AuthDialogHandler();
+		vAuth.showAuthenticationDialog(60000, 6, 0, "gw", null, null);
+		vAuth.cancelDialog(6);
+		vAuth.showAuthenticationDialog(60000, 7, 0, "gw", null, null);
+		vAuth.authenticationResult(7, 1);
+		Assert.Equal(new[] { CANCEL, CANCEL }, new[] { vAuth.getDialogResult(6), vAuth.getDialogResult(7) });
+		Assert.Empty(Shown<AuthenticationDialog>());
+
+		// The 1.5 s timeout passes while "Authentication successful." shows for 2 s.
+		vAuth.showAuthenticationDialog(1500, 8, 0, "gw", null, null);
+		AuthenticationDialog vForm = Open<AuthenticationDialog>();
+		OnForm(vForm, "mTextPassword", c => c.Text = "secret");
+		Click(vForm, "mButtonOk");
+		vForm.authenticationResult(true);
+		List<int> vResults = new List<int>();
+		Assert.True(WaitFor(() => { vResults.Add(vAuth.getDialogResult(8)); return vResults.Last() == CANCEL; }));
+		Assert.DoesNotContain((int) DialogResult.Abort, vResults);
 	}
 
 	[Fact]
@@ -177,13 +202,46 @@ public class DialogTests
 		vBackup.showBackupGwDialog(60000, "gw", "b1");
 		Open<FingerprintDialog>();
 		Open<BackupGwDialog>();
-		vFp.cancelDialog();
+		// The later dialog first: under Mono a modal dialog stalls those shown before it.
 		vBackup.cancelDialog();
+		vFp.cancelDialog();
 		Assert.Equal(new[] { 1, CANCEL, 1, CANCEL }, new[] { vFp.isDialogClosed(), vFp.getResult(), vBackup.isDialogClosed(), vBackup.getResult() });
 
 		vFp.showFingerprintDialog(300, "msg", "CN=a", "AA", "BB", 0);
 		vBackup.showBackupGwDialog(300, "gw", "b1");
 		Assert.True(WaitFor(() => vFp.isDialogClosed() + vBackup.isDialogClosed() == 2));
 		Assert.Equal(new[] { CANCEL, CANCEL }, new[] { vFp.getResult(), vBackup.getResult() });
+	}
+
+	[Fact]
+	public void FpAndBackupCancelOnTheDialogThreadAndAnotherBackupHandlerReplacesTheDialog()
+	{
+		IfFpDialog vFp = new FpDialogHandler();
+		IfBackupGwDialog vBackup1 = new BackupGwDialogHandler(), vBackup2 = new BackupGwDialogHandler();
+		bool vCheck = Control.CheckForIllegalCrossThreadCalls;
+		// A close from the test thread then throws instead of passing unnoticed.
+		Control.CheckForIllegalCrossThreadCalls = true;
+		try {
+			vFp.showFingerprintDialog(60000, "msg", "CN=a", "AA", "BB", 0);
+			Open<FingerprintDialog>();
+			vFp.cancelDialog();
+			vBackup1.showBackupGwDialog(60000, "gw", "b1");
+			Open<BackupGwDialog>();
+			vBackup2.showBackupGwDialog(60000, "gw", "b2");
+			Assert.True(WaitFor(() => vBackup1.isDialogClosed() == 1));
+			Open<BackupGwDialog>();
+			vBackup2.cancelDialog();
+			Assert.Equal(new[] { 1, CANCEL, CANCEL, 1, CANCEL }, new[] { vFp.isDialogClosed(), vFp.getResult(), vBackup1.getResult(), vBackup2.isDialogClosed(), vBackup2.getResult() });
+		} finally {
+			Control.CheckForIllegalCrossThreadCalls = vCheck;
+		}
+	}
+
+	[Fact]
+	public void SmoothPictureBoxPaintsWithoutImage()
+	{
+		using (GUI.SmoothPictureBox vBox = new GUI.SmoothPictureBox())
+		using (Bitmap vBitmap = new Bitmap(vBox.Width, vBox.Height))
+			vBox.DrawToBitmap(vBitmap, new Rectangle(Point.Empty, vBox.Size));
 	}
 }

@@ -5,8 +5,8 @@ using System.Threading;
 namespace DialogLibrary
 {
 	/// <summary>
-	/// Runs one AuthenticationDialog on its own STA thread, keyed by an auth id. Calls that end the
-	/// dialog block until that thread has exited.
+	/// Runs one AuthenticationDialog on its own STA thread, keyed by an auth id. The constructor
+	/// returns once the dialog exists. Calls that end the dialog block until that thread has exited.
 	/// </summary>
 	public class AuthDialogThreadHandler
 	{
@@ -33,6 +33,8 @@ namespace DialogLibrary
 			// Start.
 			mThread.SetApartmentState(ApartmentState.STA);
 			mThread.Start(); 
+			while (mDialog == null)
+				Thread.Sleep(10);
         }
         
         private void showDialog()

@@ -678,6 +678,7 @@ namespace DialogLibrary {
 
         public void authenticationCanceled()
         {
+            this.mAuthenticationTimer.Stop();
             this.mStateAuthCanceled    = true;
             this.mStateAuthInProgress  = false;
         }
@@ -688,6 +689,8 @@ namespace DialogLibrary {
         /// </summary>
         public void authenticationResult(bool pSuccess)
         {
+            // The timeout must not turn the outcome into Abort during the final message.
+            this.mAuthenticationTimer.Stop();
             this.mStateAuthInProgress  = false;
             this.mStateAuthSuccessful  = pSuccess;
             this.mStateAuthFailed      = !pSuccess;

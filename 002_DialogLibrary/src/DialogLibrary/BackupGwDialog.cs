@@ -63,6 +63,10 @@ namespace DialogLibrary
 			if (disposing && (components != null)) {
 				components.Dispose();
 			}
+			// The timer is not in components.
+			if (disposing) {
+				mDialogTimer.Dispose();
+			}
 			base.Dispose(disposing);
 		}
 

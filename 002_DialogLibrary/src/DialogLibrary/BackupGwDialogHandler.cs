@@ -33,13 +33,17 @@ namespace DialogLibrary
 			
 			mThread = new Thread(processBackupGwDialog);
 			mThread.Start();
+			// Returns once the dialog's window exists, so that a cancel or a new show can close it.
+			while (mThread.IsAlive && (mDialog == null || !mDialog.IsHandleCreated))
+				Thread.Sleep(10);
 		}
 		
 		
 		public void processBackupGwDialog()
 		{
-			mDialog = new BackupGwDialog(mTimeout, mPrimaryGateway, mBackupGateways);
-			mResult = mDialog.ShowDialog();
+			BackupGwDialog vDialog = mDialog = new BackupGwDialog(mTimeout, mPrimaryGateway, mBackupGateways);
+			mResult = vDialog.ShowDialog();
+			vDialog.Dispose();
 		}
 		
 		
@@ -54,12 +58,14 @@ namespace DialogLibrary
 
 
 		/// <summary>
-		/// Clears the dialog reference so the next show does not try to cancel it. Call this after
-		/// isDialogClosed returns 1.
+		/// Clears the reference to a finished dialog so the next show does not try to cancel it, and
+		/// leaves a dialog that another instance still shows. Call this after isDialogClosed
+		/// returns 1.
 		/// </summary>
 		public int getResult()
 		{
-			mDialog = null;
+			if (mDialog != null && mDialog.IsDisposed)
+				mDialog = null;
 			return (int) mResult;
 		}
 		
@@ -70,10 +76,13 @@ namespace DialogLibrary
 				return;
 			}
 			
-			mDialog.Close();
+			// The form is closed on its own thread. A finished dialog has no window left to close.
+			if (mDialog.IsHandleCreated)
+				mDialog.BeginInvoke((System.Windows.Forms.MethodInvoker) mDialog.Close);
 			mDialog = null;
 			
-			while (mThread.IsAlive)
+			// mThread is null when the dialog was shown by another instance.
+			while (mThread != null && mThread.IsAlive)
 				Thread.Sleep(200);
 		}
 	}

@@ -74,6 +74,10 @@ namespace DialogLibrary
 			if (disposing && (components != null)) {
 				components.Dispose();
 			}
+			// The timer is not in components.
+			if (disposing) {
+				mFpTimer.Dispose();
+			}
 			base.Dispose(disposing);
 		}
 

@@ -42,13 +42,17 @@ namespace DialogLibrary
 			
 			mThread = new Thread(processFpDialog);
 			mThread.Start();
+			// Returns once the dialog's window exists, so that a cancel or a new show can close it.
+			while (mThread.IsAlive && (mDialog == null || !mDialog.IsHandleCreated))
+				Thread.Sleep(10);
 		}
 		
 		
 		public void processFpDialog()
 		{
-			mDialog = new FingerprintDialog(mTimeout, mMessage, mSubject, mSha1, mSha256, mIsWarning);
-			mResult = mDialog.ShowDialog();
+			FingerprintDialog vDialog = mDialog = new FingerprintDialog(mTimeout, mMessage, mSubject, mSha1, mSha256, mIsWarning);
+			mResult = vDialog.ShowDialog();
+			vDialog.Dispose();
 		}
 		
 		
@@ -68,7 +72,8 @@ namespace DialogLibrary
 
 		public int getResult()
 		{
-			mDialog = null;
+			if (mDialog != null && mDialog.IsDisposed)
+				mDialog = null;
 			return (int) mResult;
 		}
 		
@@ -79,11 +84,13 @@ namespace DialogLibrary
 				return;
 			}
 			
-			mDialog.Close();
+			// The form is closed on its own thread. A finished dialog has no window left to close.
+			if (mDialog.IsHandleCreated)
+				mDialog.BeginInvoke((MethodInvoker) mDialog.Close);
 			mDialog = null;
 			
 			// Blocks until the dialog thread finishes, so mResult is final when this returns.
-			while (mThread.IsAlive)
+			while (mThread != null && mThread.IsAlive)
 				Thread.Sleep(200);
 		}
 	}

@@ -21,7 +21,8 @@ namespace GUI
 			g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBilinear; 
 			g.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighSpeed; 
 			
-			g.DrawImage (this.Image, this.ClientRectangle);
+			if (this.Image != null)
+				g.DrawImage (this.Image, this.ClientRectangle);
 			
 		}
 		

@@ -15,7 +15,8 @@ namespace General
         {
             // Scales the form font back to its 96-DPI size before measuring, e.g. 12 pt at 144 DPI
             // becomes 8 pt.
-            return new Font(form.Font.FontFamily, (float) form.Font.Size * (float) (96 / form.CurrentAutoScaleDimensions.Height)).Height;
+            using (Font font = new Font(form.Font.FontFamily, (float) form.Font.Size * (float) (96 / form.CurrentAutoScaleDimensions.Height)))
+                return font.Height;
         }
 
         public static int GetRowHeight(DataGridView gridView)
@@ -95,7 +96,8 @@ namespace General
 
         public static Image GetImageFromIcon(Icon icon, int size, SizeF scaleFactor)
         {
-            return GetIconFromIcon(icon, size, scaleFactor).ToBitmap();
+            using (Icon resized = GetIconFromIcon(icon, size, scaleFactor))
+                return resized.ToBitmap();
         }
 
         public static Icon GetIconFromIcon(Icon icon, int size, SizeF scaleFactor)
