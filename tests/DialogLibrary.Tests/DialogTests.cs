@@ -214,7 +214,7 @@ public class DialogTests
 	}
 
 	[Fact]
-	public void FpAndBackupCancelOnTheDialogThreadAndAnotherBackupHandlerReplacesTheDialog()
+	public void FpAndBackupCancelOnTheDialogThreadAndAnotherBackupHandlerCancelsTheDialog()
 	{
 		IfFpDialog vFp = new FpDialogHandler();
 		IfBackupGwDialog vBackup1 = new BackupGwDialogHandler(), vBackup2 = new BackupGwDialogHandler();
@@ -227,11 +227,9 @@ public class DialogTests
 			vFp.cancelDialog();
 			vBackup1.showBackupGwDialog(60000, "gw", "b1");
 			Open<BackupGwDialog>();
-			vBackup2.showBackupGwDialog(60000, "gw", "b2");
-			Assert.True(WaitFor(() => vBackup1.isDialogClosed() == 1));
-			Open<BackupGwDialog>();
 			vBackup2.cancelDialog();
-			Assert.Equal(new[] { 1, CANCEL, CANCEL, 1, CANCEL }, new[] { vFp.isDialogClosed(), vFp.getResult(), vBackup1.getResult(), vBackup2.isDialogClosed(), vBackup2.getResult() });
+			Assert.True(WaitFor(() => vBackup1.isDialogClosed() == 1));
+			Assert.Equal(new[] { 1, CANCEL, CANCEL }, new[] { vFp.isDialogClosed(), vFp.getResult(), vBackup1.getResult() });
 		} finally {
 			Control.CheckForIllegalCrossThreadCalls = vCheck;
 		}

@@ -33,7 +33,7 @@ namespace DialogLibrary
 			// Start.
 			mThread.SetApartmentState(ApartmentState.STA);
 			mThread.Start(); 
-			while (mDialog == null)
+			while (mDialog == null && mThread.IsAlive)
 				Thread.Sleep(10);
         }
         
