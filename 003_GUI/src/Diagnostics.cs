@@ -1074,7 +1074,7 @@ namespace GUI
         {
             // Runs on a thread-pool thread; the timer tick checks this flag. WaitForExit first
             // waits until the asynchronous output has reached its end, so no line is left out.
-            mProcess.WaitForExit();
+            ((System.Diagnostics.Process)sender).WaitForExit();
             mProcessExited = true;
         }
 
