@@ -931,7 +931,7 @@ namespace GUI
 
             try
             {
-                using (Zipping.ZipFile zip = new Zipping.ZipFile(GuiDefs.TEMP_PATH + mFileName))
+                using (Ionic.Zip.ZipFile zip = new Ionic.Zip.ZipFile(GuiDefs.TEMP_PATH + mFileName))
                 {
                     zip.AddDirectory(GuiDefs.DIAGNOSTICS_PATH);
                     zip.Save();

@@ -752,7 +752,7 @@ namespace GUI
             mFileName = "SgVpnDiagnostics.v" + GuiDefs.SG_PRODUCT_VERSION + "." + dateInFileName + ".zip";
             try
             {
-                using (Zipping.ZipFile zip = new Zipping.ZipFile(GuiDefs.TEMP_PATH + mFileName))
+                using (Ionic.Zip.ZipFile zip = new Ionic.Zip.ZipFile(GuiDefs.TEMP_PATH + mFileName))
                 {
                     zip.AddDirectory(GuiDefs.DIAGNOSTICS_PATH);
                     zip.Save();
