@@ -224,7 +224,7 @@ namespace GUI
                     errorMsg = invalidOldPassphrase();
                     logError = false;
                 }
-                else if (mKeytool.CSPContainerRefreshFailedUnknown())
+                else if (mKeytool.CSPContainerUpdateFailed())
                 {
                     errorMsg = "Error: Failed to change CSP container password.";
                 }

@@ -199,10 +199,10 @@ namespace GUI
         }
 
         /// <summary>
-        /// Returns true if change failed due to unknown error
+        /// Returns true if change failed because the CSP container could not be updated
         /// </summary>
         /// <returns></returns>
-        public bool CSPContainerRefreshFailedUnknown()
+        public bool CSPContainerUpdateFailed()
         {
             return mPrvKeyRefreshResult == GuiDefs.PrvKeyRefreshResult.CSP_UPDATE_ERROR;
         }

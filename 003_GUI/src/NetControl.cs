@@ -2307,7 +2307,7 @@ namespace GUI
 					{
 						msg = "Incorrect old passphrase.";
 					}
-					else if(mKeytool.CSPContainerRefreshFailedUnknown())
+					else if(mKeytool.CSPContainerUpdateFailed())
 					{
 						msg = "Failed to change CSP container password.";
 					}
