@@ -115,9 +115,9 @@ namespace GUI
 
         private void selectPanel(int index)
         {
-            for (int index2 = 0; index2 < mPanelCount; ++index2)
+            for (int i = 0; i < mPanelCount; ++i)
             {
-                mPanels[index2].Visible = (index2 == index);
+                mPanels[i].Visible = (i == index);
             }
 
             mPanelCurrent = index;
