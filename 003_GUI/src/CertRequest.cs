@@ -293,8 +293,8 @@ namespace GUI
             if (setFlags.Count == 0)
                 return;
             file.WriteLine("    " + flagKeyword + " ::= {");
-            foreach (LabelKeyword s in setFlags) {
-                file.WriteLine("      " + s.Keyword);
+            foreach (LabelKeyword flag in setFlags) {
+                file.WriteLine("      " + flag.Keyword);
             }
             file.WriteLine("    }");
         }
