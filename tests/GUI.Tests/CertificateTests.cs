@@ -10,7 +10,7 @@ using Xunit;
 
 namespace GUI.Tests
 {
-    // Jobs 17 (import wizard) and 18 (change passphrase dialog), with the openssl stand-ins.
+    // The import wizard and the change passphrase dialog, with the openssl stand-ins.
     public class CertificateTests : IDisposable
     {
         private const string mImported = "The certificate was successfully imported to Melteto VPN Client.";
