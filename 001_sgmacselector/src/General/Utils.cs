@@ -114,16 +114,14 @@ namespace General
 		public static Bitmap ConvertToGrayScale(Bitmap image)
 		{
 			Bitmap grayBitmap = new Bitmap(image);
-			// y walks the width and x the height, and GetPixel(y, x) takes them in that order, so
-			// indices stay in bounds.
-			for (int y = 0; y < image.Width; y++)
+			for (int x = 0; x < image.Width; x++)
 			{
-				for (int x = 0; x < image.Height; x++)
+				for (int y = 0; y < image.Height; y++)
 				{
-					Color c = image.GetPixel(y, x);
+					Color c = image.GetPixel(x, y);
 					// The weights sum to 1, so gray stays within 0 to 255; alpha is kept.
 					int gray = (int)((0.3 * c.R) + (0.59 * c.G) + (0.11 * c.B));
-					grayBitmap.SetPixel(y, x, Color.FromArgb(c.A, gray, gray, gray));
+					grayBitmap.SetPixel(x, y, Color.FromArgb(c.A, gray, gray, gray));
 				}
 			}
 			return grayBitmap;
