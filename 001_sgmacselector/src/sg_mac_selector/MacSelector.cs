@@ -340,7 +340,7 @@ namespace sg_mac_selector
 		/// into editing. BeginEdit does nothing on the read-only name cell, so only the custom
 		/// row's MAC cell opens. Row -1 is the header.
 		/// </summary>
-		private void mGridInfo_CellEnter(object sender, DataGridViewCellEventArgs e)
+		private void mGridInfo_CellClick(object sender, DataGridViewCellEventArgs e)
 		{
 			if (e.RowIndex == -1)
 			{
@@ -458,7 +458,7 @@ namespace sg_mac_selector
 			this.mGridInfo.Size = new System.Drawing.Size(360, 131);
 			this.mGridInfo.StandardTab = true;
 			this.mGridInfo.TabIndex = 0;
-			this.mGridInfo.CellClick += new System.Windows.Forms.DataGridViewCellEventHandler(this.mGridInfo_CellEnter);
+			this.mGridInfo.CellClick += new System.Windows.Forms.DataGridViewCellEventHandler(this.mGridInfo_CellClick);
 			this.mGridInfo.CellEndEdit += new System.Windows.Forms.DataGridViewCellEventHandler(this.mGridInfo_CellEndEdit);
 			this.mGridInfo.SelectionChanged += new System.EventHandler(this.mGridInfo_SelectionChanged);
 			this.mGridInfo.KeyDown += new System.Windows.Forms.KeyEventHandler(this.mGridInfo_KeyDown);
