@@ -253,14 +253,14 @@ namespace sg_mac_selector
 		{
 			// The Visible Row Count defaults to 10.
 			// Make the Grid big enough to fit the rows.
-			int initialRowCount = Utils.GetVisibleRowCount(this.mGridInfo);
-			int rowCount = this.mGridInfo.Rows.Count - initialRowCount;
+			int visibleRowCount = Utils.GetVisibleRowCount(this.mGridInfo);
+			int extraRowCount = this.mGridInfo.Rows.Count - visibleRowCount;
 
 			// Adjust the Height of the Form to fit them all.
 			int heightAdjustment = -Utils.GetExtraPixelCount(this.mGridInfo);
-			if (rowCount != 0)
+			if (extraRowCount != 0)
 			{
-				heightAdjustment += rowCount * Utils.GetRowHeight(this.mGridInfo);
+				heightAdjustment += extraRowCount * Utils.GetRowHeight(this.mGridInfo);
 			}
 			this.Height += heightAdjustment;
 
