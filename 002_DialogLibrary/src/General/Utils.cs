@@ -15,7 +15,7 @@ namespace General
         {
             // Scales the form font back to its 96-DPI size before measuring, e.g. 12 pt at 144 DPI
             // becomes 8 pt.
-            using (Font font = new Font(form.Font.FontFamily, (float) form.Font.Size * (float) (96 / form.CurrentAutoScaleDimensions.Height)))
+            using (Font font = new Font(form.Font.FontFamily, form.Font.Size * (96 / form.CurrentAutoScaleDimensions.Height)))
                 return font.Height;
         }
 
@@ -104,7 +104,7 @@ namespace General
         {
             // For example, size 32 at scale 1.25 gives 40. The width factor is used for both
             // sides.
-            int s = (int) ((float) size * scaleFactor.Width);
+            int s = (int) (size * scaleFactor.Width);
             return new Icon(icon, s, s);
         }
 
