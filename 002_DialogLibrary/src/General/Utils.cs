@@ -51,16 +51,16 @@ namespace General
 
         public static int GetVisibleRowCount(DataGridView gridView)
         {
-            int totalRowCount = 0;
+            int visibleRowCount = 0;
             int rowHeight = GetRowHeight(gridView);
 
             if (rowHeight > 0)
             {
                 // Counts only fully visible rows, e.g. 180 / 22 = 8.
-                totalRowCount = (gridView.Height - gridView.ColumnHeadersHeight) / rowHeight;
+                visibleRowCount = (gridView.Height - gridView.ColumnHeadersHeight) / rowHeight;
             }
 
-            return totalRowCount;
+            return visibleRowCount;
         }
 
         public static void ReduceSizeIfTooLarge(Form form)
@@ -86,8 +86,8 @@ namespace General
                     Color color = image.GetPixel(i, j);
 
                     // Luminance weights are 0.3 red, 0.59 green and 0.11 blue, and alpha is kept.
-                    int avg = (int) (0.3 * color.R + 0.59 * color.G + 0.11 * color.B);
-                    grayImage.SetPixel(i, j, Color.FromArgb(color.A, avg, avg, avg));
+                    int gray = (int) (0.3 * color.R + 0.59 * color.G + 0.11 * color.B);
+                    grayImage.SetPixel(i, j, Color.FromArgb(color.A, gray, gray, gray));
                 }
             }
 
@@ -104,8 +104,8 @@ namespace General
         {
             // For example, size 32 at scale 1.25 gives 40. The width factor is used for both
             // sides.
-            int s = (int) (size * scaleFactor.Width);
-            return new Icon(icon, s, s);
+            int scaledSize = (int) (size * scaleFactor.Width);
+            return new Icon(icon, scaledSize, scaledSize);
         }
 
     }
