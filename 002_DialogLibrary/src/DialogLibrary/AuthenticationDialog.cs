@@ -41,7 +41,7 @@ namespace DialogLibrary {
 
         // status message definitions
         private const int MAX_NUM_PROGRESS_DOTS = 4; // number of progress dots
-        private int mNumOfProgressDots;
+        private int mProgressStep;
 
         private bool mStateCloseNow;             // close the window on next opportunity
         private bool mStateTimedOut;             // authentication timed out
@@ -495,20 +495,20 @@ namespace DialogLibrary {
 
         private void setStatusMessageAuthInProgress(bool pStart) {
             if (pStart) {
-                this.mNumOfProgressDots = 0;
+                this.mProgressStep = 0;
             }
 
             // The dot count rises and falls. Counter values 0..3 give 0,1,2,3 dots, 4..7 give
             // 4,3,2,1, and 8 starts again at 0. One step is taken per state tick, about every 500
             // ms.
-            int divider = this.mNumOfProgressDots % MAX_NUM_PROGRESS_DOTS;
-            if ((this.mNumOfProgressDots / MAX_NUM_PROGRESS_DOTS) % 2 == 1) {
-                divider = MAX_NUM_PROGRESS_DOTS - divider;
+            int dotCount = this.mProgressStep % MAX_NUM_PROGRESS_DOTS;
+            if ((this.mProgressStep / MAX_NUM_PROGRESS_DOTS) % 2 == 1) {
+                dotCount = MAX_NUM_PROGRESS_DOTS - dotCount;
             }
-            this.mNumOfProgressDots++;
+            this.mProgressStep++;
             
             string msg = "Authentication in progress.";
-            for (int i = 0; i < divider; i++) {
+            for (int i = 0; i < dotCount; i++) {
                  msg = msg + ".";
             }
             setStatusMessage(msg);
