@@ -191,7 +191,7 @@ namespace DialogLibrary {
             if (regKeyStartupRO != null) {
                 // A missing value defaults to 1, so user names are remembered unless the value is
                 // explicitly 0. The value must be a DWORD for the int cast.
-                int rememberNames = (int)regKeyStartupRO.GetValue(REG_VALUE_REMEMBER_USER_NAMES, (int)1);
+                int rememberNames = (int)regKeyStartupRO.GetValue(REG_VALUE_REMEMBER_USER_NAMES, 1);
                 if (rememberNames != 0) {
                     string[] userNames = (string[])regKeyStartupRO.GetValue(REG_VALUE_USER_NAMES);
                     if (userNames != null) {
@@ -444,7 +444,7 @@ namespace DialogLibrary {
             // After a token access denial only Cancel and Disable stay usable, and Enter triggers
             // Cancel.
             if (pEnabled && this.mStateSecureIdAccessDenied) {
-                mButtonOk.Enabled = false;;
+                mButtonOk.Enabled = false;
                 mButtonCancel.Enabled = true;
                 mButtonCancel.Focus();
                 mButtonDisable.Enabled = mButtonCancel.Enabled;
