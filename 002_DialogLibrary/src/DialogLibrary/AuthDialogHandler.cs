@@ -77,7 +77,7 @@ namespace DialogLibrary
 			foreach (AuthDialogThreadHandler vListHandler in mDialogThreadHandlers) {
 				if (vListHandler.getAuthId() == pAuthId) {
 					// Any nonzero value counts as success.
-					vListHandler.authenticationResult(pSuccess == 0 ? false : true);
+					vListHandler.authenticationResult(pSuccess != 0);
 					mDialogThreadHandlers.Remove(vListHandler);
 					break;
 				}
