@@ -76,8 +76,8 @@ namespace DialogLibrary {
         private Panel mPanelUserName;
         private Panel mPanelCertificate;
         private TextBox mTextSubjectName;
-        private Label label1;
-        private Label label2;
+        private Label mLabelTitle;
+        private Label mLabelTitleUnderline;
         private Label mLabelInfoExtra;
         private Button mButtonDisable;
         private ToolTip mToolTip;
@@ -740,8 +740,8 @@ namespace DialogLibrary {
             this.mPanelUserName = new System.Windows.Forms.Panel();
             this.mPanelCertificate = new System.Windows.Forms.Panel();
             this.mTextSubjectName = new System.Windows.Forms.TextBox();
-            this.label1 = new System.Windows.Forms.Label();
-            this.label2 = new System.Windows.Forms.Label();
+            this.mLabelTitle = new System.Windows.Forms.Label();
+            this.mLabelTitleUnderline = new System.Windows.Forms.Label();
             this.mLabelInfoExtra = new System.Windows.Forms.Label();
             this.mButtonDisable = new System.Windows.Forms.Button();
             this.mToolTip = new System.Windows.Forms.ToolTip(this.components);
@@ -903,31 +903,31 @@ namespace DialogLibrary {
             this.mTextSubjectName.Size = new System.Drawing.Size(154, 21);
             this.mTextSubjectName.TabIndex = 5;
             // 
-            // label1
+            // mLabelTitle
             // 
-            this.label1.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) 
+            this.mLabelTitle.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) 
             | System.Windows.Forms.AnchorStyles.Right)));
-            this.label1.Font = new System.Drawing.Font("Arial", 9.75F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
-            this.label1.ForeColor = System.Drawing.Color.FromArgb(((int)(((byte)(0)))), ((int)(((byte)(67)))), ((int)(((byte)(102)))));
-            this.label1.Location = new System.Drawing.Point(6, 9);
-            this.label1.Name = "label1";
-            this.label1.Size = new System.Drawing.Size(246, 16);
-            this.label1.TabIndex = 20;
-            this.label1.Text = "Melteto VPN Client";
-            this.label1.TextAlign = System.Drawing.ContentAlignment.TopCenter;
+            this.mLabelTitle.Font = new System.Drawing.Font("Arial", 9.75F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.mLabelTitle.ForeColor = System.Drawing.Color.FromArgb(((int)(((byte)(0)))), ((int)(((byte)(67)))), ((int)(((byte)(102)))));
+            this.mLabelTitle.Location = new System.Drawing.Point(6, 9);
+            this.mLabelTitle.Name = "mLabelTitle";
+            this.mLabelTitle.Size = new System.Drawing.Size(246, 16);
+            this.mLabelTitle.TabIndex = 20;
+            this.mLabelTitle.Text = "Melteto VPN Client";
+            this.mLabelTitle.TextAlign = System.Drawing.ContentAlignment.TopCenter;
             //
-            // label2
+            // mLabelTitleUnderline
             //
-            this.label2.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left)
+            this.mLabelTitleUnderline.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left)
             | System.Windows.Forms.AnchorStyles.Right)));
-            this.label2.Font = new System.Drawing.Font("Arial", 9.75F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
-            this.label2.ForeColor = System.Drawing.Color.FromArgb(((int)(((byte)(0)))), ((int)(((byte)(67)))), ((int)(((byte)(102)))));
-            this.label2.Location = new System.Drawing.Point(7, 14);
-            this.label2.Name = "label2";
-            this.label2.Size = new System.Drawing.Size(246, 16);
-            this.label2.TabIndex = 21;
-            this.label2.Text = "_________________________";
-            this.label2.TextAlign = System.Drawing.ContentAlignment.TopCenter;
+            this.mLabelTitleUnderline.Font = new System.Drawing.Font("Arial", 9.75F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.mLabelTitleUnderline.ForeColor = System.Drawing.Color.FromArgb(((int)(((byte)(0)))), ((int)(((byte)(67)))), ((int)(((byte)(102)))));
+            this.mLabelTitleUnderline.Location = new System.Drawing.Point(7, 14);
+            this.mLabelTitleUnderline.Name = "mLabelTitleUnderline";
+            this.mLabelTitleUnderline.Size = new System.Drawing.Size(246, 16);
+            this.mLabelTitleUnderline.TabIndex = 21;
+            this.mLabelTitleUnderline.Text = "_________________________";
+            this.mLabelTitleUnderline.TextAlign = System.Drawing.ContentAlignment.TopCenter;
             // 
             // mLabelInfoExtra
             // 
@@ -962,12 +962,12 @@ namespace DialogLibrary {
             this.Controls.Add(this.mButtonDisable);
             this.Controls.Add(this.mLabelInfoExtra);
             this.Controls.Add(this.mPanelUserName);
-            this.Controls.Add(this.label1);
+            this.Controls.Add(this.mLabelTitle);
             this.Controls.Add(this.mStatusStrip);
             this.Controls.Add(this.mLabelInfo);
             this.Controls.Add(this.mButtonCancel);
             this.Controls.Add(this.mButtonOk);
-            this.Controls.Add(this.label2);
+            this.Controls.Add(this.mLabelTitleUnderline);
             this.Controls.Add(this.mPanelCertificate);
             this.Font = new System.Drawing.Font("Tahoma", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedSingle;
