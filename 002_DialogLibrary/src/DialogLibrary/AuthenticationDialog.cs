@@ -595,8 +595,8 @@ namespace DialogLibrary {
 
             // By default: the size provided (excluding enough height to fit the text) is within border
             // (width) and is wholy inclusive of any and all text
-            Size auxSize = new Size(mLabelInfo.Width, Int32.MaxValue);
-            auxSize = System.Windows.Forms.TextRenderer.MeasureText(mLabelInfo.Text, mLabelInfo.Font, auxSize, TextFormatFlags.WordBreak);
+            Size textSize = new Size(mLabelInfo.Width, Int32.MaxValue);
+            textSize = System.Windows.Forms.TextRenderer.MeasureText(mLabelInfo.Text, mLabelInfo.Font, textSize, TextFormatFlags.WordBreak);
 
             // Multi-line text support plus the generous width provision currently in place for the mLabelInfo
             // control does not make this exceedingly easy.
@@ -607,18 +607,18 @@ namespace DialogLibrary {
             // we know that in reality only single line text display is supported since the dialog will keep 
             // "ballooning"/"growing longer" eery time a new line of text is added.
             // As such, the line
-            //     if (mLabelInfo.Height < auxSize.Height)
+            //     if (mLabelInfo.Height < textSize.Height)
             // is somewhat redundant because the legal maximum size of this control has already been expanded by an amount
             // equal to the newly measured text. We leave it in as a precaution in case we let the user create 
             // multi-line text and further expand this control.
 
-            if (mLabelInfo.Height < auxSize.Height)
+            if (mLabelInfo.Height < textSize.Height)
             {
                 // The form and label grow by the whole measured text height, not by the shortfall.
                 // For example, a 30 px label with text measured at 39 px grows by 39 px, and every
                 // control below moves down by the same 39 px.
-                this.Height += auxSize.Height;
-                mLabelInfo.Height += auxSize.Height;
+                this.Height += textSize.Height;
+                mLabelInfo.Height += textSize.Height;
 
                 // Anonymous function for shifting a point
                 Func<Point, int, Point> shiftPointY =
@@ -629,12 +629,12 @@ namespace DialogLibrary {
 
                 // Both panels move even though only one is visible, so switching modes keeps them
                 // aligned.
-                mPanelUserName.Location     = shiftPointY(mPanelUserName.Location, auxSize.Height);
-                mPanelCertificate.Location  = shiftPointY(mPanelCertificate.Location, auxSize.Height);
-                mButtonOk.Location          = shiftPointY(mButtonOk.Location, auxSize.Height);
-                mButtonCancel.Location      = shiftPointY(mButtonCancel.Location, auxSize.Height);
-				mButtonDisable.Location		= shiftPointY(mButtonDisable.Location, auxSize.Height);
-                mStatusStrip.Location       = shiftPointY(mStatusStrip.Location, auxSize.Height);
+                mPanelUserName.Location     = shiftPointY(mPanelUserName.Location, textSize.Height);
+                mPanelCertificate.Location  = shiftPointY(mPanelCertificate.Location, textSize.Height);
+                mButtonOk.Location          = shiftPointY(mButtonOk.Location, textSize.Height);
+                mButtonCancel.Location      = shiftPointY(mButtonCancel.Location, textSize.Height);
+				mButtonDisable.Location		= shiftPointY(mButtonDisable.Location, textSize.Height);
+                mStatusStrip.Location       = shiftPointY(mStatusStrip.Location, textSize.Height);
             }     
         }
 
