@@ -16,7 +16,7 @@ namespace DialogLibrary
 		private Button mButtonOk;
 		private Button mButtonCancel;
 		private TextBox mTextSha1;
-		private Label mLabelText;
+		private Label mLabelQuestion;
 		private Label mLabelSubject;
 		private TextBox mTextSubject;
 		private TextBox mTextSha256;
@@ -86,7 +86,7 @@ namespace DialogLibrary
 			this.mButtonOk = new System.Windows.Forms.Button();
 			this.mButtonCancel = new System.Windows.Forms.Button();
 			this.mTextSha1 = new System.Windows.Forms.TextBox();
-			this.mLabelText = new System.Windows.Forms.Label();
+			this.mLabelQuestion = new System.Windows.Forms.Label();
 			this.mLabelSubject = new System.Windows.Forms.Label();
 			this.mTextSubject = new System.Windows.Forms.TextBox();
 			this.mTextSha256 = new System.Windows.Forms.TextBox();
@@ -134,14 +134,14 @@ namespace DialogLibrary
 			this.mTextSha1.Size = new System.Drawing.Size(427, 20);
 			this.mTextSha1.TabIndex = 7;
 			// 
-			// mLabelText
+			// mLabelQuestion
 			// 
-			this.mLabelText.AutoSize = true;
-			this.mLabelText.Location = new System.Drawing.Point(9, 68);
-			this.mLabelText.Name = "mLabelText";
-			this.mLabelText.Size = new System.Drawing.Size(254, 13);
-			this.mLabelText.TabIndex = 3;
-			this.mLabelText.Text = "Are you sure you want to connect to this gateway?";
+			this.mLabelQuestion.AutoSize = true;
+			this.mLabelQuestion.Location = new System.Drawing.Point(9, 68);
+			this.mLabelQuestion.Name = "mLabelQuestion";
+			this.mLabelQuestion.Size = new System.Drawing.Size(254, 13);
+			this.mLabelQuestion.TabIndex = 3;
+			this.mLabelQuestion.Text = "Are you sure you want to connect to this gateway?";
 			// 
 			// mLabelSubject
 			// 
@@ -230,7 +230,7 @@ namespace DialogLibrary
 			this.Controls.Add(this.mTextSha256);
 			this.Controls.Add(this.mTextSubject);
 			this.Controls.Add(this.mLabelSubject);
-			this.Controls.Add(this.mLabelText);
+			this.Controls.Add(this.mLabelQuestion);
 			this.Controls.Add(this.mTextSha1);
 			this.Controls.Add(this.mButtonCancel);
 			this.Controls.Add(this.mButtonOk);
