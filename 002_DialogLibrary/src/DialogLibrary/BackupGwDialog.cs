@@ -31,9 +31,9 @@ namespace DialogLibrary
 			mListBoxBackupGateway.Items.Clear();
 			// Adds one list entry per '\n'-separated name. An input of "a\nb\n" also yields a
 			// trailing empty entry.
-			string[] vBackupGateway = pBackupGateways.Split('\n');
-			for (int i = 0 ; i < vBackupGateway.Length; i++)
-				mListBoxBackupGateway.Items.Add(vBackupGateway[i]);
+			string[] vBackupGateways = pBackupGateways.Split('\n');
+			for (int i = 0 ; i < vBackupGateways.Length; i++)
+				mListBoxBackupGateway.Items.Add(vBackupGateways[i]);
 
 			mDialogTimer = new System.Windows.Forms.Timer();
 			mDialogTimer.Tick += new EventHandler(dialogTimerEventProcessor); 
