@@ -253,14 +253,14 @@ namespace sg_mac_selector
 		{
 			// The Visible Row Count defaults to 10.
 			// Make the Grid big enough to fit the rows.
-			int initialRowCount = Utils.GetVisibleRowCount(this.mGridInfo);
-			int rowCount = this.mGridInfo.Rows.Count - initialRowCount;
+			int visibleRowCount = Utils.GetVisibleRowCount(this.mGridInfo);
+			int extraRowCount = this.mGridInfo.Rows.Count - visibleRowCount;
 
 			// Adjust the Height of the Form to fit them all.
 			int heightAdjustment = -Utils.GetExtraPixelCount(this.mGridInfo);
-			if (rowCount != 0)
+			if (extraRowCount != 0)
 			{
-				heightAdjustment += rowCount * Utils.GetRowHeight(this.mGridInfo);
+				heightAdjustment += extraRowCount * Utils.GetRowHeight(this.mGridInfo);
 			}
 			this.Height += heightAdjustment;
 
@@ -340,7 +340,7 @@ namespace sg_mac_selector
 		/// into editing. BeginEdit does nothing on the read-only name cell, so only the custom
 		/// row's MAC cell opens. Row -1 is the header.
 		/// </summary>
-		private void mGridInfo_CellEnter(object sender, DataGridViewCellEventArgs e)
+		private void mGridInfo_CellClick(object sender, DataGridViewCellEventArgs e)
 		{
 			if (e.RowIndex == -1)
 			{
@@ -458,7 +458,7 @@ namespace sg_mac_selector
 			this.mGridInfo.Size = new System.Drawing.Size(360, 131);
 			this.mGridInfo.StandardTab = true;
 			this.mGridInfo.TabIndex = 0;
-			this.mGridInfo.CellClick += new System.Windows.Forms.DataGridViewCellEventHandler(this.mGridInfo_CellEnter);
+			this.mGridInfo.CellClick += new System.Windows.Forms.DataGridViewCellEventHandler(this.mGridInfo_CellClick);
 			this.mGridInfo.CellEndEdit += new System.Windows.Forms.DataGridViewCellEventHandler(this.mGridInfo_CellEndEdit);
 			this.mGridInfo.SelectionChanged += new System.EventHandler(this.mGridInfo_SelectionChanged);
 			this.mGridInfo.KeyDown += new System.Windows.Forms.KeyEventHandler(this.mGridInfo_KeyDown);

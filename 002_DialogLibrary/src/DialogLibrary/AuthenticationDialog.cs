@@ -41,7 +41,7 @@ namespace DialogLibrary {
 
         // status message definitions
         private const int MAX_NUM_PROGRESS_DOTS = 4; // number of progress dots
-        private int mNumOfProgressDots;
+        private int mProgressStep;
 
         private bool mStateCloseNow;             // close the window on next opportunity
         private bool mStateTimedOut;             // authentication timed out
@@ -76,8 +76,8 @@ namespace DialogLibrary {
         private Panel mPanelUserName;
         private Panel mPanelCertificate;
         private TextBox mTextSubjectName;
-        private Label label1;
-        private Label label2;
+        private Label mLabelTitle;
+        private Label mLabelTitleUnderline;
         private Label mLabelInfoExtra;
         private Button mButtonDisable;
         private ToolTip mToolTip;
@@ -191,7 +191,7 @@ namespace DialogLibrary {
             if (regKeyStartupRO != null) {
                 // A missing value defaults to 1, so user names are remembered unless the value is
                 // explicitly 0. The value must be a DWORD for the int cast.
-                int rememberNames = (int)regKeyStartupRO.GetValue(REG_VALUE_REMEMBER_USER_NAMES, (int)1);
+                int rememberNames = (int)regKeyStartupRO.GetValue(REG_VALUE_REMEMBER_USER_NAMES, 1);
                 if (rememberNames != 0) {
                     string[] userNames = (string[])regKeyStartupRO.GetValue(REG_VALUE_USER_NAMES);
                     if (userNames != null) {
@@ -444,7 +444,7 @@ namespace DialogLibrary {
             // After a token access denial only Cancel and Disable stay usable, and Enter triggers
             // Cancel.
             if (pEnabled && this.mStateSecureIdAccessDenied) {
-                mButtonOk.Enabled = false;;
+                mButtonOk.Enabled = false;
                 mButtonCancel.Enabled = true;
                 mButtonCancel.Focus();
                 mButtonDisable.Enabled = mButtonCancel.Enabled;
@@ -495,20 +495,20 @@ namespace DialogLibrary {
 
         private void setStatusMessageAuthInProgress(bool pStart) {
             if (pStart) {
-                this.mNumOfProgressDots = 0;
+                this.mProgressStep = 0;
             }
 
             // The dot count rises and falls. Counter values 0..3 give 0,1,2,3 dots, 4..7 give
             // 4,3,2,1, and 8 starts again at 0. One step is taken per state tick, about every 500
             // ms.
-            int divider = this.mNumOfProgressDots % MAX_NUM_PROGRESS_DOTS;
-            if ((this.mNumOfProgressDots / MAX_NUM_PROGRESS_DOTS) % 2 == 1) {
-                divider = MAX_NUM_PROGRESS_DOTS - divider;
+            int dotCount = this.mProgressStep % MAX_NUM_PROGRESS_DOTS;
+            if ((this.mProgressStep / MAX_NUM_PROGRESS_DOTS) % 2 == 1) {
+                dotCount = MAX_NUM_PROGRESS_DOTS - dotCount;
             }
-            this.mNumOfProgressDots++;
+            this.mProgressStep++;
             
             string msg = "Authentication in progress.";
-            for (int i = 0; i < divider; i++) {
+            for (int i = 0; i < dotCount; i++) {
                  msg = msg + ".";
             }
             setStatusMessage(msg);
@@ -595,8 +595,8 @@ namespace DialogLibrary {
 
             // By default: the size provided (excluding enough height to fit the text) is within border
             // (width) and is wholy inclusive of any and all text
-            Size auxSize = new Size(mLabelInfo.Width, Int32.MaxValue);
-            auxSize = System.Windows.Forms.TextRenderer.MeasureText(mLabelInfo.Text, mLabelInfo.Font, auxSize, TextFormatFlags.WordBreak);
+            Size textSize = new Size(mLabelInfo.Width, Int32.MaxValue);
+            textSize = System.Windows.Forms.TextRenderer.MeasureText(mLabelInfo.Text, mLabelInfo.Font, textSize, TextFormatFlags.WordBreak);
 
             // Multi-line text support plus the generous width provision currently in place for the mLabelInfo
             // control does not make this exceedingly easy.
@@ -607,18 +607,18 @@ namespace DialogLibrary {
             // we know that in reality only single line text display is supported since the dialog will keep 
             // "ballooning"/"growing longer" eery time a new line of text is added.
             // As such, the line
-            //     if (mLabelInfo.Height < auxSize.Height)
+            //     if (mLabelInfo.Height < textSize.Height)
             // is somewhat redundant because the legal maximum size of this control has already been expanded by an amount
             // equal to the newly measured text. We leave it in as a precaution in case we let the user create 
             // multi-line text and further expand this control.
 
-            if (mLabelInfo.Height < auxSize.Height)
+            if (mLabelInfo.Height < textSize.Height)
             {
                 // The form and label grow by the whole measured text height, not by the shortfall.
                 // For example, a 30 px label with text measured at 39 px grows by 39 px, and every
                 // control below moves down by the same 39 px.
-                this.Height += auxSize.Height;
-                mLabelInfo.Height += auxSize.Height;
+                this.Height += textSize.Height;
+                mLabelInfo.Height += textSize.Height;
 
                 // Anonymous function for shifting a point
                 Func<Point, int, Point> shiftPointY =
@@ -629,12 +629,12 @@ namespace DialogLibrary {
 
                 // Both panels move even though only one is visible, so switching modes keeps them
                 // aligned.
-                mPanelUserName.Location     = shiftPointY(mPanelUserName.Location, auxSize.Height);
-                mPanelCertificate.Location  = shiftPointY(mPanelCertificate.Location, auxSize.Height);
-                mButtonOk.Location          = shiftPointY(mButtonOk.Location, auxSize.Height);
-                mButtonCancel.Location      = shiftPointY(mButtonCancel.Location, auxSize.Height);
-				mButtonDisable.Location		= shiftPointY(mButtonDisable.Location, auxSize.Height);
-                mStatusStrip.Location       = shiftPointY(mStatusStrip.Location, auxSize.Height);
+                mPanelUserName.Location     = shiftPointY(mPanelUserName.Location, textSize.Height);
+                mPanelCertificate.Location  = shiftPointY(mPanelCertificate.Location, textSize.Height);
+                mButtonOk.Location          = shiftPointY(mButtonOk.Location, textSize.Height);
+                mButtonCancel.Location      = shiftPointY(mButtonCancel.Location, textSize.Height);
+				mButtonDisable.Location		= shiftPointY(mButtonDisable.Location, textSize.Height);
+                mStatusStrip.Location       = shiftPointY(mStatusStrip.Location, textSize.Height);
             }     
         }
 
@@ -740,8 +740,8 @@ namespace DialogLibrary {
             this.mPanelUserName = new System.Windows.Forms.Panel();
             this.mPanelCertificate = new System.Windows.Forms.Panel();
             this.mTextSubjectName = new System.Windows.Forms.TextBox();
-            this.label1 = new System.Windows.Forms.Label();
-            this.label2 = new System.Windows.Forms.Label();
+            this.mLabelTitle = new System.Windows.Forms.Label();
+            this.mLabelTitleUnderline = new System.Windows.Forms.Label();
             this.mLabelInfoExtra = new System.Windows.Forms.Label();
             this.mButtonDisable = new System.Windows.Forms.Button();
             this.mToolTip = new System.Windows.Forms.ToolTip(this.components);
@@ -903,31 +903,31 @@ namespace DialogLibrary {
             this.mTextSubjectName.Size = new System.Drawing.Size(154, 21);
             this.mTextSubjectName.TabIndex = 5;
             // 
-            // label1
+            // mLabelTitle
             // 
-            this.label1.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) 
+            this.mLabelTitle.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) 
             | System.Windows.Forms.AnchorStyles.Right)));
-            this.label1.Font = new System.Drawing.Font("Arial", 9.75F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
-            this.label1.ForeColor = System.Drawing.Color.FromArgb(((int)(((byte)(0)))), ((int)(((byte)(67)))), ((int)(((byte)(102)))));
-            this.label1.Location = new System.Drawing.Point(6, 9);
-            this.label1.Name = "label1";
-            this.label1.Size = new System.Drawing.Size(246, 16);
-            this.label1.TabIndex = 20;
-            this.label1.Text = "Melteto VPN Client";
-            this.label1.TextAlign = System.Drawing.ContentAlignment.TopCenter;
+            this.mLabelTitle.Font = new System.Drawing.Font("Arial", 9.75F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.mLabelTitle.ForeColor = System.Drawing.Color.FromArgb(((int)(((byte)(0)))), ((int)(((byte)(67)))), ((int)(((byte)(102)))));
+            this.mLabelTitle.Location = new System.Drawing.Point(6, 9);
+            this.mLabelTitle.Name = "mLabelTitle";
+            this.mLabelTitle.Size = new System.Drawing.Size(246, 16);
+            this.mLabelTitle.TabIndex = 20;
+            this.mLabelTitle.Text = "Melteto VPN Client";
+            this.mLabelTitle.TextAlign = System.Drawing.ContentAlignment.TopCenter;
             //
-            // label2
+            // mLabelTitleUnderline
             //
-            this.label2.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left)
+            this.mLabelTitleUnderline.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left)
             | System.Windows.Forms.AnchorStyles.Right)));
-            this.label2.Font = new System.Drawing.Font("Arial", 9.75F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
-            this.label2.ForeColor = System.Drawing.Color.FromArgb(((int)(((byte)(0)))), ((int)(((byte)(67)))), ((int)(((byte)(102)))));
-            this.label2.Location = new System.Drawing.Point(7, 14);
-            this.label2.Name = "label2";
-            this.label2.Size = new System.Drawing.Size(246, 16);
-            this.label2.TabIndex = 21;
-            this.label2.Text = "_________________________";
-            this.label2.TextAlign = System.Drawing.ContentAlignment.TopCenter;
+            this.mLabelTitleUnderline.Font = new System.Drawing.Font("Arial", 9.75F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.mLabelTitleUnderline.ForeColor = System.Drawing.Color.FromArgb(((int)(((byte)(0)))), ((int)(((byte)(67)))), ((int)(((byte)(102)))));
+            this.mLabelTitleUnderline.Location = new System.Drawing.Point(7, 14);
+            this.mLabelTitleUnderline.Name = "mLabelTitleUnderline";
+            this.mLabelTitleUnderline.Size = new System.Drawing.Size(246, 16);
+            this.mLabelTitleUnderline.TabIndex = 21;
+            this.mLabelTitleUnderline.Text = "_________________________";
+            this.mLabelTitleUnderline.TextAlign = System.Drawing.ContentAlignment.TopCenter;
             // 
             // mLabelInfoExtra
             // 
@@ -962,12 +962,12 @@ namespace DialogLibrary {
             this.Controls.Add(this.mButtonDisable);
             this.Controls.Add(this.mLabelInfoExtra);
             this.Controls.Add(this.mPanelUserName);
-            this.Controls.Add(this.label1);
+            this.Controls.Add(this.mLabelTitle);
             this.Controls.Add(this.mStatusStrip);
             this.Controls.Add(this.mLabelInfo);
             this.Controls.Add(this.mButtonCancel);
             this.Controls.Add(this.mButtonOk);
-            this.Controls.Add(this.label2);
+            this.Controls.Add(this.mLabelTitleUnderline);
             this.Controls.Add(this.mPanelCertificate);
             this.Font = new System.Drawing.Font("Tahoma", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedSingle;
