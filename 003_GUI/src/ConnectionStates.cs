@@ -164,20 +164,20 @@ namespace GUI {
       mGrpStates = container;
 
       mImgNone = MainResources.none;
-      mImgOk = General.Utils.GetImageFromIcon(MainResources.check_mark, 16, autoScaleFactor);
-      mImgFail = General.Utils.GetImageFromIcon(MainResources.failed, 16, autoScaleFactor);
-      mImgRunning = General.Utils.GetImageFromIcon(MainResources.continue_rule_base_action, 16, autoScaleFactor);
+      mImgOk = General.Utils.GetImageFromIcon(MainResources.check_mark, GuiDefs.ICON_SIZE, autoScaleFactor);
+      mImgFail = General.Utils.GetImageFromIcon(MainResources.failed, GuiDefs.ICON_SIZE, autoScaleFactor);
+      mImgRunning = General.Utils.GetImageFromIcon(MainResources.continue_rule_base_action, GuiDefs.ICON_SIZE, autoScaleFactor);
       mImgOkGray = General.Utils.ConvertToGrayScale((Bitmap)mImgOk);
       mImgFailGray = General.Utils.ConvertToGrayScale((Bitmap)mImgFail);
 
       // Sizes and positions are scaled by the form's auto-scale factor. For example, at a height
       // factor of 1.5, the rows start at y 42 and are 40 pixels apart.
-      int iconSize = (Int32)(16 * autoScaleFactor.Height);
+      int iconSize = (Int32)(GuiDefs.ICON_SIZE * autoScaleFactor.Height);
 
-      Int32 yBase = (Int32)(28 * autoScaleFactor.Height);
-      Int32 yDiff = (Int32)(27 * autoScaleFactor.Height);
-      Int32 labelX = (Int32)(30 * autoScaleFactor.Width);
-      Int32 iconX = (Int32)(10 * autoScaleFactor.Width);
+      Int32 yBase = (Int32)(LABEL_Y * autoScaleFactor.Height);
+      Int32 yDiff = (Int32)(LABEL_Y_DIFF * autoScaleFactor.Height);
+      Int32 labelX = (Int32)(LABEL_STATE_X * autoScaleFactor.Width);
+      Int32 iconX = (Int32)(ICON_X * autoScaleFactor.Width);
 
       // Ike state labels and label/icons for results
       for (Int32 i = 0; i < IKE_VERSION_COUNT; i++) {
@@ -193,7 +193,6 @@ namespace GUI {
           // switch rows per type.
           connState.SetIndex(i, j);
 
-          Int32 labelLoc = labelX;
           Int32 yLoc = yBase + j * yDiff;
 
           mIkeStatusResultIcons[i][j] = new PictureBox();
@@ -215,7 +214,7 @@ namespace GUI {
 
           mIkeStatusStateLabels[i][j] = new Label();
           mIkeStatusStateLabels[i][j].AutoSize = true;
-          mIkeStatusStateLabels[i][j].Location = new Point(labelLoc, yLoc);
+          mIkeStatusStateLabels[i][j].Location = new Point(labelX, yLoc);
           mIkeStatusStateLabels[i][j].Text = connState.Description;
           // Labels start disabled. This is what areConnectionStatesEnabled reports until a state
           // update enables them.
@@ -523,7 +522,7 @@ namespace GUI {
     }
 
     public bool IsBufferedConnectionEstablished(Int64 flags) {
-      return (flags & 0x00000004) > 0;
+      return (flags & GuiDefs.SG_CONN_FLAG_SUCCESS) > 0;
     }
 
     /**
@@ -536,9 +535,9 @@ namespace GUI {
       // Reset connection state UI components
       SetState(CONN_STATE_INIT.EnumValue, GuiDefs.VpnConnectionStateResult.SG_CONN_RESULT_INIT, "");
 
-      if ((flags & 0x00000010) > 0) {
+      if ((flags & GuiDefs.SG_CONN_FLAG_IKEV1) > 0) {
         ShowStates(GuiDefs.ConnectionType.IKEV1);
-      } else if ((flags & 0x00000020) > 0) {
+      } else if ((flags & GuiDefs.SG_CONN_FLAG_IKEV2) > 0) {
         ShowStates(GuiDefs.ConnectionType.IKEV2);
       }
 
@@ -550,7 +549,7 @@ namespace GUI {
 
       ActivateState(VpnConnectionStatesTable[mConnectionTypeIndex][lastState], false);
 
-      bool vipSet = (flags & 0x00000002) > 0;
+      bool vipSet = (flags & GuiDefs.SG_CONN_FLAG_VIP) > 0;
       for (Int32 i = 0; i < lastState; i++) {
         ConnectionState connState = VpnConnectionStatesTable[mConnectionTypeIndex][i];
         // If the virtual IP flag is not set, the virtual IP steps show as skipped rather than OK.
