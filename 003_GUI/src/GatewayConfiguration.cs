@@ -154,7 +154,7 @@ namespace GUI
 			// The icons are scaled by the form's DPI factor so they fit the 16-pixel buttons.
 			SizeF scaleFactor = General.Utils.GetScaleFactor(this);
 
-			mButtonExpand.BackgroundImage = General.Utils.GetImageFromIcon(MainResources.expand, 16, scaleFactor);
+			mButtonExpand.BackgroundImage = General.Utils.GetImageFromIcon(MainResources.expand, GuiDefs.ICON_SIZE, scaleFactor);
 			menuExpand.Index = menuPos++;
 			menuExpand.Text = "&Expand All";
 			menuExpand.Click += new EventHandler(menuItemExpandAll_Click);
@@ -164,7 +164,7 @@ namespace GUI
 			menuDash.Index = menuPos++;
 			menuDash.Text = "-";
 
-			mButtonCollapse.BackgroundImage = General.Utils.GetImageFromIcon(MainResources.collapse, 16, scaleFactor);
+			mButtonCollapse.BackgroundImage = General.Utils.GetImageFromIcon(MainResources.collapse, GuiDefs.ICON_SIZE, scaleFactor);
 			menuCollapse.Index = menuPos++;
 			menuCollapse.Text = "&Collapse All";
 			menuCollapse.Click += new EventHandler(menuItemCollapseAll_Click);
