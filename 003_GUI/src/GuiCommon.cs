@@ -800,9 +800,9 @@ namespace GUI
                 DateTime now = DateTime.Now;
                 TimeSpan span = now.Subtract(entry.TimeGenerated);
                 int days = span.Days;
-                if (days > 7)
+                if (days > GuiDefs.LOG_DAY_LIMIT)
                 {
-                    outputFile.WriteLine("Discarded entries more than " + 7.ToString() + " days old.");
+                    outputFile.WriteLine("Discarded entries more than " + GuiDefs.LOG_DAY_LIMIT.ToString() + " days old.");
                     return false;
                 }
                 outputFile.WriteLine(string.Format("{0,-19} {1,-11} {2,-10} {3}",
@@ -866,9 +866,9 @@ namespace GUI
                                     int mon = Convert.ToInt32(dateParts[1]);
                                     int day = Convert.ToInt32(dateParts[2]);
                                     TimeSpan span = DateTime.Now.Subtract(new DateTime(year, mon, day));
-                                    if (span.Days > 7)
+                                    if (span.Days > GuiDefs.LOG_DAY_LIMIT)
                                     {
-                                        result.AppendLine("Discarded entries more than " + 7.ToString() + " days old.");
+                                        result.AppendLine("Discarded entries more than " + GuiDefs.LOG_DAY_LIMIT.ToString() + " days old.");
                                         break;
                                     }
                                     // Pulls one preceding marker line into the section as well.
