@@ -179,7 +179,7 @@ namespace GUI
                         // Any group that parses as a hexadecimal Int32 is accepted; its size is
                         // not checked further. An empty group or one too large for Int32 throws
                         // other exceptions than FormatException, which are handled the same way.
-                        int xx = Convert.ToInt32(s, 16);
+                        Convert.ToInt32(s, 16);
                         continue;
                     }
                     catch (SystemException ex)
@@ -223,10 +223,10 @@ namespace GUI
             {
                 return false;
             }
-            foreach (string str4 in ipv4)
+            foreach (string octet in ipv4)
             {
-                int temp = 0;
-                if ((!Int32.TryParse(str4, out temp) || (temp < 0)) || (temp > 0xff))
+                int octetValue = 0;
+                if ((!Int32.TryParse(octet, out octetValue) || (octetValue < 0)) || (octetValue > 0xff))
                 {
                     return false;
                 }
