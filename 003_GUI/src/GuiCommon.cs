@@ -499,13 +499,13 @@ namespace GUI
         {
             // A missing key or value means CRL checking is off. A value that is not a DWORD makes
             // the int cast throw.
-            RegistryKey filesDataKey = OpenRegistryKey(@"SOFTWARE\Melteto\VPN Client\Startup\");
-            if (filesDataKey == null)
+            RegistryKey startupKey = OpenRegistryKey(@"SOFTWARE\Melteto\VPN Client\Startup\");
+            if (startupKey == null)
             {
                 return false;
             }
-            int crlCheck = (int)filesDataKey.GetValue("CrlCheck", 0);
-            filesDataKey.Close();
+            int crlCheck = (int)startupKey.GetValue("CrlCheck", 0);
+            startupKey.Close();
             return (crlCheck != 0);
         }
 
@@ -553,25 +553,25 @@ namespace GUI
         public static int MtuInitialValue()
         {
             int mtuValue = 1390;
-            RegistryKey filesDataKey = OpenRegistryKey(@"SYSTEM\CurrentControlSet\Services\sgravnic");
-            if (filesDataKey == null)
+            RegistryKey vnicKey = OpenRegistryKey(@"SYSTEM\CurrentControlSet\Services\sgravnic");
+            if (vnicKey == null)
             {
                 return mtuValue;
             }
-            int mtu = (int)filesDataKey.GetValue("VirtualAdapterMTU", mtuValue);
-            filesDataKey.Close();
+            int mtu = (int)vnicKey.GetValue("VirtualAdapterMTU", mtuValue);
+            vnicKey.Close();
             return mtu;
         }
 
         public static bool RandomLocalIkePorts()
         {
-            RegistryKey filesDataKey = OpenRegistryKey(@"SOFTWARE\Melteto\VPN Client\Startup\");
-            if (filesDataKey == null)
+            RegistryKey startupKey = OpenRegistryKey(@"SOFTWARE\Melteto\VPN Client\Startup\");
+            if (startupKey == null)
             {
                 return false;
             }
-            int randomIkePorts = (int)filesDataKey.GetValue("RandomLocalIkePorts", 0);
-            filesDataKey.Close();
+            int randomIkePorts = (int)startupKey.GetValue("RandomLocalIkePorts", 0);
+            startupKey.Close();
             return (randomIkePorts != 0);
         }
 
@@ -580,26 +580,26 @@ namespace GUI
         /// </summary>
         public static bool RememberUserNames()
         {
-            RegistryKey filesDataKey = OpenRegistryKey(@"SOFTWARE\Melteto\VPN Client\Startup\");
-            if (filesDataKey == null)
+            RegistryKey startupKey = OpenRegistryKey(@"SOFTWARE\Melteto\VPN Client\Startup\");
+            if (startupKey == null)
             {
                 return true;
             }
-            int val = (int)filesDataKey.GetValue("RememberUserNames", 1);
-            filesDataKey.Close();
-            return (val != 0);
+            int remember = (int)startupKey.GetValue("RememberUserNames", 1);
+            startupKey.Close();
+            return (remember != 0);
         }
 
         public static bool AutomaticIkeRetry()
         {
-            RegistryKey filesDataKey = OpenRegistryKey(@"SOFTWARE\Melteto\VPN Client\Startup\");
-            if (filesDataKey == null)
+            RegistryKey startupKey = OpenRegistryKey(@"SOFTWARE\Melteto\VPN Client\Startup\");
+            if (startupKey == null)
             {
                 return false;
             }
-            int randomIkePorts = (int)filesDataKey.GetValue("AutoIkeRetry", 0);
-            filesDataKey.Close();
-            return (randomIkePorts != 0);
+            int autoIkeRetry = (int)startupKey.GetValue("AutoIkeRetry", 0);
+            startupKey.Close();
+            return (autoIkeRetry != 0);
         }
 
         /// <summary>
