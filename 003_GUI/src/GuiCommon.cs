@@ -98,7 +98,7 @@ namespace GUI
         /// Returns how many backup addresses remain. Callers should check that this is above zero
         /// before calling getBackupIP.
         /// </summary>
-        public static int getBackupCheck()
+        public static int getBackupCount()
         {
             return backupIpList.Count;
         }
