@@ -236,10 +236,10 @@ namespace GUI
 														break;
 													case mElementIkeAlg: // IKE algorithms
 														{
-															string lOnlyHashToBeUsed = "";
+															string lUnusedCompression = "";
 															// IKE transforms have no compression, so the third
 															// output is discarded.
-															resolveAlgorithms(lTunnelReader.ReadString().Split(' '), ref mValueIKECiphers, ref mValueIKEDigests, ref lOnlyHashToBeUsed);
+															resolveAlgorithms(lTunnelReader.ReadString().Split(' '), ref mValueIKECiphers, ref mValueIKEDigests, ref lUnusedCompression);
 														}
 														break;
 													case mElementSgFlags:
@@ -310,7 +310,7 @@ namespace GUI
 								case mElementRule:
 									{
 										string lNetworkAddress = "";
-										bool lValueToBeUsed = false;
+										bool lIsRemoteNetwork = false;
 										XmlReader lCompRuleReader = lReader.ReadSubtree();
 										while (lCompRuleReader.Read())
 										{
@@ -330,7 +330,7 @@ namespace GUI
 															{
 																// Only rules whose local-stack direction is "from"
 																// list their destination as a remote network.
-																lValueToBeUsed = lCompRuleReader.Value.Equals("from");
+																lIsRemoteNetwork = lCompRuleReader.Value.Equals("from");
 															}
 														}
 														break;
@@ -339,7 +339,7 @@ namespace GUI
 										}
 										lCompRuleReader.Close();
 										// Add the entry to the network array
-										if (lValueToBeUsed && !String.IsNullOrEmpty(lNetworkAddress))
+										if (lIsRemoteNetwork && !String.IsNullOrEmpty(lNetworkAddress))
 										{
 											mValueNetworks.Add(lNetworkAddress);
 										}
