@@ -63,21 +63,21 @@ namespace GUI {
 
 			// ulong.MaxValue marks no data limit, so only the time part is shown.
 			if(pExpiresBytes != ulong.MaxValue) {
-				bool e = false, m = false;
+				bool inKb = false, inMb = false;
 
 				//if > 10 kB then print kB
 				if(pExpiresBytes / 1024 > 10) {
-					e = true;
+					inKb = true;
 					pExpiresBytes /= 1024;
 				}
 				//if > 10MB then print MB
 				if(pExpiresBytes / 1024 > 10) {
-					m = true;
+					inMb = true;
 					pExpiresBytes /= 1024;
 				}
 
 				updateNode(mExpires, "Expires in: " + pExpiresSec+ " / " +
-						pExpiresBytes.ToString() + " " + (m ? "MB" : e ? "kB" : "B"));
+						pExpiresBytes.ToString() + " " + (inMb ? "MB" : inKb ? "kB" : "B"));
 			} else
 				updateNode(mExpires, "Expires in: " + pExpiresSec);
 
