@@ -344,9 +344,9 @@ namespace GUI
                 }
 
                 // Session ID
-                XmlElement otSeid = xmlData.CreateElement(mElementOtSessionId);
-                otSeid.InnerText = sessionId;
-                tunnelLauncher.AppendChild(otSeid);
+                XmlElement otSessionId = xmlData.CreateElement(mElementOtSessionId);
+                otSessionId.InnerText = sessionId;
+                tunnelLauncher.AppendChild(otSessionId);
 
                 // The built document is serialized and reparsed, so URL input passes the same
                 // checks and the same state update as a file.
@@ -418,13 +418,13 @@ namespace GUI
                         string port = "";
                         foreach (XmlNode node in sslPeerNodes)
                         {
-                            nameAttribute = node.Attributes[mAttrPort];
-                            if (nameAttribute != null)
+                            XmlAttribute portAttribute = node.Attributes[mAttrPort];
+                            if (portAttribute != null)
                             {
                                 // Any nonempty text is accepted here. Convert.ToInt32 below throws
                                 // on non-digits or values beyond int, and the 1..65535 range is
                                 // only checked by Validate().
-                                port = nameAttribute.Value;
+                                port = portAttribute.Value;
                                 if (port == "")
                                 {
                                     throw new XmlException("Ssl-peer element port attribute empty.");
