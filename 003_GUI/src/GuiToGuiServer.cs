@@ -42,7 +42,6 @@ public class GuiToGuiServer : IGuiToGuiService
     {
         List<EndPoint> endPoints = portalConfig.getEndPoints();
         EndPoint endPoint = endPoints[0];
-        portalConfig.getGateway();
 
         PropertiesDialog prop = Program.getPropertiesDialog();
         string[] configurations = prop.getConfigurations();
@@ -58,14 +57,14 @@ public class GuiToGuiServer : IGuiToGuiService
             {
                 if (prop.configHasGateway(config, address, sslPort, "GuiToGuiService.Connect()"))
                 {
-                    EndPoint ep = prop.getEndPoint();
+                    EndPoint currentEndPoint = prop.getEndPoint();
                     if (!config.Equals(prop.getConfiguration()))
                     {
                         prop.changeConfiguration(config, true, false);
                     }
                     if (prop.getVpnStatus() == PropertiesDialog.SslVpnStatus.STATUS_DISCONNECTED)
                         PolicyManager.Connect(address, sslPort, ots);
-                    else if (!ep.Equals(endPoint))
+                    else if (!currentEndPoint.Equals(endPoint))
                         PolicyManager.Connect(address, sslPort, ots);
                     return true;
                 }
