@@ -11,7 +11,7 @@ using Xunit;
 namespace GUI.Tests
 {
     /// <summary>
-    /// GUI mode (jobs 6-10, 12-14): portal launchers, the GUI-to-GUI service and the properties
+    /// GUI mode: portal launchers, the GUI-to-GUI service and the properties
     /// window following the policy-manager stand-in (libipc.so).
     /// </summary>
     [Collection("Forms")]
@@ -153,7 +153,7 @@ namespace GUI.Tests
             Assert.Equal(valid, pc.Validate());
         }
 
-        // ---- jobs 6-10: the running GUI and what a second start forwards to it ----
+        // ---- the running GUI and what a second start forwards to it ----
 
         [Fact]
         public void ServiceRunsOnlyWhereAGuiListens()
@@ -213,7 +213,7 @@ namespace GUI.Tests
             Assert.True(new GuiToGuiClient(sAddress).Connect(pc));
         }
 
-        // ---- jobs 12-14: the properties window and the screens it opens ----
+        // ---- the properties window and the screens it opens ----
 
         [Fact]
         public void PropertiesWindowShowsTheActiveConfigurationAndTheStatus()
