@@ -76,9 +76,8 @@ namespace GUI {
 				// back false when another instance already owns it.
 				hVpnGuiMutex = new Mutex(false, "Global\\SgVpnGui", out fGuiCreated);
 			}
-			catch (UnauthorizedAccessException uae) //Test code may open mutex without sufficient access rights
+			catch (UnauthorizedAccessException) //Test code may open mutex without sufficient access rights
 			{
-				String s = uae.Message;
 				// Lack of access is treated as proof that another GUI instance exists.
 				fGuiCreated = false; //VPN GUI is running?
 			}
