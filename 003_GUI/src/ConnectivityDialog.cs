@@ -95,7 +95,6 @@ namespace GUI
 		#region Windows Form Designer generated code
 		private void InitializeComponent()
 		{
-			ComponentResourceManager resources = new ComponentResourceManager(typeof(ConnectivityDialog));
 			this.mLblInfo = new System.Windows.Forms.Label();
 			this.mLblPrompt = new System.Windows.Forms.Label();
 			this.mRadioContinue = new System.Windows.Forms.RadioButton();
