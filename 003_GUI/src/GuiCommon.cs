@@ -732,9 +732,9 @@ namespace GUI
                                 }
                                 reader.Close();
                                 bool conflict = false;
-                                foreach (GatewayInfo info2 in pGatewayInfos)
+                                foreach (GatewayInfo knownInfo in pGatewayInfos)
                                 {
-                                    if (GatewayInfo.isConflict(info2, info))
+                                    if (GatewayInfo.isConflict(knownInfo, info))
                                     {
                                         conflict = true;
                                     }
