@@ -98,7 +98,7 @@ namespace GUI
         /// Returns how many backup addresses remain. Callers should check that this is above zero
         /// before calling getBackupIP.
         /// </summary>
-        public static int getBackupCheck()
+        public static int getBackupCount()
         {
             return backupIpList.Count;
         }
@@ -179,7 +179,7 @@ namespace GUI
                         // Any group that parses as a hexadecimal Int32 is accepted; its size is
                         // not checked further. An empty group or one too large for Int32 throws
                         // other exceptions than FormatException, which are handled the same way.
-                        int xx = Convert.ToInt32(s, 16);
+                        Convert.ToInt32(s, 16);
                         continue;
                     }
                     catch (SystemException ex)
@@ -223,10 +223,10 @@ namespace GUI
             {
                 return false;
             }
-            foreach (string str4 in ipv4)
+            foreach (string octet in ipv4)
             {
-                int temp = 0;
-                if ((!Int32.TryParse(str4, out temp) || (temp < 0)) || (temp > 0xff))
+                int octetValue = 0;
+                if ((!Int32.TryParse(octet, out octetValue) || (octetValue < 0)) || (octetValue > 0xff))
                 {
                     return false;
                 }
@@ -499,13 +499,13 @@ namespace GUI
         {
             // A missing key or value means CRL checking is off. A value that is not a DWORD makes
             // the int cast throw.
-            RegistryKey filesDataKey = OpenRegistryKey(@"SOFTWARE\Melteto\VPN Client\Startup\");
-            if (filesDataKey == null)
+            RegistryKey startupKey = OpenRegistryKey(@"SOFTWARE\Melteto\VPN Client\Startup\");
+            if (startupKey == null)
             {
                 return false;
             }
-            int crlCheck = (int)filesDataKey.GetValue("CrlCheck", 0);
-            filesDataKey.Close();
+            int crlCheck = (int)startupKey.GetValue("CrlCheck", 0);
+            startupKey.Close();
             return (crlCheck != 0);
         }
 
@@ -553,25 +553,25 @@ namespace GUI
         public static int MtuInitialValue()
         {
             int mtuValue = 1390;
-            RegistryKey filesDataKey = OpenRegistryKey(@"SYSTEM\CurrentControlSet\Services\sgravnic");
-            if (filesDataKey == null)
+            RegistryKey vnicKey = OpenRegistryKey(@"SYSTEM\CurrentControlSet\Services\sgravnic");
+            if (vnicKey == null)
             {
                 return mtuValue;
             }
-            int mtu = (int)filesDataKey.GetValue("VirtualAdapterMTU", mtuValue);
-            filesDataKey.Close();
+            int mtu = (int)vnicKey.GetValue("VirtualAdapterMTU", mtuValue);
+            vnicKey.Close();
             return mtu;
         }
 
         public static bool RandomLocalIkePorts()
         {
-            RegistryKey filesDataKey = OpenRegistryKey(@"SOFTWARE\Melteto\VPN Client\Startup\");
-            if (filesDataKey == null)
+            RegistryKey startupKey = OpenRegistryKey(@"SOFTWARE\Melteto\VPN Client\Startup\");
+            if (startupKey == null)
             {
                 return false;
             }
-            int randomIkePorts = (int)filesDataKey.GetValue("RandomLocalIkePorts", 0);
-            filesDataKey.Close();
+            int randomIkePorts = (int)startupKey.GetValue("RandomLocalIkePorts", 0);
+            startupKey.Close();
             return (randomIkePorts != 0);
         }
 
@@ -580,26 +580,26 @@ namespace GUI
         /// </summary>
         public static bool RememberUserNames()
         {
-            RegistryKey filesDataKey = OpenRegistryKey(@"SOFTWARE\Melteto\VPN Client\Startup\");
-            if (filesDataKey == null)
+            RegistryKey startupKey = OpenRegistryKey(@"SOFTWARE\Melteto\VPN Client\Startup\");
+            if (startupKey == null)
             {
                 return true;
             }
-            int val = (int)filesDataKey.GetValue("RememberUserNames", 1);
-            filesDataKey.Close();
-            return (val != 0);
+            int remember = (int)startupKey.GetValue("RememberUserNames", 1);
+            startupKey.Close();
+            return (remember != 0);
         }
 
         public static bool AutomaticIkeRetry()
         {
-            RegistryKey filesDataKey = OpenRegistryKey(@"SOFTWARE\Melteto\VPN Client\Startup\");
-            if (filesDataKey == null)
+            RegistryKey startupKey = OpenRegistryKey(@"SOFTWARE\Melteto\VPN Client\Startup\");
+            if (startupKey == null)
             {
                 return false;
             }
-            int randomIkePorts = (int)filesDataKey.GetValue("AutoIkeRetry", 0);
-            filesDataKey.Close();
-            return (randomIkePorts != 0);
+            int autoIkeRetry = (int)startupKey.GetValue("AutoIkeRetry", 0);
+            startupKey.Close();
+            return (autoIkeRetry != 0);
         }
 
         /// <summary>
@@ -732,9 +732,9 @@ namespace GUI
                                 }
                                 reader.Close();
                                 bool conflict = false;
-                                foreach (GatewayInfo info2 in pGatewayInfos)
+                                foreach (GatewayInfo knownInfo in pGatewayInfos)
                                 {
-                                    if (GatewayInfo.isConflict(info2, info))
+                                    if (GatewayInfo.isConflict(knownInfo, info))
                                     {
                                         conflict = true;
                                     }
@@ -800,9 +800,9 @@ namespace GUI
                 DateTime now = DateTime.Now;
                 TimeSpan span = now.Subtract(entry.TimeGenerated);
                 int days = span.Days;
-                if (days > 7)
+                if (days > GuiDefs.LOG_DAY_LIMIT)
                 {
-                    outputFile.WriteLine("Discarded entries more than " + 7.ToString() + " days old.");
+                    outputFile.WriteLine("Discarded entries more than " + GuiDefs.LOG_DAY_LIMIT.ToString() + " days old.");
                     return false;
                 }
                 outputFile.WriteLine(string.Format("{0,-19} {1,-11} {2,-10} {3}",
@@ -866,9 +866,9 @@ namespace GUI
                                     int mon = Convert.ToInt32(dateParts[1]);
                                     int day = Convert.ToInt32(dateParts[2]);
                                     TimeSpan span = DateTime.Now.Subtract(new DateTime(year, mon, day));
-                                    if (span.Days > 7)
+                                    if (span.Days > GuiDefs.LOG_DAY_LIMIT)
                                     {
-                                        result.AppendLine("Discarded entries more than " + 7.ToString() + " days old.");
+                                        result.AppendLine("Discarded entries more than " + GuiDefs.LOG_DAY_LIMIT.ToString() + " days old.");
                                         break;
                                     }
                                     // Pulls one preceding marker line into the section as well.
