@@ -21,9 +21,8 @@ namespace GUI
         public static void DisplayStatistics(NetworkStream outputStream)
         {
             uint iked_sa = 0, iked_sa_failed = 0, ipsecd_sa = 0, ipsecd_sa_failed = 0;
-            // The DHCP count returned here goes unused; the adapter section asks for its own
-            // count.
-            uint num_dhcp = 0, num_ikes = 0, num_ipsecs = 0;
+            // The SSL count returned here goes unused.
+            uint num_ssls = 0, num_ikes = 0, num_ipsecs = 0;
 
             if (outputStream == null) return;
             mOutStream = outputStream;
@@ -34,7 +33,7 @@ namespace GUI
                                                 ref ipsecd_sa_failed,
                                                 ref num_ikes,
                                                 ref num_ipsecs,
-                                                ref num_dhcp);
+                                                ref num_ssls);
 
             write("VPN Statistics:");
             write("===============");
@@ -56,7 +55,7 @@ namespace GUI
             for (uint i = 0; i < num_ikes; i++)
             {
                 uint version = 0;
-                uint port = 0;
+                uint id = 0;
                 StringBuilder createdAt = new StringBuilder(16);
                 StringBuilder gwAddr = new StringBuilder(64);
                 StringBuilder authMethod = new StringBuilder(32);
@@ -65,12 +64,12 @@ namespace GUI
                 StringBuilder mac = new StringBuilder(20);
                 StringBuilder prf = new StringBuilder(20);
                 StringBuilder sPort = new StringBuilder(16);
-                uint pportInPolicy = 0;
+                uint portIsLocal = 0;
 
                 // A return other than 1 skips this index silently, so fewer tunnel blocks may be
                 // printed than the count reported earlier.
                 if (PolicyManager.GetIkeVpnStats(i,
-                                                    ref port,
+                                                    ref id,
                                                     ref version,
                                                     createdAt,
                                                     gwAddr,
@@ -80,7 +79,7 @@ namespace GUI
                                                     mac,
                                                     prf,
                                                     sPort,
-                                                    ref pportInPolicy) == 1)
+                                                    ref portIsLocal) == 1)
                 {
                     displayIKE(version,
                                createdAt.ToString(),
@@ -91,7 +90,7 @@ namespace GUI
                                mac.ToString(),
                                prf.ToString(),
                                sPort.ToString(),
-                               pportInPolicy == 0 ? false : true);
+                               portIsLocal != 0);
                 }
             }
         }
@@ -100,7 +99,7 @@ namespace GUI
         {
             for (int i = 0; i < num_ipsecs; i++)
             {
-                uint mtu = 0;
+                uint id = 0;
                 StringBuilder localSelector = new StringBuilder(128);
                 StringBuilder remoteSelector = new StringBuilder(128);
                 uint rekeys = 0;
@@ -121,7 +120,7 @@ namespace GUI
                 // Any result other than 1 skips this tunnel. The cast back to uint cannot lose
                 // value, because i counts up from 0 and stays below a uint bound.
                 if (PolicyManager.GetIpsecVpnStats((uint)i,
-                                                   ref mtu,
+                                                   ref id,
                                                    localSelector,
                                                    remoteSelector,
                                                    pExpiresSec,
@@ -133,15 +132,12 @@ namespace GUI
                                                    IPcomp,
                                                    encrypt,
                                                    mac,
-                                                   ref outPackets,
                                                    ref inPackets,
+                                                   ref outPackets,
                                                    ref droppedPackets,
                                                    ref pmtuDisabled,
                                                    ref pmtu) == 1)
                 {
-                    // The in and out packet counters are passed in reverse of the parameter order.
-                    // The two counters therefore swap roles inside displayIPSec, and the printed
-                    // labels follow that swap.
                     displayIPSec(localSelector.ToString(),
                                  remoteSelector.ToString(),
                                  gwAddr.ToString(),
@@ -153,8 +149,8 @@ namespace GUI
                                  IPcomp.ToString(),
                                  encrypt.ToString(),
                                  mac.ToString(),
-                                 inPackets,
                                  outPackets,
+                                 inPackets,
                                  droppedPackets,
                                  pmtuDisabled,
                                  pmtu);
@@ -164,8 +160,8 @@ namespace GUI
 
         private static void displayVIPStatistics()
         {
-            uint pVipStatus = 0;
-            StringBuilder pVipIfName = new StringBuilder(64);
+            uint vipConfigured = 0;
+            StringBuilder vipAddress = new StringBuilder(64);
             uint mtu = 0;
             uint num_dhcp = 0;
             uint num_dns = 0;
@@ -175,8 +171,8 @@ namespace GUI
             string[] winss = null;
 
             StringBuilder attrServer = new StringBuilder(64);
-            PolicyManager.GetVipVpnStats(ref pVipStatus,
-                                         pVipIfName,
+            PolicyManager.GetVipVpnStats(ref vipConfigured,
+                                         vipAddress,
                                          ref mtu,
                                          ref num_dhcp,
                                          ref num_dns,
@@ -226,10 +222,10 @@ namespace GUI
 
             // Only a status of exactly 1 prints the adapter block. The server lists are fetched
             // earlier regardless of status, but are printed only here.
-            if (pVipStatus == 1)
+            if (vipConfigured == 1)
             {
                 write("");
-                write("VIP " + pVipIfName.ToString());
+                write("VIP " + vipAddress.ToString());
                 write("   MTU: " + mtu.ToString());
 
                 // An entry whose lookup returned 0 is still null in the array; concatenation turns
