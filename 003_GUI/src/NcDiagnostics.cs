@@ -840,8 +840,8 @@ namespace GUI
         private void finalizeCollection()
         {
             output("Data collection completed.");
-            string fileToDelete = copyZipFile();
-            output("Created diagnostics file " + fileToDelete + ".", true);
+            string zipPath = copyZipFile();
+            output("Created diagnostics file " + zipPath + ".", true);
         }
 
         /// <summary>
