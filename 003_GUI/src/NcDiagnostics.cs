@@ -154,9 +154,8 @@ namespace GUI
             {
                 File.Open(GuiDefs.DIAGNOSTICS_PATH + "system.txt", FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite).Close();
             }
-            catch (FileNotFoundException e)
+            catch (FileNotFoundException)
             {
-                var msg = e.Message;
                 if (GuiCommon.GetWindowsVersion() == GuiCommon.WindowsVersion.XP)
                 {
                     return mProcessSystemInfoStarted;

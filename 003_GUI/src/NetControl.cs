@@ -1356,9 +1356,8 @@ namespace GUI
 					}
 				}
 			}
-			catch(DirectoryNotFoundException e)
+			catch(DirectoryNotFoundException)
 			{
-				string message = e.Message;
 			}
 			catch(Exception e)
 			{
