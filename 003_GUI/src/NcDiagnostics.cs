@@ -117,12 +117,12 @@ namespace GUI
                 Dispose();
                 return;
             }
-            // The timer is one-shot (AutoReset false) and updateProgressBar restarts it at its
+            // The timer is one-shot (AutoReset false) and progressTimerElapsed restarts it at its
             // end, so ticks never overlap. Every step advance and the final copy happen on these
             // ticks, every 250 ms.
             mProgressTimer = new System.Timers.Timer();
             mProgressTimer.AutoReset = false;
-            mProgressTimer.Elapsed += new ElapsedEventHandler(updateProgressBar);
+            mProgressTimer.Elapsed += new ElapsedEventHandler(progressTimerElapsed);
             mProgressTimer.Interval = mProgressInterval;
             mProgressTimer.Start();
             output("Collection in progress...");
@@ -194,7 +194,7 @@ namespace GUI
         /// done, saves its captured output, advances mProcessIndex and starts the next step. Once
         /// zipping has begun, ticks only wait for createZip to set mFinished.
         /// </summary>
-        private void updateProgressBar(Object pObject, EventArgs pEventArgs)
+        private void progressTimerElapsed(Object pObject, EventArgs pEventArgs)
         {
             if (mCreatingZip)
             {
