@@ -1556,15 +1556,15 @@ namespace GUI
 			{
 				if(gwAuth == "RSA")
 				{
-					initConnGwAuth = 3;
+					initConnGwAuth = (int)GuiDefs.GwAuthMethod.RSA_SIGNATURES;
 				}
 				else if(gwAuth == "DSS")
 				{
-					initConnGwAuth = 2;
+					initConnGwAuth = (int)GuiDefs.GwAuthMethod.DSS_SIGNATURES;
 				}
 				else if(gwAuth == "ECDSA")
 				{
-					initConnGwAuth = 9;
+					initConnGwAuth = (int)GuiDefs.GwAuthMethod.ECDSA_SIGNATURES;
 				}
 				else
 				{
