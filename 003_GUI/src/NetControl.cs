@@ -1711,8 +1711,7 @@ namespace GUI
 					text += String.Format("{0,-31} ", eps);
 					text += String.Format("{0,-26} ", certFile);
 					text += String.Format("{0,-4} ", (GuiDefs.CertificateIDType)(GuiCommon.GetSelectedCertIDType(certFile)));
-					string xauth = cp.XAuthAvailable ? " X" : "  ";
-					text += xauth;
+					text += cp.XAuthAvailable ? " X" : "  ";
 					text += cp.TcpEncapsAvailable ? " T" : "  ";
 
 				}
@@ -1807,12 +1806,12 @@ namespace GUI
 			string currentConfig = pm_currentConfig.ToString();
 			mNegInProgress = pm_isNegInProgress != 0;
 
-			if(mLastStatusSeqNo != (long)pm_statusSeqNo)
+			if(mLastStatusSeqNo != pm_statusSeqNo)
 			{
 				// Taken as reported here, then replaced below by the stored end-point when the
 				// configuration changes.
 				mGateway = new EndPoint(pm_gwAddress.ToString(), pm_gwPort);
-				mLastStatusSeqNo = (long)pm_statusSeqNo;
+				mLastStatusSeqNo = pm_statusSeqNo;
 				mAutomatedVpn = pm_isLocked != 0;
 
 				// Settings from the startup config are sent only on the first successful contact
