@@ -1097,18 +1097,18 @@ namespace GUI
 		{
 			// The validators may complete the values in place. The old copy tells whether to warn
 			// about the change.
-			string tmp = mCertRequest.Attributes.AltSubjectValue;
+			string oldValue = mCertRequest.Attributes.AltSubjectValue;
 			if(!GuiCommon.ValidateAndParseAltSubjectValue(mCertRequest.Attributes.AltSubjectType, ref mCertRequest.Attributes.AltSubjectValue))
 			{
 				WriteToClient("Error: Invalid alternative subject value.");
 				return;
 			}
-			else if(tmp != mCertRequest.Attributes.AltSubjectValue)
+			else if(oldValue != mCertRequest.Attributes.AltSubjectValue)
 			{
 				WriteToClient("Warning: Changed incomplete alternative subject value to " + mCertRequest.Attributes.AltSubjectValue + ".");
 			}
 
-			tmp = mCertRequest.Attributes.SubjectName;
+			oldValue = mCertRequest.Attributes.SubjectName;
 			// Validated after the alternative subject, because the subject-name check depends on
 			// the alternative type and value.
 			if(!GuiCommon.ValidateAndParseSubjectName(ref mCertRequest.Attributes.SubjectName, mCertRequest.Attributes.AltSubjectType, mCertRequest.Attributes.AltSubjectValue))
@@ -1116,7 +1116,7 @@ namespace GUI
 				WriteToClient("Error: Invalid subject name.");
 				return;
 			}
-			else if(tmp != mCertRequest.Attributes.SubjectName)
+			else if(oldValue != mCertRequest.Attributes.SubjectName)
 			{
 				WriteToClient("Warning: Changed incomplete subject name to " + mCertRequest.Attributes.SubjectName + ".");
 			}
@@ -1345,8 +1345,8 @@ namespace GUI
 					// folder name is the configuration id.
 					if(File.Exists(folder + "\\config.xml"))
 					{
-						string[] tmp = folder.Split('\\', '/');
-						string config = tmp[tmp.Length-1];
+						string[] pathParts = folder.Split('\\', '/');
+						string config = pathParts[pathParts.Length-1];
 						if(! mConfigurations.Contains(config))
 						{
 							mConfigurations.Add(config);
