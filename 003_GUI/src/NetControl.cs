@@ -750,44 +750,44 @@ namespace GUI
 					break;
 				case ClientState.CertAltSubjectValuePrompt:
 					mCertRequest.Attributes.AltSubjectValue = inputText;
-					StringBuilder builder = new StringBuilder("Enter Private Key Length (");
+					StringBuilder lengthPrompt = new StringBuilder("Enter Private Key Length (");
 					foreach(KeyLength keyLength in CertRequest.KeyLengths)
 					{
-						builder.Append(keyLength.Length).Append("/");
+						lengthPrompt.Append(keyLength.Length).Append("/");
 					}
 					// Turns the trailing "/" into the closing "):". For example, lengths 1024 and
 					// 2048 give "Enter Private Key Length (1024/2048):".
-					builder.Replace("/", "):", builder.Length-1, 1);
-					WriteToClient(builder.ToString());
+					lengthPrompt.Replace("/", "):", lengthPrompt.Length-1, 1);
+					WriteToClient(lengthPrompt.ToString());
 					mClientState = ClientState.CertPrivateKeyLengthPrompt;
 					break;
 				case ClientState.CertPrivateKeyLengthPrompt:
-					KeyLength keyLength1 = KeyLength.GetKeyLength(CertRequest.KeyLengths, inputText);
-					if(keyLength1 == null)
+					KeyLength privateKeyLength = KeyLength.GetKeyLength(CertRequest.KeyLengths, inputText);
+					if(privateKeyLength == null)
 					{
-						keyLength1 = CertRequest.DEFAULT_KEYLENGTH;
+						privateKeyLength = CertRequest.DEFAULT_KEYLENGTH;
 						WriteToClient("Warning: Unknown value \"" + inputText + "\". Using default value "
-							+ keyLength1.Length + ".");
+							+ privateKeyLength.Length + ".");
 					}
-					mCertRequest.Attributes.PrivateKeyLength = keyLength1;
-					StringBuilder builder1 = new StringBuilder("Enter Private Key Type (");
+					mCertRequest.Attributes.PrivateKeyLength = privateKeyLength;
+					StringBuilder typePrompt = new StringBuilder("Enter Private Key Type (");
 					foreach(SignatureAlgorithm algorithm in CertRequest.Algorithms)
 					{
-						builder1.Append(algorithm.PrivateKeyType).Append("/");
+						typePrompt.Append(algorithm.PrivateKeyType).Append("/");
 					}
-					builder1.Replace("/", "):", builder1.Length-1, 1);
-					WriteToClient(builder1.ToString());
+					typePrompt.Replace("/", "):", typePrompt.Length-1, 1);
+					WriteToClient(typePrompt.ToString());
 					mClientState = ClientState.CertPrivateKeyTypePrompt;
 					break;
 				case ClientState.CertPrivateKeyTypePrompt:
-					SignatureAlgorithm algorithm1 = SignatureAlgorithm.GetAlgorithm(CertRequest.Algorithms, inputText);
-					if(algorithm1 == null)
+					SignatureAlgorithm signatureAlgorithm = SignatureAlgorithm.GetAlgorithm(CertRequest.Algorithms, inputText);
+					if(signatureAlgorithm == null)
 					{
-						algorithm1 = CertRequest.DEFAULT_ALGORITHM;
+						signatureAlgorithm = CertRequest.DEFAULT_ALGORITHM;
 						WriteToClient("Warning: Unknown value \"" + inputText + "\". Using default value "
-							+ algorithm1.PrivateKeyType + ".");
+							+ signatureAlgorithm.PrivateKeyType + ".");
 					}
-					mCertRequest.Attributes.SignatureAlgorithm = algorithm1;
+					mCertRequest.Attributes.SignatureAlgorithm = signatureAlgorithm;
 					WriteToClient("Enter Passphrase (\"\" for no passphrase):");
 					mClientState = ClientState.CertPassphrasePrompt;
 					break;
@@ -865,12 +865,12 @@ namespace GUI
 					mNotifState = NotifState.NoPrompt;
 					break;
 				case NotifState.BackupGwPrompt:
-					long answer1 = 1;
+					long backupAnswer = 1;
 					if(inputText == "N" || inputText == "n" || inputText == "NO" || inputText == "no")
 					{
-						answer1 = 2;
+						backupAnswer = 2;
 					}
-					PolicyManager.NcSendBackupGwAnswer(answer1);
+					PolicyManager.NcSendBackupGwAnswer(backupAnswer);
 					mNotifState = NotifState.NoPrompt;
 					break;
 				case NotifState.DpdPrompt:
