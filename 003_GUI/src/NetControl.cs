@@ -1238,20 +1238,20 @@ namespace GUI
 
 		private void setGlobalSetting(string setting, string value)
 		{
-			GuiDefs.Setting s;
+			GuiDefs.Setting settingId;
 			string settingName;
 			switch(setting)
 			{
 				case "RANDOM-PORTS":
-					s = GuiDefs.Setting.RANDOM_LOCAL_IKE_PORTS;
+					settingId = GuiDefs.Setting.RANDOM_LOCAL_IKE_PORTS;
 					settingName = "Random local IKE ports";
 					break;
 				case "AUTO-IKE-RETRY":
-					s = GuiDefs.Setting.AUTO_IKE_RETRY;
+					settingId = GuiDefs.Setting.AUTO_IKE_RETRY;
 					settingName = "Automatic IKE Retry";
 					break;
 				case "CRL-CHECK":
-					s = GuiDefs.Setting.CRL_CHECK;
+					settingId = GuiDefs.Setting.CRL_CHECK;
 					settingName = "CRL check";
 					break;
 				default:
@@ -1266,7 +1266,7 @@ namespace GUI
 				return;
 			}
 			bool enabled = (value == "1");
-			PolicyManager.SetSetting(s, enabled ? 1 : 0);
+			PolicyManager.SetSetting(settingId, enabled ? 1 : 0);
 			WriteToClient(settingName + (enabled ? " enabled." : " disabled."));
 		}
 
