@@ -466,7 +466,7 @@ namespace GUI
 			// A null separator splits on any whitespace. Runs of spaces leave empty tokens, which
 			// are skipped outside quotes but kept inside quotes.
 			string[] everySubstr = inputText.Split((char[])null);
-			Collection<string> cs = new Collection<string>();
+			Collection<string> tokens = new Collection<string>();
 
 			// quotesIdx is the token where an open quote started, or -1 while outside quotes.
 			// Example: N "C:\my dir" gives tokens "N", "C:\my dir". A quote that is never closed
@@ -486,7 +486,7 @@ namespace GUI
 					}
 					else if(everySubstr[i].Length > 0)
 					{
-						cs.Add(everySubstr[i]);
+						tokens.Add(everySubstr[i]);
 					}
 				}
 				// Also runs on the token that just opened the quote, so a single quoted word like
@@ -494,19 +494,19 @@ namespace GUI
 				if(quotesIdx >= 0 && everySubstr[i].EndsWith("\""))
 				{
 					everySubstr[i] = everySubstr[i].Substring(0, everySubstr[i].Length-1);
-					string str = everySubstr[quotesIdx];
+					string quoted = everySubstr[quotesIdx];
 					for(int j = quotesIdx+1; j <= i; j++)
 					{
-						str += " " + everySubstr[j];
+						quoted += " " + everySubstr[j];
 					}
-					cs.Add(str);
+					tokens.Add(quoted);
 					quotesIdx = -1;
 				}
 			}
 
 			// Empty input is ignored only at the command prompt. In the certificate prompts an
 			// empty line is a valid answer and falls through to its state.
-			if(cs.Count == 0 && mClientState == ClientState.CommandPrompt)
+			if(tokens.Count == 0 && mClientState == ClientState.CommandPrompt)
 			{
 				// No input; just ignore
 				return true;
@@ -517,13 +517,13 @@ namespace GUI
 				case ClientState.CommandPrompt:
 					// Only the command word is case-folded; arguments such as setting names and
 					// values stay case-sensitive.
-					cs[0] = cs[0].ToUpper();
-					switch(cs[0])
+					tokens[0] = tokens[0].ToUpper();
+					switch(tokens[0])
 					{
 						case "ADD":
 						case "A":
 							// Usage: ADD <ip address> <cert> <tcp port> <gw auth> [<gw info name>]
-							if(cs.Count < 5)
+							if(tokens.Count < 5)
 							{
 								WriteToClient("Usage: ADD <ip address> <cert> <tcp port> <gw auth> [<gw info name>]. Use");
 								WriteToClient("       cert value \"\" to use XAuth. Use tcp port value 0 to not use TCP");
@@ -532,15 +532,15 @@ namespace GUI
 							}
 							else
 							{
-								string gwAddress = cs[1];
-								string certFile = cs[2];
-								string tcpPort = cs[3];
-								string gwAuth = cs[4];
+								string gwAddress = tokens[1];
+								string certFile = tokens[2];
+								string tcpPort = tokens[3];
+								string gwAuth = tokens[4];
 								string gwInfoName = null;
 								string log = "Adding new gateway to end-point " + gwAddress;
-								if(cs.Count > 5)
+								if(tokens.Count > 5)
 								{
-									gwInfoName = cs[5];
+									gwInfoName = tokens[5];
 									log += " using gw info " + gwInfoName;
 								}
 								WriteToClient(log + ".");
@@ -551,14 +551,14 @@ namespace GUI
 						case "CERT":
 						case "E":
 							// Usage: CERT <cert file> <gw name>
-							if(cs.Count < 3)
+							if(tokens.Count < 3)
 							{
 								WriteToClient("Usage: CERT <cert file> <gw name>. Use cert value \"\" to use XAuth.");
 							}
 							else
 							{
-								string certFile = cs[1];
-								string configIdOrGwName = cs[2];
+								string certFile = tokens[1];
+								string configIdOrGwName = tokens[2];
 								setCertFile(configIdOrGwName, certFile);
 							}
 
@@ -566,13 +566,13 @@ namespace GUI
 						case "CHANGE":
 						case "C":
 							// Usage: CHANGE <gw name>
-							if(cs.Count < 2)
+							if(tokens.Count < 2)
 							{
 								WriteToClient("Usage: CHANGE <gw name>");
 							}
 							else
 							{
-								string configIdOrGwName = cs[1];
+								string configIdOrGwName = tokens[1];
 								updateConfigurationList();
 								changeConfiguration(configIdOrGwName, true);
 							}
@@ -588,15 +588,15 @@ namespace GUI
 							{
 								string address = mGateway.getAddress();
 								Int32 port = mGateway.getSslPort();
-								if(cs.Count > 1)
+								if(tokens.Count > 1)
 								{
-									address = cs[1];
-									if(cs.Count > 2)
+									address = tokens[1];
+									if(tokens.Count > 2)
 									{
 										// Convert.ToInt32 throws on non-numeric text. The
 										// exception is caught by the loop, which closes the
 										// console connection.
-										port = Convert.ToInt32(cs[2]);
+										port = Convert.ToInt32(tokens[2]);
 									}
 								}
 								connectVPN(address, port);
@@ -605,9 +605,9 @@ namespace GUI
 						case "DIAGNOSTICS":
 						case "N":
 							string outputPath = null;
-							if(cs.Count >= 2)
+							if(tokens.Count >= 2)
 							{
-								outputPath = cs[1];
+								outputPath = tokens[1];
 							}
 							collectDiagnostics(outputPath);
 							break;
@@ -618,16 +618,16 @@ namespace GUI
 						case "GW":
 						case "G":
 							// Usage: GW <gw name> <setting> <value>
-							if(cs.Count < 4)
+							if(tokens.Count < 4)
 							{
 								WriteToClient("Usage: GW <gw name> <setting> <value>. Setting can be:");
 								WriteToClient("       - TCP (value 0 or 1): Enables/disables TCP tunneling");
 							}
 							else
 							{
-								string configIdOrGwName = cs[1];
-								string setting = cs[2];
-								string value = cs[3];
+								string configIdOrGwName = tokens[1];
+								string setting = tokens[2];
+								string value = tokens[3];
 								setGwSetting(configIdOrGwName, setting, value);
 							}
 							break;
@@ -638,7 +638,7 @@ namespace GUI
 						case "ID":
 						case "I":
 							// Usage: ID <cert file> [<id type>]
-							if(cs.Count < 2)
+							if(tokens.Count < 2)
 							{
 								WriteToClient("Usage: (I)D <cert file> [<id type>]. If id type is not given, the current");
 								WriteToClient("       selected ID type will be displayed. Else it will be set. id type must");
@@ -647,11 +647,11 @@ namespace GUI
 							}
 							else
 							{
-								string certFile = cs[1];
+								string certFile = tokens[1];
 								string certIdType = null;
-								if(cs.Count >= 3)
+								if(tokens.Count >= 3)
 								{
-									certIdType = cs[2];
+									certIdType = tokens[2];
 								}
 								setCertIdType(certFile, certIdType);
 							}
@@ -664,16 +664,16 @@ namespace GUI
 						case "PASS":
 						case "P":
 							// Usage: PASS <cert file> <old> <new>
-							if(cs.Count < 4)
+							if(tokens.Count < 4)
 							{
 								WriteToClient("Usage: PASS <cert file> <old> <new>. Use value \"\" for either phrase to");
 								WriteToClient("       indicate empty passphrase");
 							}
 							else
 							{
-								string certFile = cs[1];
-								string oldPass = cs[2];
-								string newPass = cs[3];
+								string certFile = tokens[1];
+								string oldPass = tokens[2];
+								string newPass = tokens[3];
 								changePassphrase(certFile, oldPass, newPass);
 							}
 
@@ -682,20 +682,20 @@ namespace GUI
 						case "Q":
 							// Only an explicit GUI argument stops the service; a plain QUIT just
 							// ends this console session.
-							mExitGui = (cs.Count >= 2) && (cs[1] == "GUI" || cs[1] == "gui");
+							mExitGui = (tokens.Count >= 2) && (tokens[1] == "GUI" || tokens[1] == "gui");
 							ok = false;
 							exitPrompt();
 							break;
 						case "REMOVE":
 						case "M":
 							// Usage: REMOVE <gw name>
-							if(cs.Count < 2)
+							if(tokens.Count < 2)
 							{
 								WriteToClient("Usage: RE(M)OVE <gw name>");
 							}
 							else
 							{
-								string configIdOrGwName = cs[1];
+								string configIdOrGwName = tokens[1];
 								removeConfiguration(configIdOrGwName);
 							}
 
@@ -706,7 +706,7 @@ namespace GUI
 							break;
 						case "SETTING":
 							// Usage: SETTING <setting> <value>
-							if(cs.Count < 3)
+							if(tokens.Count < 3)
 							{
 								WriteToClient("Usage: SETTING <setting> <value>. Setting can be:");
 								WriteToClient("       - RANDOM-PORTS (value 0 or 1): Use random local IKE ports");
@@ -715,8 +715,8 @@ namespace GUI
 							}
 							else
 							{
-								string setting = cs[1];
-								string value = cs[2];
+								string setting = tokens[1];
+								string value = tokens[2];
 								setGlobalSetting(setting, value);
 							}
 							break;
@@ -729,7 +729,7 @@ namespace GUI
 							displayStatus();
 							break;
 						default:
-							WriteToClient("Unknown command: " + cs[0] + ".");
+							WriteToClient("Unknown command: " + tokens[0] + ".");
 							break;
 					}
 					break;
