@@ -2321,7 +2321,7 @@ namespace GUI
 		}
 
 		/// <summary>
-		/// Returns matching item from string array based on test. If no match found, 0 is returned.
+		/// Returns the index of the item equal to the text. If no match is found, 0 is returned.
 		/// </summary>
 		private int getIndex(string inputText, string[] stringArray)
 		{
