@@ -16,7 +16,7 @@ namespace GUI
         private Thread mThread;
         private string mProcessOutput;
         private string mProcessOutputFile;
-        private string mFilePath = GuiDefs.DIAGNOSTICS_PATH;
+        private string mOutputFolder = GuiDefs.DIAGNOSTICS_PATH;
         private int mProcessIndex;
         private bool mProcessSystemInfoStarted;
         private bool mProcessExited;
@@ -99,7 +99,7 @@ namespace GUI
                 mInstance = new NcDiagnostics(parent);
                 if (outputPath != null)
                 {
-                    mInstance.mFilePath = outputPath + '\\';
+                    mInstance.mOutputFolder = outputPath + '\\';
                 }
             }
             else
@@ -851,7 +851,7 @@ namespace GUI
         private String copyZipFile()
         {
             var sourcePath = GuiDefs.TEMP_PATH + mFileName;
-            var targetPath = mFilePath + mFileName;
+            var targetPath = mOutputFolder + mFileName;
 
             if (sourcePath == targetPath)
             {
