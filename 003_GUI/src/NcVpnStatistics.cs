@@ -104,7 +104,7 @@ namespace GUI
                 StringBuilder remoteSelector = new StringBuilder(128);
                 uint rekeys = 0;
                 StringBuilder gwAddr = new StringBuilder(64);
-                StringBuilder pExpiresSec = new StringBuilder(32);
+                StringBuilder expiresSec = new StringBuilder(32);
                 ulong expiresBytes = 0;
                 StringBuilder spiEspIn = new StringBuilder(16);
                 StringBuilder spiEspOut = new StringBuilder(16);
@@ -123,7 +123,7 @@ namespace GUI
                                                    ref id,
                                                    localSelector,
                                                    remoteSelector,
-                                                   pExpiresSec,
+                                                   expiresSec,
                                                    ref expiresBytes,
                                                    spiEspIn,
                                                    spiEspOut,
@@ -142,7 +142,7 @@ namespace GUI
                                  remoteSelector.ToString(),
                                  gwAddr.ToString(),
                                  rekeys,
-                                 pExpiresSec.ToString(),
+                                 expiresSec.ToString(),
                                  expiresBytes,
                                  spiEspIn.ToString(),
                                  spiEspOut.ToString(),
