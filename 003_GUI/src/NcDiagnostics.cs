@@ -16,7 +16,7 @@ namespace GUI
         private Thread mThread;
         private string mProcessOutput;
         private string mProcessOutputFile;
-        private string mFilePath = GuiDefs.DIAGNOSTICS_PATH;
+        private string mOutputFolder = GuiDefs.DIAGNOSTICS_PATH;
         private int mProcessIndex;
         private bool mProcessSystemInfoStarted;
         private bool mProcessExited;
@@ -99,7 +99,7 @@ namespace GUI
                 mInstance = new NcDiagnostics(parent);
                 if (outputPath != null)
                 {
-                    mInstance.mFilePath = outputPath + '\\';
+                    mInstance.mOutputFolder = outputPath + '\\';
                 }
             }
             else
@@ -117,12 +117,12 @@ namespace GUI
                 Dispose();
                 return;
             }
-            // The timer is one-shot (AutoReset false) and updateProgressBar restarts it at its
+            // The timer is one-shot (AutoReset false) and progressTimerElapsed restarts it at its
             // end, so ticks never overlap. Every step advance and the final copy happen on these
             // ticks, every 250 ms.
             mProgressTimer = new System.Timers.Timer();
             mProgressTimer.AutoReset = false;
-            mProgressTimer.Elapsed += new ElapsedEventHandler(updateProgressBar);
+            mProgressTimer.Elapsed += new ElapsedEventHandler(progressTimerElapsed);
             mProgressTimer.Interval = mProgressInterval;
             mProgressTimer.Start();
             output("Collection in progress...");
@@ -154,9 +154,8 @@ namespace GUI
             {
                 File.Open(GuiDefs.DIAGNOSTICS_PATH + "system.txt", FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite).Close();
             }
-            catch (FileNotFoundException e)
+            catch (FileNotFoundException)
             {
-                var msg = e.Message;
                 if (GuiCommon.GetWindowsVersion() == GuiCommon.WindowsVersion.XP)
                 {
                     return mProcessSystemInfoStarted;
@@ -195,7 +194,7 @@ namespace GUI
         /// done, saves its captured output, advances mProcessIndex and starts the next step. Once
         /// zipping has begun, ticks only wait for createZip to set mFinished.
         /// </summary>
-        private void updateProgressBar(Object pObject, EventArgs pEventArgs)
+        private void progressTimerElapsed(Object pObject, EventArgs pEventArgs)
         {
             if (mCreatingZip)
             {
@@ -840,8 +839,8 @@ namespace GUI
         private void finalizeCollection()
         {
             output("Data collection completed.");
-            string fileToDelete = copyZipFile();
-            output("Created diagnostics file " + fileToDelete + ".", true);
+            string zipPath = copyZipFile();
+            output("Created diagnostics file " + zipPath + ".", true);
         }
 
         /// <summary>
@@ -852,7 +851,7 @@ namespace GUI
         private String copyZipFile()
         {
             var sourcePath = GuiDefs.TEMP_PATH + mFileName;
-            var targetPath = mFilePath + mFileName;
+            var targetPath = mOutputFolder + mFileName;
 
             if (sourcePath == targetPath)
             {

@@ -466,7 +466,7 @@ namespace GUI
 			// A null separator splits on any whitespace. Runs of spaces leave empty tokens, which
 			// are skipped outside quotes but kept inside quotes.
 			string[] everySubstr = inputText.Split((char[])null);
-			Collection<string> cs = new Collection<string>();
+			Collection<string> tokens = new Collection<string>();
 
 			// quotesIdx is the token where an open quote started, or -1 while outside quotes.
 			// Example: N "C:\my dir" gives tokens "N", "C:\my dir". A quote that is never closed
@@ -486,7 +486,7 @@ namespace GUI
 					}
 					else if(everySubstr[i].Length > 0)
 					{
-						cs.Add(everySubstr[i]);
+						tokens.Add(everySubstr[i]);
 					}
 				}
 				// Also runs on the token that just opened the quote, so a single quoted word like
@@ -494,19 +494,19 @@ namespace GUI
 				if(quotesIdx >= 0 && everySubstr[i].EndsWith("\""))
 				{
 					everySubstr[i] = everySubstr[i].Substring(0, everySubstr[i].Length-1);
-					string str = everySubstr[quotesIdx];
+					string quoted = everySubstr[quotesIdx];
 					for(int j = quotesIdx+1; j <= i; j++)
 					{
-						str += " " + everySubstr[j];
+						quoted += " " + everySubstr[j];
 					}
-					cs.Add(str);
+					tokens.Add(quoted);
 					quotesIdx = -1;
 				}
 			}
 
 			// Empty input is ignored only at the command prompt. In the certificate prompts an
 			// empty line is a valid answer and falls through to its state.
-			if(cs.Count == 0 && mClientState == ClientState.CommandPrompt)
+			if(tokens.Count == 0 && mClientState == ClientState.CommandPrompt)
 			{
 				// No input; just ignore
 				return true;
@@ -517,13 +517,13 @@ namespace GUI
 				case ClientState.CommandPrompt:
 					// Only the command word is case-folded; arguments such as setting names and
 					// values stay case-sensitive.
-					cs[0] = cs[0].ToUpper();
-					switch(cs[0])
+					tokens[0] = tokens[0].ToUpper();
+					switch(tokens[0])
 					{
 						case "ADD":
 						case "A":
 							// Usage: ADD <ip address> <cert> <tcp port> <gw auth> [<gw info name>]
-							if(cs.Count < 5)
+							if(tokens.Count < 5)
 							{
 								WriteToClient("Usage: ADD <ip address> <cert> <tcp port> <gw auth> [<gw info name>]. Use");
 								WriteToClient("       cert value \"\" to use XAuth. Use tcp port value 0 to not use TCP");
@@ -532,15 +532,15 @@ namespace GUI
 							}
 							else
 							{
-								string gwAddress = cs[1];
-								string certFile = cs[2];
-								string tcpPort = cs[3];
-								string gwAuth = cs[4];
+								string gwAddress = tokens[1];
+								string certFile = tokens[2];
+								string tcpPort = tokens[3];
+								string gwAuth = tokens[4];
 								string gwInfoName = null;
 								string log = "Adding new gateway to end-point " + gwAddress;
-								if(cs.Count > 5)
+								if(tokens.Count > 5)
 								{
-									gwInfoName = cs[5];
+									gwInfoName = tokens[5];
 									log += " using gw info " + gwInfoName;
 								}
 								WriteToClient(log + ".");
@@ -551,14 +551,14 @@ namespace GUI
 						case "CERT":
 						case "E":
 							// Usage: CERT <cert file> <gw name>
-							if(cs.Count < 3)
+							if(tokens.Count < 3)
 							{
 								WriteToClient("Usage: CERT <cert file> <gw name>. Use cert value \"\" to use XAuth.");
 							}
 							else
 							{
-								string certFile = cs[1];
-								string configIdOrGwName = cs[2];
+								string certFile = tokens[1];
+								string configIdOrGwName = tokens[2];
 								setCertFile(configIdOrGwName, certFile);
 							}
 
@@ -566,13 +566,13 @@ namespace GUI
 						case "CHANGE":
 						case "C":
 							// Usage: CHANGE <gw name>
-							if(cs.Count < 2)
+							if(tokens.Count < 2)
 							{
 								WriteToClient("Usage: CHANGE <gw name>");
 							}
 							else
 							{
-								string configIdOrGwName = cs[1];
+								string configIdOrGwName = tokens[1];
 								updateConfigurationList();
 								changeConfiguration(configIdOrGwName, true);
 							}
@@ -588,15 +588,15 @@ namespace GUI
 							{
 								string address = mGateway.getAddress();
 								Int32 port = mGateway.getSslPort();
-								if(cs.Count > 1)
+								if(tokens.Count > 1)
 								{
-									address = cs[1];
-									if(cs.Count > 2)
+									address = tokens[1];
+									if(tokens.Count > 2)
 									{
 										// Convert.ToInt32 throws on non-numeric text. The
 										// exception is caught by the loop, which closes the
 										// console connection.
-										port = Convert.ToInt32(cs[2]);
+										port = Convert.ToInt32(tokens[2]);
 									}
 								}
 								connectVPN(address, port);
@@ -605,9 +605,9 @@ namespace GUI
 						case "DIAGNOSTICS":
 						case "N":
 							string outputPath = null;
-							if(cs.Count >= 2)
+							if(tokens.Count >= 2)
 							{
-								outputPath = cs[1];
+								outputPath = tokens[1];
 							}
 							collectDiagnostics(outputPath);
 							break;
@@ -618,16 +618,16 @@ namespace GUI
 						case "GW":
 						case "G":
 							// Usage: GW <gw name> <setting> <value>
-							if(cs.Count < 4)
+							if(tokens.Count < 4)
 							{
 								WriteToClient("Usage: GW <gw name> <setting> <value>. Setting can be:");
 								WriteToClient("       - TCP (value 0 or 1): Enables/disables TCP tunneling");
 							}
 							else
 							{
-								string configIdOrGwName = cs[1];
-								string setting = cs[2];
-								string value = cs[3];
+								string configIdOrGwName = tokens[1];
+								string setting = tokens[2];
+								string value = tokens[3];
 								setGwSetting(configIdOrGwName, setting, value);
 							}
 							break;
@@ -638,7 +638,7 @@ namespace GUI
 						case "ID":
 						case "I":
 							// Usage: ID <cert file> [<id type>]
-							if(cs.Count < 2)
+							if(tokens.Count < 2)
 							{
 								WriteToClient("Usage: (I)D <cert file> [<id type>]. If id type is not given, the current");
 								WriteToClient("       selected ID type will be displayed. Else it will be set. id type must");
@@ -647,11 +647,11 @@ namespace GUI
 							}
 							else
 							{
-								string certFile = cs[1];
+								string certFile = tokens[1];
 								string certIdType = null;
-								if(cs.Count >= 3)
+								if(tokens.Count >= 3)
 								{
-									certIdType = cs[2];
+									certIdType = tokens[2];
 								}
 								setCertIdType(certFile, certIdType);
 							}
@@ -664,16 +664,16 @@ namespace GUI
 						case "PASS":
 						case "P":
 							// Usage: PASS <cert file> <old> <new>
-							if(cs.Count < 4)
+							if(tokens.Count < 4)
 							{
 								WriteToClient("Usage: PASS <cert file> <old> <new>. Use value \"\" for either phrase to");
 								WriteToClient("       indicate empty passphrase");
 							}
 							else
 							{
-								string certFile = cs[1];
-								string oldPass = cs[2];
-								string newPass = cs[3];
+								string certFile = tokens[1];
+								string oldPass = tokens[2];
+								string newPass = tokens[3];
 								changePassphrase(certFile, oldPass, newPass);
 							}
 
@@ -682,20 +682,20 @@ namespace GUI
 						case "Q":
 							// Only an explicit GUI argument stops the service; a plain QUIT just
 							// ends this console session.
-							mExitGui = (cs.Count >= 2) && (cs[1] == "GUI" || cs[1] == "gui");
+							mExitGui = (tokens.Count >= 2) && (tokens[1] == "GUI" || tokens[1] == "gui");
 							ok = false;
 							exitPrompt();
 							break;
 						case "REMOVE":
 						case "M":
 							// Usage: REMOVE <gw name>
-							if(cs.Count < 2)
+							if(tokens.Count < 2)
 							{
 								WriteToClient("Usage: RE(M)OVE <gw name>");
 							}
 							else
 							{
-								string configIdOrGwName = cs[1];
+								string configIdOrGwName = tokens[1];
 								removeConfiguration(configIdOrGwName);
 							}
 
@@ -706,7 +706,7 @@ namespace GUI
 							break;
 						case "SETTING":
 							// Usage: SETTING <setting> <value>
-							if(cs.Count < 3)
+							if(tokens.Count < 3)
 							{
 								WriteToClient("Usage: SETTING <setting> <value>. Setting can be:");
 								WriteToClient("       - RANDOM-PORTS (value 0 or 1): Use random local IKE ports");
@@ -715,8 +715,8 @@ namespace GUI
 							}
 							else
 							{
-								string setting = cs[1];
-								string value = cs[2];
+								string setting = tokens[1];
+								string value = tokens[2];
 								setGlobalSetting(setting, value);
 							}
 							break;
@@ -729,7 +729,7 @@ namespace GUI
 							displayStatus();
 							break;
 						default:
-							WriteToClient("Unknown command: " + cs[0] + ".");
+							WriteToClient("Unknown command: " + tokens[0] + ".");
 							break;
 					}
 					break;
@@ -750,44 +750,44 @@ namespace GUI
 					break;
 				case ClientState.CertAltSubjectValuePrompt:
 					mCertRequest.Attributes.AltSubjectValue = inputText;
-					StringBuilder builder = new StringBuilder("Enter Private Key Length (");
+					StringBuilder lengthPrompt = new StringBuilder("Enter Private Key Length (");
 					foreach(KeyLength keyLength in CertRequest.KeyLengths)
 					{
-						builder.Append(keyLength.Length).Append("/");
+						lengthPrompt.Append(keyLength.Length).Append("/");
 					}
 					// Turns the trailing "/" into the closing "):". For example, lengths 1024 and
 					// 2048 give "Enter Private Key Length (1024/2048):".
-					builder.Replace("/", "):", builder.Length-1, 1);
-					WriteToClient(builder.ToString());
+					lengthPrompt.Replace("/", "):", lengthPrompt.Length-1, 1);
+					WriteToClient(lengthPrompt.ToString());
 					mClientState = ClientState.CertPrivateKeyLengthPrompt;
 					break;
 				case ClientState.CertPrivateKeyLengthPrompt:
-					KeyLength keyLength1 = KeyLength.GetKeyLength(CertRequest.KeyLengths, inputText);
-					if(keyLength1 == null)
+					KeyLength privateKeyLength = KeyLength.GetKeyLength(CertRequest.KeyLengths, inputText);
+					if(privateKeyLength == null)
 					{
-						keyLength1 = CertRequest.DEFAULT_KEYLENGTH;
+						privateKeyLength = CertRequest.DEFAULT_KEYLENGTH;
 						WriteToClient("Warning: Unknown value \"" + inputText + "\". Using default value "
-							+ keyLength1.Length + ".");
+							+ privateKeyLength.Length + ".");
 					}
-					mCertRequest.Attributes.PrivateKeyLength = keyLength1;
-					StringBuilder builder1 = new StringBuilder("Enter Private Key Type (");
+					mCertRequest.Attributes.PrivateKeyLength = privateKeyLength;
+					StringBuilder typePrompt = new StringBuilder("Enter Private Key Type (");
 					foreach(SignatureAlgorithm algorithm in CertRequest.Algorithms)
 					{
-						builder1.Append(algorithm.PrivateKeyType).Append("/");
+						typePrompt.Append(algorithm.PrivateKeyType).Append("/");
 					}
-					builder1.Replace("/", "):", builder1.Length-1, 1);
-					WriteToClient(builder1.ToString());
+					typePrompt.Replace("/", "):", typePrompt.Length-1, 1);
+					WriteToClient(typePrompt.ToString());
 					mClientState = ClientState.CertPrivateKeyTypePrompt;
 					break;
 				case ClientState.CertPrivateKeyTypePrompt:
-					SignatureAlgorithm algorithm1 = SignatureAlgorithm.GetAlgorithm(CertRequest.Algorithms, inputText);
-					if(algorithm1 == null)
+					SignatureAlgorithm signatureAlgorithm = SignatureAlgorithm.GetAlgorithm(CertRequest.Algorithms, inputText);
+					if(signatureAlgorithm == null)
 					{
-						algorithm1 = CertRequest.DEFAULT_ALGORITHM;
+						signatureAlgorithm = CertRequest.DEFAULT_ALGORITHM;
 						WriteToClient("Warning: Unknown value \"" + inputText + "\". Using default value "
-							+ algorithm1.PrivateKeyType + ".");
+							+ signatureAlgorithm.PrivateKeyType + ".");
 					}
-					mCertRequest.Attributes.SignatureAlgorithm = algorithm1;
+					mCertRequest.Attributes.SignatureAlgorithm = signatureAlgorithm;
 					WriteToClient("Enter Passphrase (\"\" for no passphrase):");
 					mClientState = ClientState.CertPassphrasePrompt;
 					break;
@@ -865,12 +865,12 @@ namespace GUI
 					mNotifState = NotifState.NoPrompt;
 					break;
 				case NotifState.BackupGwPrompt:
-					long answer1 = 1;
+					long backupAnswer = 1;
 					if(inputText == "N" || inputText == "n" || inputText == "NO" || inputText == "no")
 					{
-						answer1 = 2;
+						backupAnswer = 2;
 					}
-					PolicyManager.NcSendBackupGwAnswer(answer1);
+					PolicyManager.NcSendBackupGwAnswer(backupAnswer);
 					mNotifState = NotifState.NoPrompt;
 					break;
 				case NotifState.DpdPrompt:
@@ -1097,18 +1097,18 @@ namespace GUI
 		{
 			// The validators may complete the values in place. The old copy tells whether to warn
 			// about the change.
-			string tmp = mCertRequest.Attributes.AltSubjectValue;
+			string oldValue = mCertRequest.Attributes.AltSubjectValue;
 			if(!GuiCommon.ValidateAndParseAltSubjectValue(mCertRequest.Attributes.AltSubjectType, ref mCertRequest.Attributes.AltSubjectValue))
 			{
 				WriteToClient("Error: Invalid alternative subject value.");
 				return;
 			}
-			else if(tmp != mCertRequest.Attributes.AltSubjectValue)
+			else if(oldValue != mCertRequest.Attributes.AltSubjectValue)
 			{
 				WriteToClient("Warning: Changed incomplete alternative subject value to " + mCertRequest.Attributes.AltSubjectValue + ".");
 			}
 
-			tmp = mCertRequest.Attributes.SubjectName;
+			oldValue = mCertRequest.Attributes.SubjectName;
 			// Validated after the alternative subject, because the subject-name check depends on
 			// the alternative type and value.
 			if(!GuiCommon.ValidateAndParseSubjectName(ref mCertRequest.Attributes.SubjectName, mCertRequest.Attributes.AltSubjectType, mCertRequest.Attributes.AltSubjectValue))
@@ -1116,7 +1116,7 @@ namespace GUI
 				WriteToClient("Error: Invalid subject name.");
 				return;
 			}
-			else if(tmp != mCertRequest.Attributes.SubjectName)
+			else if(oldValue != mCertRequest.Attributes.SubjectName)
 			{
 				WriteToClient("Warning: Changed incomplete subject name to " + mCertRequest.Attributes.SubjectName + ".");
 			}
@@ -1238,20 +1238,20 @@ namespace GUI
 
 		private void setGlobalSetting(string setting, string value)
 		{
-			GuiDefs.Setting s;
+			GuiDefs.Setting settingId;
 			string settingName;
 			switch(setting)
 			{
 				case "RANDOM-PORTS":
-					s = GuiDefs.Setting.RANDOM_LOCAL_IKE_PORTS;
+					settingId = GuiDefs.Setting.RANDOM_LOCAL_IKE_PORTS;
 					settingName = "Random local IKE ports";
 					break;
 				case "AUTO-IKE-RETRY":
-					s = GuiDefs.Setting.AUTO_IKE_RETRY;
+					settingId = GuiDefs.Setting.AUTO_IKE_RETRY;
 					settingName = "Automatic IKE Retry";
 					break;
 				case "CRL-CHECK":
-					s = GuiDefs.Setting.CRL_CHECK;
+					settingId = GuiDefs.Setting.CRL_CHECK;
 					settingName = "CRL check";
 					break;
 				default:
@@ -1266,7 +1266,7 @@ namespace GUI
 				return;
 			}
 			bool enabled = (value == "1");
-			PolicyManager.SetSetting(s, enabled ? 1 : 0);
+			PolicyManager.SetSetting(settingId, enabled ? 1 : 0);
 			WriteToClient(settingName + (enabled ? " enabled." : " disabled."));
 		}
 
@@ -1345,8 +1345,8 @@ namespace GUI
 					// folder name is the configuration id.
 					if(File.Exists(folder + "\\config.xml"))
 					{
-						string[] tmp = folder.Split('\\', '/');
-						string config = tmp[tmp.Length-1];
+						string[] pathParts = folder.Split('\\', '/');
+						string config = pathParts[pathParts.Length-1];
 						if(! mConfigurations.Contains(config))
 						{
 							mConfigurations.Add(config);
@@ -1356,9 +1356,8 @@ namespace GUI
 					}
 				}
 			}
-			catch(DirectoryNotFoundException e)
+			catch(DirectoryNotFoundException)
 			{
-				string message = e.Message;
 			}
 			catch(Exception e)
 			{
@@ -1557,15 +1556,15 @@ namespace GUI
 			{
 				if(gwAuth == "RSA")
 				{
-					initConnGwAuth = 3;
+					initConnGwAuth = (int)GuiDefs.GwAuthMethod.RSA_SIGNATURES;
 				}
 				else if(gwAuth == "DSS")
 				{
-					initConnGwAuth = 2;
+					initConnGwAuth = (int)GuiDefs.GwAuthMethod.DSS_SIGNATURES;
 				}
 				else if(gwAuth == "ECDSA")
 				{
-					initConnGwAuth = 9;
+					initConnGwAuth = (int)GuiDefs.GwAuthMethod.ECDSA_SIGNATURES;
 				}
 				else
 				{
@@ -1712,8 +1711,7 @@ namespace GUI
 					text += String.Format("{0,-31} ", eps);
 					text += String.Format("{0,-26} ", certFile);
 					text += String.Format("{0,-4} ", (GuiDefs.CertificateIDType)(GuiCommon.GetSelectedCertIDType(certFile)));
-					string xauth = cp.XAuthAvailable ? " X" : "  ";
-					text += xauth;
+					text += cp.XAuthAvailable ? " X" : "  ";
 					text += cp.TcpEncapsAvailable ? " T" : "  ";
 
 				}
@@ -1808,12 +1806,12 @@ namespace GUI
 			string currentConfig = pm_currentConfig.ToString();
 			mNegInProgress = pm_isNegInProgress != 0;
 
-			if(mLastStatusSeqNo != (long)pm_statusSeqNo)
+			if(mLastStatusSeqNo != pm_statusSeqNo)
 			{
 				// Taken as reported here, then replaced below by the stored end-point when the
 				// configuration changes.
 				mGateway = new EndPoint(pm_gwAddress.ToString(), pm_gwPort);
-				mLastStatusSeqNo = (long)pm_statusSeqNo;
+				mLastStatusSeqNo = pm_statusSeqNo;
 				mAutomatedVpn = pm_isLocked != 0;
 
 				// Settings from the startup config are sent only on the first successful contact
@@ -2323,7 +2321,7 @@ namespace GUI
 		}
 
 		/// <summary>
-		/// Returns matching item from string array based on test. If no match found, 0 is returned.
+		/// Returns the index of the item equal to the text. If no match is found, 0 is returned.
 		/// </summary>
 		private int getIndex(string inputText, string[] stringArray)
 		{
