@@ -161,14 +161,14 @@ namespace GUI
         {
             // Column 1 is the message and column 2 is the hidden extra data. Messages with extra
             // data are styled like links, which can be clicked or opened with Enter.
-            if (e.ColumnIndex == 1)
+            if (e.ColumnIndex == INDEX_VIEW_MESSAGE)
             {
-                if (mGridLog.Rows[e.RowIndex].Cells[2].Value != null) // Extra data available 
+                if (mGridLog.Rows[e.RowIndex].Cells[INDEX_VIEW_EXTRA_DATA].Value != null) // Extra data available 
                 {
                     e.CellStyle.ForeColor = Color.Blue;
                     e.CellStyle.Font = mLinkFont ?? (mLinkFont = new Font(this.Font, FontStyle.Underline));
                 }
-                else if (mGridLog.Rows[e.RowIndex].Cells[0].Value != null && string.IsNullOrEmpty(mGridLog.Rows[e.RowIndex].Cells[0].Value.ToString())) // Fatal error row,
+                else if (mGridLog.Rows[e.RowIndex].Cells[INDEX_VIEW_TIME].Value != null && string.IsNullOrEmpty(mGridLog.Rows[e.RowIndex].Cells[INDEX_VIEW_TIME].Value.ToString())) // Fatal error row,
                 {
                     e.CellStyle.ForeColor = Color.Red;
                 }
@@ -177,9 +177,9 @@ namespace GUI
 
         private void mGridLog_CellClick(object sender, DataGridViewCellEventArgs e)
         {
-            if (e.RowIndex >= 0 && e.RowIndex < mGridLog.RowCount && e.ColumnIndex == 1 && mGridLog.Rows[e.RowIndex].Cells[2].Value != null)
+            if (e.RowIndex >= 0 && e.RowIndex < mGridLog.RowCount && e.ColumnIndex == INDEX_VIEW_MESSAGE && mGridLog.Rows[e.RowIndex].Cells[INDEX_VIEW_EXTRA_DATA].Value != null)
             {
-                new LogViewerExtraDataDialog(mGridLog.Rows[e.RowIndex].Cells[1].Value.ToString() + "\r\n" + mGridLog.Rows[e.RowIndex].Cells[2].Value.ToString());
+                new LogViewerExtraDataDialog(mGridLog.Rows[e.RowIndex].Cells[INDEX_VIEW_MESSAGE].Value.ToString() + "\r\n" + mGridLog.Rows[e.RowIndex].Cells[INDEX_VIEW_EXTRA_DATA].Value.ToString());
             }
         }
 
@@ -187,9 +187,9 @@ namespace GUI
         {
             if (mGridLog.Focused && e.KeyCode == Keys.Return)
             {
-                if (mGridLog.SelectedRows.Count > 0 && mGridLog.SelectedRows[0].Cells[2].Value != null)
+                if (mGridLog.SelectedRows.Count > 0 && mGridLog.SelectedRows[0].Cells[INDEX_VIEW_EXTRA_DATA].Value != null)
                 {
-                    new LogViewerExtraDataDialog(mGridLog.SelectedRows[0].Cells[1].Value.ToString() + "\r\n" + mGridLog.SelectedRows[0].Cells[2].Value.ToString());
+                    new LogViewerExtraDataDialog(mGridLog.SelectedRows[0].Cells[INDEX_VIEW_MESSAGE].Value.ToString() + "\r\n" + mGridLog.SelectedRows[0].Cells[INDEX_VIEW_EXTRA_DATA].Value.ToString());
                 }
 
                 // The Ding sound can be avoided by setting this property to true
@@ -459,7 +459,7 @@ namespace GUI
             if (index >= 0 && index < mGridLog.RowCount)
             {
                 mGridLog.ClearSelection();
-                mGridLog.CurrentCell = mGridLog.Rows[index].Cells[1];
+                mGridLog.CurrentCell = mGridLog.Rows[index].Cells[INDEX_VIEW_MESSAGE];
             }
         }
 
@@ -719,9 +719,9 @@ namespace GUI
             for (index = startIndex; index < targetEndIndex; index++)
             {
                 string line = log_entries[index];
-                // Split(null, 5) splits on whitespace into at most 5 fields, so the message field
+                // The split on whitespace gives at most FILE_COLUMN_COUNT fields, so the message field
                 // keeps its inner spaces. The expected layout is tag, date, time, module, message.
-                string[] items = line.Split(null, 5);
+                string[] items = line.Split(null, FILE_COLUMN_COUNT);
 
                 // In time-window mode, everything is skipped until the first "!" line whose
                 // timestamp is later than boundaryTime. After that line, filtering stops and every
@@ -743,7 +743,7 @@ namespace GUI
                 {
                     // A tagged line with fewer than five fields is treated as continuation text of
                     // the pending entry.
-                    if (items.Length != 5) // Skip unformatted log, but include the message
+                    if (items.Length != FILE_COLUMN_COUNT) // Skip unformatted log, but include the message
                     {
                         sbData.Append("\r\n").Append(line);
                         continue;
@@ -783,7 +783,7 @@ namespace GUI
                         index++;
                         for (; index < log_entries.Length; index++)
                         {
-                            items = log_entries[index].Split(null, 5);
+                            items = log_entries[index].Split(null, FILE_COLUMN_COUNT);
                             if (items[INDEX_FILE_START_TAG] == MESSAGE_SG_EVENT_TAG || items[INDEX_FILE_START_TAG] == MESSAGE_START_FATAL) // Reach first SG event log or Fatal error
                             {
                                 index--;
