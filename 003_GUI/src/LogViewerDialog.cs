@@ -665,7 +665,7 @@ namespace GUI
             bool ignoreSgEvent = true;
             DateTime boundaryTime = DateTime.Now;
 
-            bool fatalError = false;
+            bool pendingIsSgEvent = false;
 
             if (mRealTime || mShowAllLogs || mShowDetailedLogs)
             {
@@ -762,20 +762,19 @@ namespace GUI
 
                     // The previous entry is written out only when a new header starts. Up to then
                     // its continuation lines are still collecting in sbData. In standard mode only
-                    // "!" entries carry fatalError, so only they are flushed here.
-                    if (string.IsNullOrEmpty(viewMsg) == false && (mShowDetailedLogs || fatalError))
+                    // "!" entries carry pendingIsSgEvent, so only they are flushed here.
+                    if (string.IsNullOrEmpty(viewMsg) == false && (mShowDetailedLogs || pendingIsSgEvent))
                     {
                         addLogEntry(viewTime, viewMsg, sbData.ToString());
                     }
 
-                    // From here, fatalError means "the pending entry is an '!' event", not a
-                    // "Fatal" line.
-                    fatalError = items[INDEX_FILE_START_TAG] == MESSAGE_SG_EVENT_TAG;
+                    // The header read here becomes the pending entry.
+                    pendingIsSgEvent = items[INDEX_FILE_START_TAG] == MESSAGE_SG_EVENT_TAG;
 
                     // In standard modes only "!" entries are shown. When a "*" header arrives, the
                     // loop jumps ahead to the next "!" or "Fatal" line. It then steps back one, so
                     // that the outer loop's index++ lands on that line.
-                    if (mShowDetailedLogs == false && fatalError == false) // Skip all non SG Event log in standard mode (default)
+                    if (mShowDetailedLogs == false && pendingIsSgEvent == false) // Skip all non SG Event log in standard mode (default)
                     {
                         viewTime = "";
                         viewMsg = "";
@@ -805,7 +804,7 @@ namespace GUI
                 else if (items[INDEX_FILE_START_TAG] == MESSAGE_START_FATAL) // Fatal errors may be ignored due to time
                 {
                     // The pending entry, with its extra data, is added first; the Fatal row follows it.
-                    if (string.IsNullOrEmpty(viewMsg) == false && (mShowDetailedLogs || fatalError))
+                    if (string.IsNullOrEmpty(viewMsg) == false && (mShowDetailedLogs || pendingIsSgEvent))
                     {
                         addLogEntry(viewTime, viewMsg, sbData.ToString());
                         sbData.Length = 0;
@@ -816,7 +815,7 @@ namespace GUI
                         msg = MESSAGE_START_FATAL + ": " + items[INDEX_FILE_MESSAGE];
                     }
                     addLogEntry("", msg, sbData.ToString());
-                    fatalError = false;
+                    pendingIsSgEvent = false;
                     viewTime = "";
                     viewMsg = "";
                     sbData.Length = 0;
@@ -832,7 +831,7 @@ namespace GUI
             }
 
             // The last pending entry has no following header to flush it, so it is added here.
-            if (mShowDetailedLogs || fatalError)
+            if (mShowDetailedLogs || pendingIsSgEvent)
             {
                 addLogEntry(viewTime, viewMsg, sbData.ToString());
             }
