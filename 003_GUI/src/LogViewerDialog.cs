@@ -338,11 +338,11 @@ namespace GUI
                 // In real-time view the grid always scrolls to the newest row, so scrollbars and
                 // Find are disabled.
                 mGridLog.ScrollBars = mRealTime?ScrollBars.None:ScrollBars.Vertical;
-                DateTime a = DateTime.Now;
+                DateTime updateStart = DateTime.Now;
                 GUI.GuiCommon.LogMessage("Updating view");
                 updateView(readLogFiles());
-                DateTime b = DateTime.Now;
-                GUI.GuiCommon.LogMessage("View updated, took " + b.Subtract(a).ToString());
+                DateTime updateEnd = DateTime.Now;
+                GUI.GuiCommon.LogMessage("View updated, took " + updateEnd.Subtract(updateStart).ToString());
                 mGridLog.ClearSelection();
                 Cursor.Current = Cursors.Default;
             }
