@@ -599,7 +599,7 @@ namespace GUI
         /// 0, so a bad field usually makes the entry count as earlier. Fractional seconds after '.'
         /// are ignored.
         /// </summary>
-        private bool compareLogTime(DateTime pBoundaryTime, string pDate, string pTime)
+        private bool isLogTimeLater(DateTime pBoundaryTime, string pDate, string pTime)
         {
             string[] dateArray = pDate.Split(new char[] { '/' });
             string[] timeArray = pTime.Split(new char[] { ':', '.' });
@@ -728,7 +728,7 @@ namespace GUI
                 // later line is processed. This assumes the file is in time order.
                 if (ignoreSgEvent)
                 {
-                    if (items[INDEX_FILE_START_TAG] == MESSAGE_SG_EVENT_TAG && compareLogTime(boundaryTime, items[INDEX_FILE_DATE], items[INDEX_FILE_TIME]))
+                    if (items[INDEX_FILE_START_TAG] == MESSAGE_SG_EVENT_TAG && isLogTimeLater(boundaryTime, items[INDEX_FILE_DATE], items[INDEX_FILE_TIME]))
                     {
                         ignoreSgEvent = false;
                     }
