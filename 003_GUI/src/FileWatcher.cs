@@ -211,8 +211,7 @@ namespace GUI
 
         private static void mWatcher_Changed(object sender, FileSystemEventArgs e)
         {
-            string fileName = e.FullPath;          // Full path
-            string fileOnlyName = e.Name;          // Only name
+            string fullPath = e.FullPath;
             WatcherChangeTypes changedType = e.ChangeType;
             Collection<ReceiverEntry> receiverList = new Collection<ReceiverEntry>();
 
@@ -223,7 +222,7 @@ namespace GUI
             {
                 // Substring match: a key also matches any path that merely contains it, and one
                 // event can reach several directories' receivers.
-                if (fileName.Contains(key))
+                if (fullPath.Contains(key))
                 {
                     foreach (ReceiverEntry entry in (Collection < ReceiverEntry >)mDirectoryToReceivers[key])
                     {
@@ -251,22 +250,22 @@ namespace GUI
 
             if (receiverList.Count > 0)
             {
-                foreach (ReceiverEntry receiver in receiverList)
+                foreach (ReceiverEntry entry in receiverList)
                 {
 
                     // Types is a flag set, so any overlap with the event's change type lets the
                     // event through.
-                    if ((receiver.Types & changedType) != 0)
+                    if ((entry.Types & changedType) != 0)
                     {
                         // Contains is always empty here, so this test passes for every path.
-                        if (fileName.Contains(receiver.Contains))
+                        if (fullPath.Contains(entry.Contains))
                         {
-                            if (!mReceiverToEvents.ContainsKey(receiver.Receiver))
+                            if (!mReceiverToEvents.ContainsKey(entry.Receiver))
                             {
                                 Collection<FileSystemEventArgs> eventList = new Collection<FileSystemEventArgs>();
                                 eventList.Add(e);
 
-                                mReceiverToEvents.Add(receiver.Receiver, eventList);
+                                mReceiverToEvents.Add(entry.Receiver, eventList);
                             }
                             else
                             {
@@ -275,7 +274,7 @@ namespace GUI
                                 // in a second deliver two events.
                                 bool isAdded = true;
 
-                                foreach (FileSystemEventArgs e2 in (Collection<FileSystemEventArgs>)mReceiverToEvents[receiver.Receiver])
+                                foreach (FileSystemEventArgs e2 in (Collection<FileSystemEventArgs>)mReceiverToEvents[entry.Receiver])
                                 {
                                     if (e2.ChangeType == changedType)
                                     {
@@ -286,7 +285,7 @@ namespace GUI
 
                                 if (isAdded)
                                 {
-                                    ((Collection<FileSystemEventArgs>)mReceiverToEvents[receiver.Receiver]).Add(e);
+                                    ((Collection<FileSystemEventArgs>)mReceiverToEvents[entry.Receiver]).Add(e);
                                 }
                             }
                         }
