@@ -272,18 +272,18 @@ namespace GUI
                                 // Only the first event of each change type per receiver is kept
                                 // until the next tick; e.g. three Changed events and one Deleted
                                 // in a second deliver two events.
-                                bool isAdded = true;
+                                bool isFirstOfType = true;
 
-                                foreach (FileSystemEventArgs e2 in (Collection<FileSystemEventArgs>)mReceiverToEvents[entry.Receiver])
+                                foreach (FileSystemEventArgs heldEvent in (Collection<FileSystemEventArgs>)mReceiverToEvents[entry.Receiver])
                                 {
-                                    if (e2.ChangeType == changedType)
+                                    if (heldEvent.ChangeType == changedType)
                                     {
-                                        isAdded = false;
+                                        isFirstOfType = false;
                                         break;
                                     }
                                 }
 
-                                if (isAdded)
+                                if (isFirstOfType)
                                 {
                                     ((Collection<FileSystemEventArgs>)mReceiverToEvents[entry.Receiver]).Add(e);
                                 }
