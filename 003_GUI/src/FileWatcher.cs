@@ -165,11 +165,11 @@ namespace GUI
                 return;
             }
 
-            string target = (string)mReceiverToDirectories[key];
+            string directory = (string)mReceiverToDirectories[key];
 
             mMutex.WaitOne();
 
-            Collection<ReceiverEntry> receivers = (Collection<ReceiverEntry>)mDirectoryToReceivers[target];
+            Collection<ReceiverEntry> receivers = (Collection<ReceiverEntry>)mDirectoryToReceivers[directory];
             // Removing then breaking at once keeps the enumerator from being used after the
             // collection changes.
             foreach (ReceiverEntry entry in receivers)
@@ -185,7 +185,7 @@ namespace GUI
             // receivers.
             if (receivers.Count == 0)
             {
-                mDirectoryToReceivers.Remove(target);
+                mDirectoryToReceivers.Remove(directory);
             }
 
             mReceiverToDirectories.Remove(key);
@@ -198,7 +198,7 @@ namespace GUI
         /// Delivers each receiver's batch, then clears all batches; HandleFileEvent runs while the
         /// mutex is held, so it must not register or unregister.
         /// </summary>
-        private static void notifyReceivers(object sender)
+        private static void notifyReceivers(object state)
         {
             mMutex.WaitOne();
             foreach (ReceiverID receiver in mReceiverToEvents.Keys)
