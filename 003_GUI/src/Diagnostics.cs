@@ -1057,13 +1057,13 @@ namespace GUI
         /**
          * Event handler to store console process output.
          */
-        private void outputHandler(object sender, DataReceivedEventArgs output)
+        private void outputHandler(object sender, DataReceivedEventArgs e)
         {
-            if (output.Data != null)
+            if (e.Data != null)
             {
                 // Runs on a thread-pool thread. The text builds up until the step ends, and it
                 // stays null if the process writes nothing.
-                mProcessOutput += output.Data + "\r\n";
+                mProcessOutput += e.Data + "\r\n";
             }
         }
 
