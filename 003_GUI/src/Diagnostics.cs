@@ -459,9 +459,9 @@ namespace GUI
                 EventLog eventLog = null;
                 // Writes the Application, System and Security logs one after another into one
                 // file. The default branch cannot be reached while the bound stays at 3.
-                for (int i = 0; i < 3; i++)
+                for (int logIndex = 0; logIndex < 3; logIndex++)
                 {
-                    switch (i)
+                    switch (logIndex)
                     {
                         case 0:
                             sw.WriteLine("Application Log:");
@@ -484,7 +484,7 @@ namespace GUI
                             eventLog = mEventLogSecurity;
                             break;
                         default:
-                            GuiCommon.LogMessage("Invalid log index " + i + " when collecting Event Logs");
+                            GuiCommon.LogMessage("Invalid log index " + logIndex + " when collecting Event Logs");
                             sw.Close();
                             return;
                     }
@@ -494,9 +494,9 @@ namespace GUI
                         // Entries are read newest first. Reading stops when
                         // CollectEventLogEntryToFile returns false, so its limit sets how far back
                         // each log goes.
-                        for (int i2 = eventLog.Entries.Count - 1; i2 >= 0; i2--)
+                        for (int entryIndex = eventLog.Entries.Count - 1; entryIndex >= 0; entryIndex--)
                         {
-                            if (!GuiCommon.CollectEventLogEntryToFile(eventLog.Entries[i2], sw))
+                            if (!GuiCommon.CollectEventLogEntryToFile(eventLog.Entries[entryIndex], sw))
                             {
                                 break;
                             }
