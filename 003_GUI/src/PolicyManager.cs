@@ -463,7 +463,7 @@ namespace GUI
         /// <summary>
         /// Sets the DTLS for the configuration.
         /// </summary>
-        public static void setDTLS(string config, bool enabled)
+        public static void SetDTLS(string config, bool enabled)
         {
             SetDTLSArgs args = new SetDTLSArgs(config, enabled);
             execute(setDTLS, args);
