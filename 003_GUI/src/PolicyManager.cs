@@ -93,7 +93,7 @@ namespace GUI
         [DllImport("ipc.dll", CharSet = CharSet.Ansi)]
         public static extern void sg_get_pm_status(ref long connected, ref long automated_vpn, ref long traffic_capture, 
                 ref long neg_in_progress, ref long reauth_required, StringBuilder configuration,
-                StringBuilder gateway, ref int ssl_port, ref ulong reauth_in_s, ref long time);
+                StringBuilder gateway, ref int ssl_port, ref ulong reauth_in_s, ref long seq_no);
         [DllImport("ipc.dll")]
         public static extern int sg_get_prv_key_refresh_result(ref long result);
         [DllImport("ipc.dll")]
