@@ -410,8 +410,7 @@ namespace GUI
             // the text box are sent to the UI thread through Invoke.
             if (mTxtInfo.InvokeRequired)
             {
-                ProcessOutput pr = new ProcessOutput(output);
-                this.Invoke(pr, message);
+                this.Invoke(new ProcessOutput(output), message);
             }
             else
             {
@@ -889,8 +888,7 @@ namespace GUI
                     break;
                 case 20:
                     output("   - driver status...");
-                    string args = BuildDriverStatusPowerShellArgs();
-                    isStarted = executeProcess(GuiCommon.GetPowerShellDir(), "powershell.exe", args, "drivers.txt", null);
+                    isStarted = executeProcess(GuiCommon.GetPowerShellDir(), "powershell.exe", BuildDriverStatusPowerShellArgs(), "drivers.txt", null);
                     break;
                 case 21:
                     output("   - running processes...");
