@@ -131,18 +131,18 @@ namespace GUI
 
             // receiver to directory and its change type
             ReceiverID key = new ReceiverID(receiver, fileType);
-            ReceiverEntry value = new ReceiverEntry(key, types, contains);
+            ReceiverEntry entry = new ReceiverEntry(key, types, contains);
 
             mMutex.WaitOne();
 
             if (mDirectoryToReceivers.ContainsKey(directory))
             {
-                ((Collection<ReceiverEntry>)mDirectoryToReceivers[directory]).Add(value);
+                ((Collection<ReceiverEntry>)mDirectoryToReceivers[directory]).Add(entry);
             }
             else
             {
                 Collection<ReceiverEntry> receivers = new Collection<ReceiverEntry>();
-                receivers.Add(value);
+                receivers.Add(entry);
 
                 mDirectoryToReceivers.Add(directory, receivers);
             }
