@@ -410,8 +410,7 @@ namespace GUI
             // the text box are sent to the UI thread through Invoke.
             if (mTxtInfo.InvokeRequired)
             {
-                ProcessOutput pr = new ProcessOutput(output);
-                this.Invoke(pr, message);
+                this.Invoke(new ProcessOutput(output), message);
             }
             else
             {
@@ -459,9 +458,9 @@ namespace GUI
                 EventLog eventLog = null;
                 // Writes the Application, System and Security logs one after another into one
                 // file. The default branch cannot be reached while the bound stays at 3.
-                for (int i = 0; i < 3; i++)
+                for (int logIndex = 0; logIndex < 3; logIndex++)
                 {
-                    switch (i)
+                    switch (logIndex)
                     {
                         case 0:
                             sw.WriteLine("Application Log:");
@@ -484,7 +483,7 @@ namespace GUI
                             eventLog = mEventLogSecurity;
                             break;
                         default:
-                            GuiCommon.LogMessage("Invalid log index " + i + " when collecting Event Logs");
+                            GuiCommon.LogMessage("Invalid log index " + logIndex + " when collecting Event Logs");
                             sw.Close();
                             return;
                     }
@@ -494,9 +493,9 @@ namespace GUI
                         // Entries are read newest first. Reading stops when
                         // CollectEventLogEntryToFile returns false, so its limit sets how far back
                         // each log goes.
-                        for (int i2 = eventLog.Entries.Count - 1; i2 >= 0; i2--)
+                        for (int entryIndex = eventLog.Entries.Count - 1; entryIndex >= 0; entryIndex--)
                         {
-                            if (!GuiCommon.CollectEventLogEntryToFile(eventLog.Entries[i2], sw))
+                            if (!GuiCommon.CollectEventLogEntryToFile(eventLog.Entries[entryIndex], sw))
                             {
                                 break;
                             }
@@ -889,8 +888,7 @@ namespace GUI
                     break;
                 case 20:
                     output("   - driver status...");
-                    string args = BuildDriverStatusPowerShellArgs();
-                    isStarted = executeProcess(GuiCommon.GetPowerShellDir(), "powershell.exe", args, "drivers.txt", null);
+                    isStarted = executeProcess(GuiCommon.GetPowerShellDir(), "powershell.exe", BuildDriverStatusPowerShellArgs(), "drivers.txt", null);
                     break;
                 case 21:
                     output("   - running processes...");
@@ -1057,13 +1055,13 @@ namespace GUI
         /**
          * Event handler to store console process output.
          */
-        private void outputHandler(object sender, DataReceivedEventArgs output)
+        private void outputHandler(object sender, DataReceivedEventArgs e)
         {
-            if (output.Data != null)
+            if (e.Data != null)
             {
                 // Runs on a thread-pool thread. The text builds up until the step ends, and it
                 // stays null if the process writes nothing.
-                mProcessOutput += output.Data + "\r\n";
+                mProcessOutput += e.Data + "\r\n";
             }
         }
 

@@ -131,18 +131,18 @@ namespace GUI
 
             // receiver to directory and its change type
             ReceiverID key = new ReceiverID(receiver, fileType);
-            ReceiverEntry value = new ReceiverEntry(key, types, contains);
+            ReceiverEntry entry = new ReceiverEntry(key, types, contains);
 
             mMutex.WaitOne();
 
             if (mDirectoryToReceivers.ContainsKey(directory))
             {
-                ((Collection<ReceiverEntry>)mDirectoryToReceivers[directory]).Add(value);
+                ((Collection<ReceiverEntry>)mDirectoryToReceivers[directory]).Add(entry);
             }
             else
             {
                 Collection<ReceiverEntry> receivers = new Collection<ReceiverEntry>();
-                receivers.Add(value);
+                receivers.Add(entry);
 
                 mDirectoryToReceivers.Add(directory, receivers);
             }
@@ -165,11 +165,11 @@ namespace GUI
                 return;
             }
 
-            string target = (string)mReceiverToDirectories[key];
+            string directory = (string)mReceiverToDirectories[key];
 
             mMutex.WaitOne();
 
-            Collection<ReceiverEntry> receivers = (Collection<ReceiverEntry>)mDirectoryToReceivers[target];
+            Collection<ReceiverEntry> receivers = (Collection<ReceiverEntry>)mDirectoryToReceivers[directory];
             // Removing then breaking at once keeps the enumerator from being used after the
             // collection changes.
             foreach (ReceiverEntry entry in receivers)
@@ -185,7 +185,7 @@ namespace GUI
             // receivers.
             if (receivers.Count == 0)
             {
-                mDirectoryToReceivers.Remove(target);
+                mDirectoryToReceivers.Remove(directory);
             }
 
             mReceiverToDirectories.Remove(key);
@@ -198,7 +198,7 @@ namespace GUI
         /// Delivers each receiver's batch, then clears all batches; HandleFileEvent runs while the
         /// mutex is held, so it must not register or unregister.
         /// </summary>
-        private static void notifyReceivers(object sender)
+        private static void notifyReceivers(object state)
         {
             mMutex.WaitOne();
             foreach (ReceiverID receiver in mReceiverToEvents.Keys)
@@ -211,8 +211,7 @@ namespace GUI
 
         private static void mWatcher_Changed(object sender, FileSystemEventArgs e)
         {
-            string fileName = e.FullPath;          // Full path
-            string fileOnlyName = e.Name;          // Only name
+            string fullPath = e.FullPath;
             WatcherChangeTypes changedType = e.ChangeType;
             Collection<ReceiverEntry> receiverList = new Collection<ReceiverEntry>();
 
@@ -223,7 +222,7 @@ namespace GUI
             {
                 // Substring match: a key also matches any path that merely contains it, and one
                 // event can reach several directories' receivers.
-                if (fileName.Contains(key))
+                if (fullPath.Contains(key))
                 {
                     foreach (ReceiverEntry entry in (Collection < ReceiverEntry >)mDirectoryToReceivers[key])
                     {
@@ -251,42 +250,42 @@ namespace GUI
 
             if (receiverList.Count > 0)
             {
-                foreach (ReceiverEntry receiver in receiverList)
+                foreach (ReceiverEntry entry in receiverList)
                 {
 
                     // Types is a flag set, so any overlap with the event's change type lets the
                     // event through.
-                    if ((receiver.Types & changedType) != 0)
+                    if ((entry.Types & changedType) != 0)
                     {
                         // Contains is always empty here, so this test passes for every path.
-                        if (fileName.Contains(receiver.Contains))
+                        if (fullPath.Contains(entry.Contains))
                         {
-                            if (!mReceiverToEvents.ContainsKey(receiver.Receiver))
+                            if (!mReceiverToEvents.ContainsKey(entry.Receiver))
                             {
                                 Collection<FileSystemEventArgs> eventList = new Collection<FileSystemEventArgs>();
                                 eventList.Add(e);
 
-                                mReceiverToEvents.Add(receiver.Receiver, eventList);
+                                mReceiverToEvents.Add(entry.Receiver, eventList);
                             }
                             else
                             {
                                 // Only the first event of each change type per receiver is kept
                                 // until the next tick; e.g. three Changed events and one Deleted
                                 // in a second deliver two events.
-                                bool isAdded = true;
+                                bool isFirstOfType = true;
 
-                                foreach (FileSystemEventArgs e2 in (Collection<FileSystemEventArgs>)mReceiverToEvents[receiver.Receiver])
+                                foreach (FileSystemEventArgs heldEvent in (Collection<FileSystemEventArgs>)mReceiverToEvents[entry.Receiver])
                                 {
-                                    if (e2.ChangeType == changedType)
+                                    if (heldEvent.ChangeType == changedType)
                                     {
-                                        isAdded = false;
+                                        isFirstOfType = false;
                                         break;
                                     }
                                 }
 
-                                if (isAdded)
+                                if (isFirstOfType)
                                 {
-                                    ((Collection<FileSystemEventArgs>)mReceiverToEvents[receiver.Receiver]).Add(e);
+                                    ((Collection<FileSystemEventArgs>)mReceiverToEvents[entry.Receiver]).Add(e);
                                 }
                             }
                         }

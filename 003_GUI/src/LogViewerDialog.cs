@@ -161,14 +161,14 @@ namespace GUI
         {
             // Column 1 is the message and column 2 is the hidden extra data. Messages with extra
             // data are styled like links, which can be clicked or opened with Enter.
-            if (e.ColumnIndex == 1)
+            if (e.ColumnIndex == INDEX_VIEW_MESSAGE)
             {
-                if (mGridLog.Rows[e.RowIndex].Cells[2].Value != null) // Extra data available 
+                if (mGridLog.Rows[e.RowIndex].Cells[INDEX_VIEW_EXTRA_DATA].Value != null) // Extra data available 
                 {
                     e.CellStyle.ForeColor = Color.Blue;
                     e.CellStyle.Font = mLinkFont ?? (mLinkFont = new Font(this.Font, FontStyle.Underline));
                 }
-                else if (mGridLog.Rows[e.RowIndex].Cells[0].Value != null && string.IsNullOrEmpty(mGridLog.Rows[e.RowIndex].Cells[0].Value.ToString())) // Fatal error row,
+                else if (mGridLog.Rows[e.RowIndex].Cells[INDEX_VIEW_TIME].Value != null && string.IsNullOrEmpty(mGridLog.Rows[e.RowIndex].Cells[INDEX_VIEW_TIME].Value.ToString())) // Fatal error row,
                 {
                     e.CellStyle.ForeColor = Color.Red;
                 }
@@ -177,9 +177,9 @@ namespace GUI
 
         private void mGridLog_CellClick(object sender, DataGridViewCellEventArgs e)
         {
-            if (e.RowIndex >= 0 && e.RowIndex < mGridLog.RowCount && e.ColumnIndex == 1 && mGridLog.Rows[e.RowIndex].Cells[2].Value != null)
+            if (e.RowIndex >= 0 && e.RowIndex < mGridLog.RowCount && e.ColumnIndex == INDEX_VIEW_MESSAGE && mGridLog.Rows[e.RowIndex].Cells[INDEX_VIEW_EXTRA_DATA].Value != null)
             {
-                new LogViewerExtraDataDialog(mGridLog.Rows[e.RowIndex].Cells[1].Value.ToString() + "\r\n" + mGridLog.Rows[e.RowIndex].Cells[2].Value.ToString());
+                new LogViewerExtraDataDialog(mGridLog.Rows[e.RowIndex].Cells[INDEX_VIEW_MESSAGE].Value.ToString() + "\r\n" + mGridLog.Rows[e.RowIndex].Cells[INDEX_VIEW_EXTRA_DATA].Value.ToString());
             }
         }
 
@@ -187,9 +187,9 @@ namespace GUI
         {
             if (mGridLog.Focused && e.KeyCode == Keys.Return)
             {
-                if (mGridLog.SelectedRows.Count > 0 && mGridLog.SelectedRows[0].Cells[2].Value != null)
+                if (mGridLog.SelectedRows.Count > 0 && mGridLog.SelectedRows[0].Cells[INDEX_VIEW_EXTRA_DATA].Value != null)
                 {
-                    new LogViewerExtraDataDialog(mGridLog.SelectedRows[0].Cells[1].Value.ToString() + "\r\n" + mGridLog.SelectedRows[0].Cells[2].Value.ToString());
+                    new LogViewerExtraDataDialog(mGridLog.SelectedRows[0].Cells[INDEX_VIEW_MESSAGE].Value.ToString() + "\r\n" + mGridLog.SelectedRows[0].Cells[INDEX_VIEW_EXTRA_DATA].Value.ToString());
                 }
 
                 // The Ding sound can be avoided by setting this property to true
@@ -338,11 +338,11 @@ namespace GUI
                 // In real-time view the grid always scrolls to the newest row, so scrollbars and
                 // Find are disabled.
                 mGridLog.ScrollBars = mRealTime?ScrollBars.None:ScrollBars.Vertical;
-                DateTime a = DateTime.Now;
+                DateTime updateStart = DateTime.Now;
                 GUI.GuiCommon.LogMessage("Updating view");
                 updateView(readLogFiles());
-                DateTime b = DateTime.Now;
-                GUI.GuiCommon.LogMessage("View updated, took " + b.Subtract(a).ToString());
+                DateTime updateEnd = DateTime.Now;
+                GUI.GuiCommon.LogMessage("View updated, took " + updateEnd.Subtract(updateStart).ToString());
                 mGridLog.ClearSelection();
                 Cursor.Current = Cursors.Default;
             }
@@ -459,7 +459,7 @@ namespace GUI
             if (index >= 0 && index < mGridLog.RowCount)
             {
                 mGridLog.ClearSelection();
-                mGridLog.CurrentCell = mGridLog.Rows[index].Cells[1];
+                mGridLog.CurrentCell = mGridLog.Rows[index].Cells[INDEX_VIEW_MESSAGE];
             }
         }
 
@@ -599,7 +599,7 @@ namespace GUI
         /// 0, so a bad field usually makes the entry count as earlier. Fractional seconds after '.'
         /// are ignored.
         /// </summary>
-        private bool compareLogTime(DateTime pBoundaryTime, string pDate, string pTime)
+        private bool isLogTimeLater(DateTime pBoundaryTime, string pDate, string pTime)
         {
             string[] dateArray = pDate.Split(new char[] { '/' });
             string[] timeArray = pTime.Split(new char[] { ':', '.' });
@@ -665,7 +665,7 @@ namespace GUI
             bool ignoreSgEvent = true;
             DateTime boundaryTime = DateTime.Now;
 
-            bool fatalError = false;
+            bool pendingIsSgEvent = false;
 
             if (mRealTime || mShowAllLogs || mShowDetailedLogs)
             {
@@ -719,16 +719,16 @@ namespace GUI
             for (index = startIndex; index < targetEndIndex; index++)
             {
                 string line = log_entries[index];
-                // Split(null, 5) splits on whitespace into at most 5 fields, so the message field
+                // The split on whitespace gives at most FILE_COLUMN_COUNT fields, so the message field
                 // keeps its inner spaces. The expected layout is tag, date, time, module, message.
-                string[] items = line.Split(null, 5);
+                string[] items = line.Split(null, FILE_COLUMN_COUNT);
 
                 // In time-window mode, everything is skipped until the first "!" line whose
                 // timestamp is later than boundaryTime. After that line, filtering stops and every
                 // later line is processed. This assumes the file is in time order.
                 if (ignoreSgEvent)
                 {
-                    if (items[INDEX_FILE_START_TAG] == MESSAGE_SG_EVENT_TAG && compareLogTime(boundaryTime, items[INDEX_FILE_DATE], items[INDEX_FILE_TIME]))
+                    if (items[INDEX_FILE_START_TAG] == MESSAGE_SG_EVENT_TAG && isLogTimeLater(boundaryTime, items[INDEX_FILE_DATE], items[INDEX_FILE_TIME]))
                     {
                         ignoreSgEvent = false;
                     }
@@ -743,7 +743,7 @@ namespace GUI
                 {
                     // A tagged line with fewer than five fields is treated as continuation text of
                     // the pending entry.
-                    if (items.Length != 5) // Skip unformatted log, but include the message
+                    if (items.Length != FILE_COLUMN_COUNT) // Skip unformatted log, but include the message
                     {
                         sbData.Append("\r\n").Append(line);
                         continue;
@@ -762,20 +762,19 @@ namespace GUI
 
                     // The previous entry is written out only when a new header starts. Up to then
                     // its continuation lines are still collecting in sbData. In standard mode only
-                    // "!" entries carry fatalError, so only they are flushed here.
-                    if (string.IsNullOrEmpty(viewMsg) == false && (mShowDetailedLogs || fatalError))
+                    // "!" entries carry pendingIsSgEvent, so only they are flushed here.
+                    if (string.IsNullOrEmpty(viewMsg) == false && (mShowDetailedLogs || pendingIsSgEvent))
                     {
                         addLogEntry(viewTime, viewMsg, sbData.ToString());
                     }
 
-                    // From here, fatalError means "the pending entry is an '!' event", not a
-                    // "Fatal" line.
-                    fatalError = items[INDEX_FILE_START_TAG] == MESSAGE_SG_EVENT_TAG;
+                    // The header read here becomes the pending entry.
+                    pendingIsSgEvent = items[INDEX_FILE_START_TAG] == MESSAGE_SG_EVENT_TAG;
 
                     // In standard modes only "!" entries are shown. When a "*" header arrives, the
                     // loop jumps ahead to the next "!" or "Fatal" line. It then steps back one, so
                     // that the outer loop's index++ lands on that line.
-                    if (mShowDetailedLogs == false && fatalError == false) // Skip all non SG Event log in standard mode (default)
+                    if (mShowDetailedLogs == false && pendingIsSgEvent == false) // Skip all non SG Event log in standard mode (default)
                     {
                         viewTime = "";
                         viewMsg = "";
@@ -783,7 +782,7 @@ namespace GUI
                         index++;
                         for (; index < log_entries.Length; index++)
                         {
-                            items = log_entries[index].Split(null, 5);
+                            items = log_entries[index].Split(null, FILE_COLUMN_COUNT);
                             if (items[INDEX_FILE_START_TAG] == MESSAGE_SG_EVENT_TAG || items[INDEX_FILE_START_TAG] == MESSAGE_START_FATAL) // Reach first SG event log or Fatal error
                             {
                                 index--;
@@ -805,7 +804,7 @@ namespace GUI
                 else if (items[INDEX_FILE_START_TAG] == MESSAGE_START_FATAL) // Fatal errors may be ignored due to time
                 {
                     // The pending entry, with its extra data, is added first; the Fatal row follows it.
-                    if (string.IsNullOrEmpty(viewMsg) == false && (mShowDetailedLogs || fatalError))
+                    if (string.IsNullOrEmpty(viewMsg) == false && (mShowDetailedLogs || pendingIsSgEvent))
                     {
                         addLogEntry(viewTime, viewMsg, sbData.ToString());
                         sbData.Length = 0;
@@ -816,7 +815,7 @@ namespace GUI
                         msg = MESSAGE_START_FATAL + ": " + items[INDEX_FILE_MESSAGE];
                     }
                     addLogEntry("", msg, sbData.ToString());
-                    fatalError = false;
+                    pendingIsSgEvent = false;
                     viewTime = "";
                     viewMsg = "";
                     sbData.Length = 0;
@@ -832,7 +831,7 @@ namespace GUI
             }
 
             // The last pending entry has no following header to flush it, so it is added here.
-            if (mShowDetailedLogs || fatalError)
+            if (mShowDetailedLogs || pendingIsSgEvent)
             {
                 addLogEntry(viewTime, viewMsg, sbData.ToString());
             }
