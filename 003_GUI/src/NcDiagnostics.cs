@@ -819,12 +819,12 @@ namespace GUI
         /// <summary>
         /// Data is null once the stream ends, so only real lines are appended, each with CRLF.
         /// </summary>
-        private void outputHandler(object sender, DataReceivedEventArgs output)
+        private void outputHandler(object sender, DataReceivedEventArgs e)
         {
                 // Collect output lines
-            if (output.Data != null)
+            if (e.Data != null)
             {
-                mProcessOutput += output.Data + "\r\n";
+                mProcessOutput += e.Data + "\r\n";
             }
         }
 
