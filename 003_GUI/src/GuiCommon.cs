@@ -730,7 +730,6 @@ namespace GUI
                                         }
                                     }
                                 }
-                                reader.Close();
                                 bool conflict = false;
                                 foreach (GatewayInfo knownInfo in pGatewayInfos)
                                 {
