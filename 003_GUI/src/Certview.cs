@@ -104,10 +104,12 @@ public static bool ExecuteWinCertViewer(string path, string certName)
     }
     catch 
     {
-        p.Dispose();
         return false;
     }
-    p.Dispose();
+    finally
+    {
+        p.Dispose();
+    }
     return true;
 }
 
