@@ -229,12 +229,17 @@ namespace GUI.Tests
         [Fact]
         public void DeadPeerIsAnsweredThroughTheConnectivityDialog()
         {
+            string log = Path.Combine(TestEnvironment.VpnRoot, "log", "policy_manager_current.log");
+            Func<string, int> lines = text => File.Exists(log) ? File.ReadAllText(log).Split('\n').Count(l => l.Contains(text)) : 0;
+            string portalAuth = "Authenticated to 127.0.0.1 with the portal's one-time session id";
+            int portalAuths = lines(portalAuth);
             connect("127.0.0.1:443");
-            Assert.True(pollUntil(() => mProperties.getVpnStatus() == PropertiesDialog.SslVpnStatus.STATUS_CONNECTED
+            // The connect is queued: the window can show the end-point before the stand-in acts on it.
+            Assert.True(pollUntil(() => lines(portalAuth) > portalAuths
+                && mProperties.getVpnStatus() == PropertiesDialog.SslVpnStatus.STATUS_CONNECTED
                 && mProperties.getEndPoint().Equals(new EndPoint("127.0.0.1", 443))));
             string trigger = Path.Combine(TestEnvironment.VpnRoot, "pm_stub", "dead_peer");
-            string log = Path.Combine(TestEnvironment.VpnRoot, "log", "policy_manager_current.log");
-            Func<int> attempts = () => File.ReadAllText(log).Split('\n').Count(l => l.Contains("Connecting to gateway 127.0.0.1 "));
+            Func<int> attempts = () => lines("Connecting to gateway 127.0.0.1 ");
             Directory.CreateDirectory(Path.GetDirectoryName(trigger));
             try
             {
